@@ -76,13 +76,13 @@ namespace OBRENEX.Database
                 var requiredColumns = new string[] { 
                     "Id", "user_id", "user_uuid", "ProductName", "Category", "Brand", "Barcode", "Size", "UnitSize", "QuantityInStock", 
                     "PurchasePrice", "SalePrice", "WholesalePrice", "ProductCode", "ProductImage", "Status", "Manufacturer", 
-                    "PackageType", "CostPrice", "SellingPrice", "ReorderLevel", "AddedDate", "IsActive", "CreatedDate"
+                    "PackageType", "CostPrice", "SellingPrice", "ReorderLevel", "AddedDate", "IsActive", "CreatedDate", "Supplier"
                 };
 
                 var columnsToRemove = new string[] { 
                     "Strength", "BatchNumber", "RegistrationNumber", "RequiresPrescription", 
                     "UnitType", "Description", "SizeUnit", "PurchaseUnit", "SaleUnit", "PiecesPerPack", 
-                    "Supplier", "GenericName", "TradeName", "ManufactureDate", "ExpiryDate" 
+                    "GenericName", "TradeName", "ManufactureDate", "ExpiryDate" 
                 };
                 
                 // One old column is enough to start the rebuild. A table that already has the
@@ -120,7 +120,8 @@ namespace OBRENEX.Database
                         ReorderLevel INTEGER DEFAULT 10,
                         AddedDate TEXT,
                         IsActive INTEGER DEFAULT 1,
-                        CreatedDate TEXT
+                        CreatedDate TEXT,
+                        Supplier TEXT
                     )");
 
                 // The SELECT list follows requiredColumns in the same order as the INSERT column
@@ -530,6 +531,7 @@ namespace OBRENEX.Database
             try { ExecuteCommand(connection, "ALTER TABLE Products ADD COLUMN SellingPrice REAL DEFAULT 0"); } catch { }
             try { ExecuteCommand(connection, "ALTER TABLE Products ADD COLUMN ReorderLevel INTEGER DEFAULT 10"); } catch { }
             try { ExecuteCommand(connection, "ALTER TABLE Products ADD COLUMN IsActive INTEGER DEFAULT 1"); } catch { }
+            try { ExecuteCommand(connection, "ALTER TABLE Products ADD COLUMN Supplier TEXT"); } catch { }
 
             // The columns are added first and the rebuild runs afterwards. The rebuild copies
             // every column in its list from the existing table when present.
@@ -588,6 +590,8 @@ namespace OBRENEX.Database
             try { ExecuteCommand(connection, "ALTER TABLE Sales ADD COLUMN DiscountType VARCHAR(255) DEFAULT 'Fixed'"); } catch { }
             try { ExecuteCommand(connection, "ALTER TABLE Sales ADD COLUMN DiscountValue REAL DEFAULT 0"); } catch { }
             try { ExecuteCommand(connection, "ALTER TABLE Sales ADD COLUMN TaxAmount REAL DEFAULT 0"); } catch { }
+            try { ExecuteCommand(connection, "ALTER TABLE Sales ADD COLUMN AmountPaid REAL DEFAULT 0"); } catch { }
+            try { ExecuteCommand(connection, "ALTER TABLE Sales ADD COLUMN ChangeAmount REAL DEFAULT 0"); } catch { }
 
             // SaleItems table
             ExecuteCommand(connection, @"

@@ -5,7 +5,7 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using OBRENEX.Models;
-using OBRENEX.Services; // Needed to access PasswordHelper
+using OBRENEX.Services;
 
 namespace OBRENEX.Database
 {
@@ -122,7 +122,7 @@ namespace OBRENEX.Database
                     cmd.Parameters.AddWithValue("@user_id", user.user_id.HasValue ? user.user_id.Value : (object)DBNull.Value);
                     cmd.Parameters.AddWithValue("@user_uuid", user.user_uuid ?? string.Empty);
                     cmd.Parameters.AddWithValue("@username", user.Username);
-                    cmd.Parameters.AddWithValue("@passwordHash", Services.PasswordHelper.HashPassword(password));
+                    cmd.Parameters.AddWithValue("@passwordHash", PasswordHelper.HashPassword(password));
                     cmd.Parameters.AddWithValue("@fullName", user.FullName ?? user.Username);
                     cmd.Parameters.AddWithValue("@email", user.Email ?? string.Empty);
                     cmd.Parameters.AddWithValue("@phoneNumber", user.PhoneNumber ?? string.Empty);
@@ -476,7 +476,7 @@ namespace OBRENEX.Database
                 if (user == null) return null;
                 if (!user.IsActive) throw new System.Exception("Your account is not Active. Please Contact Quavefen Solutions.");
 
-                if (Services.PasswordHelper.VerifyPassword(password, user.PasswordHash))
+                if (PasswordHelper.VerifyPassword(password, user.PasswordHash))
                 {
                     // Errors in the last-login write are ignored, so they never undo a successful
                     // password check.
@@ -544,7 +544,7 @@ namespace OBRENEX.Database
                     cmd.Parameters.AddWithValue("@user_id", user.user_id.HasValue ? user.user_id.Value : (object)DBNull.Value);
                     cmd.Parameters.AddWithValue("@user_uuid", user.user_uuid ?? "");
                     cmd.Parameters.AddWithValue("@username", user.Username);
-                    cmd.Parameters.AddWithValue("@passwordHash", Services.PasswordHelper.HashPassword(password));
+                    cmd.Parameters.AddWithValue("@passwordHash", PasswordHelper.HashPassword(password));
                     cmd.Parameters.AddWithValue("@fullName", user.FullName ?? user.Username);
                     cmd.Parameters.AddWithValue("@email", user.Email ?? "");
                     cmd.Parameters.AddWithValue("@phoneNumber", user.PhoneNumber ?? "");
@@ -777,7 +777,7 @@ namespace OBRENEX.Database
         {
             try
             {
-                string hashedPassword = Services.PasswordHelper.HashPassword(newPassword);
+                string hashedPassword = PasswordHelper.HashPassword(newPassword);
                 using (MySqlConnection connection = new MySqlConnection(OBRENEX.Config.DatabaseConfig.ConnectionString))
                 {
                     connection.Open();
@@ -932,7 +932,7 @@ namespace OBRENEX.Database
 
                     if (!string.IsNullOrWhiteSpace(newPassword))
                     {
-                        string hashedPassword = Services.PasswordHelper.HashPassword(newPassword);
+                        string hashedPassword = PasswordHelper.HashPassword(newPassword);
                         var cmd = new MySqlCommand($"UPDATE {tableName} SET Username = @username, FullName = @fullName, PhoneNumber = @phoneNumber, Role = @role, IsActive = @isActive, PasswordHash = @passwordHash WHERE Id = @id", connection);
                         cmd.Parameters.AddWithValue("@username", newUsername);
                         cmd.Parameters.AddWithValue("@fullName", fullName);
@@ -1052,7 +1052,7 @@ namespace OBRENEX.Database
                 {
                     connection.Open();
                     var cmd = new MySqlCommand("UPDATE Users SET PasswordHash = @passwordHash, IsActive = 1 WHERE Id = @id", connection);
-                    cmd.Parameters.AddWithValue("@passwordHash", Services.PasswordHelper.HashPassword(password));
+                    cmd.Parameters.AddWithValue("@passwordHash", PasswordHelper.HashPassword(password));
                     cmd.Parameters.AddWithValue("@id", userId);
                     cmd.ExecuteNonQuery();
                     connection.Close();

@@ -1,6 +1,4 @@
 using System;
-using OBRENEX.Database.Repositories;
-using OBRENEX.Logging;
 using OBRENEX.Models;
 
 namespace OBRENEX.Services

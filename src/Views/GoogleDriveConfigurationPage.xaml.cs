@@ -289,9 +289,9 @@ namespace OBRENEX.Views
                 BackupStatusTextBlock.Text = "Creating backup and uploading to Google Drive...";
                 BackupStatusTextBlock.Foreground = Brushes.Orange;
 
-                // forceBackup: true asks for a backup whatever the schedule says. The outcome is
+                // force: true asks for a backup whatever the schedule says. The outcome is
                 // read back from config by UpdateBackupStatus.
-                bool success = await AutoBackupManager.Instance.PerformBackupAsync(forceBackup: true);
+                bool success = await AutoBackupManager.Instance.PerformBackupAsync(force: true);
                 UpdateBackupStatus();
 
                 if (success)
@@ -343,9 +343,9 @@ namespace OBRENEX.Views
 
                 GoogleDriveBackupConfig.Instance.UpdateAndSave(
                     enableBackup: EnableBackupCheckBox.IsChecked == true,
-                    intervalMinutes: interval,
+                    backupIntervalMinutes: interval,
                     driveFolderName: DriveFolderTextBox.Text,
-                    maxBackups: maxBackups
+                    maxBackupsToKeep: maxBackups
                 );
 
                 // The auto backup is restarted after saving so the new interval and enable flag
@@ -419,10 +419,10 @@ namespace OBRENEX.Views
                 // Starting the timer also persists the settings. If the max-backups text does not
                 // parse, the stored value is kept.
                 config.UpdateLocalBackupSettings(
-                    autoEnabled: true,
-                    interval: interval,
+                    enabled: true,
+                    intervalMinutes: interval,
                     folderPath: LocalBackupFolderTextBox.Text,
-                    maxBackups: int.TryParse(LocalMaxBackupsTextBox.Text, out int maxBackups) ? maxBackups : config.LocalBackupMaxBackupsToKeep
+                    maxBackupsToKeep: int.TryParse(LocalMaxBackupsTextBox.Text, out int maxBackups) ? maxBackups : config.LocalBackupMaxBackupsToKeep
                 );
             }
             catch (Exception)
@@ -730,10 +730,10 @@ namespace OBRENEX.Views
                 Directory.CreateDirectory(folderPath);
 
                 GoogleDriveBackupConfig.Instance.UpdateLocalBackupSettings(
-                    autoEnabled: LocalAutoBackupCheckBox.IsChecked == true,
-                    interval: interval,
+                    enabled: LocalAutoBackupCheckBox.IsChecked == true,
+                    intervalMinutes: interval,
                     folderPath: folderPath,
-                    maxBackups: maxBackups
+                    maxBackupsToKeep: maxBackups
                 );
 
                 // The trimmed path is written back so later backups use exactly the saved value.

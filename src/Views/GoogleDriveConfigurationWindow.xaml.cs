@@ -184,7 +184,7 @@ namespace OBRENEX.Views
                 BackupStatusTextBlock.Foreground = System.Windows.Media.Brushes.Orange;
 
                 // forceBackup asks for a run now, independent of the automatic schedule.
-                var success = await AutoBackupManager.Instance.PerformBackupAsync(forceBackup: true);
+                var success = await AutoBackupManager.Instance.PerformBackupAsync(force: true);
 
                 UpdateBackupStatus();
 

@@ -135,7 +135,7 @@ namespace OBRENEX.Views
                     port: PortTextBox.Text,
                     useLanDiscovery: UseLanDiscoveryCheckBox.IsChecked ?? false,
                     isLanServerMode: LanServerModeCheckBox.IsChecked ?? false,
-                    landiscoveryport: int.TryParse(DiscoveryPortTextBox.Text, out int discPortW) ? discPortW : 40201,
+                    lanDiscoveryPort: int.TryParse(DiscoveryPortTextBox.Text, out int discPortW) ? discPortW : 40201,
                     username: UsernameTextBox.Text,
                     password: PasswordBox.Password,
                     database: DatabaseTextBox.Text,

@@ -78,7 +78,7 @@ namespace OBRENEX.Views
                     var sizesTask = System.Threading.Tasks.Task.Run(() =>
                         unitTypeService.GetAllUnitTypes().Where(u => u.IsActive).Select(u => u.Name).ToList());
                     var productsTask = System.Threading.Tasks.Task.Run(() =>
-                        ProductService.GetAllProducts(showInactive: true));
+                        ProductService.GetAllProducts(includeInactive: true));
 
                     // Once WhenAll completes, reading .Result below does not block, and a failure
                     // in any lookup reaches the catch.
@@ -120,7 +120,7 @@ namespace OBRENEX.Views
             {
                 try
                 {
-                    allProducts = ProductService.GetAllProducts(showInactive: true);
+                    allProducts = ProductService.GetAllProducts(includeInactive: true);
                     currentPage = 1;
                     RefreshProductPage();
                 }

@@ -44,7 +44,7 @@ namespace OBRENEX.Views
             try
             {
                 // Load all purchases
-                var purchases = purchaseService.GetAllPurchases(page: 1, pageSize: 1000);
+                var purchases = purchaseService.GetAllPurchases(pageNumber: 1, pageSize: 1000);
                 
                 allPurchases.Clear();
                 foreach (var purchase in purchases)
@@ -110,7 +110,7 @@ namespace OBRENEX.Views
                 else
                 {
                     // Load all purchases
-                    allData = purchaseService.GetAllPurchases(page: 1, pageSize: 1000);
+                    allData = purchaseService.GetAllPurchases(pageNumber: 1, pageSize: 1000);
                 }
 
                 // Then apply date filter (Date part only)
