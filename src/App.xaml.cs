@@ -58,6 +58,9 @@ namespace OBRENEX
 		private void Application_Startup(object sender, StartupEventArgs e)
 		{
 			Log("Application startup begin");
+			// The set-up and registration dialogs below may close while no other window exists;
+			// under the default OnLastWindowClose that would end the application before login.
+			ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
 			// Create a stable installation identity on first launch of EXE.
 			OBRENEX.Services.SoftwareRegistrationService.Instance.EnsureRegistered();
@@ -110,6 +113,7 @@ namespace OBRENEX
 			MainWindow = login;
 			login.WindowState = WindowState.Normal;
 			login.Show();
+			ShutdownMode = ShutdownMode.OnLastWindowClose;
 			InitializeTrayIcon();
 			login.Activate();
 			login.Topmost = true;
@@ -559,8 +563,17 @@ namespace OBRENEX
 
 		private static bool IsRegistrationRequired()
 		{
-			// Registration is optional now because startup generates a stable SID locally.
-			return false;
+			// Registration is optional now because startup generates a stable SID locally; only a
+			// database without any user needs the wizard, since nobody could sign in. An unreachable
+			// or not yet initialized database counts as not required.
+			try
+			{
+				return new OBRENEX.Database.UserService().GetAllUsers().Count == 0;
+			}
+			catch
+			{
+				return false;
+			}
 		}
 
 		private static void Log(string message)

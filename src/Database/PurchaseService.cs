@@ -523,8 +523,11 @@ namespace OBRENEX.Database
                                         WHERE Id = @productId
                                         LIMIT 1";
 
-                                    using (var productCmd = new MySqlCommand(productQuery, connection))
+                                    // A second connection, because the items reader still holds the first.
+                                    using (var productConnection = new MySqlConnection(DatabaseConfig.ConnectionString))
+                                    using (var productCmd = new MySqlCommand(productQuery, productConnection))
                                     {
+                                        productConnection.Open();
                                         productCmd.Parameters.AddWithValue("@productId", productId);
                                         using (var productReader = productCmd.ExecuteReader())
                                         {

@@ -17,6 +17,15 @@ namespace OBRENEX.Helpers
                 return imagePath ?? string.Empty;
             }
 
+            return EncodeAsJpegDataUri(imagePath);
+        }
+
+        /// <summary>
+        /// Kept apart from ToDataUri so that the checks above run without loading WPF, which a
+        /// machine without the Windows desktop runtime does not have.
+        /// </summary>
+        private static string EncodeAsJpegDataUri(string imagePath)
+        {
             try
             {
                 var bitmap = new System.Windows.Media.Imaging.BitmapImage();

@@ -219,6 +219,7 @@ namespace OBRENEX.Services
                     var writer = new ZXing.BarcodeWriter<Bitmap>
                     {
                         Format = ZXing.BarcodeFormat.CODE_128,
+                        Renderer = new ZXing.Windows.Compatibility.BitmapRenderer(),
                         Options = new ZXing.Common.EncodingOptions
                         {
                             Width = Math.Max(width, 700),
@@ -335,6 +336,7 @@ namespace OBRENEX.Services
                 var writer = new ZXing.BarcodeWriter<Bitmap>
                 {
                     Format = ZXing.BarcodeFormat.QR_CODE,
+                    Renderer = new ZXing.Windows.Compatibility.BitmapRenderer(),
                     Options = QrCodeEncodingOptions
                 };
 
@@ -430,6 +432,7 @@ namespace OBRENEX.Services
                 var writer = new ZXing.BarcodeWriter<Bitmap>
                 {
                     Format = ZXing.BarcodeFormat.CODE_39,
+                    Renderer = new ZXing.Windows.Compatibility.BitmapRenderer(),
                     Options = new ZXing.Common.EncodingOptions
                     {
                         // Wider pixels for crisp scanning on low-dpi printers
@@ -558,6 +561,7 @@ namespace OBRENEX.Services
                 var writer = new ZXing.BarcodeWriter<Bitmap>
                 {
                     Format = ZXing.BarcodeFormat.CODE_39,
+                    Renderer = new ZXing.Windows.Compatibility.BitmapRenderer(),
                     Options = new ZXing.Common.EncodingOptions
                     {
                         Width = Math.Max(700, baseWidth),

@@ -126,7 +126,7 @@ namespace OBRENEX.Services
                             QuantityInStock = int.TryParse(columns[7].Trim(), out var qty) ? qty : 0,
                             PurchasePrice = decimal.TryParse(columns[8].Trim(), out var purPrice) ? purPrice : 0m,
                             SalePrice = decimal.TryParse(columns[9].Trim(), out var salePrice) ? salePrice : 0m,
-                            ProductImage = columns[10].Trim(),
+                            ProductImage = columns[10].Trim().Trim('"'),
                             Status = string.IsNullOrWhiteSpace(columns[11].Trim()) ? "Active" : columns[11].Trim(),
                             IsActive = columns[11].Trim().Equals("Active", StringComparison.OrdinalIgnoreCase),
                             AddedDate = DateTime.Now,
@@ -143,9 +143,6 @@ namespace OBRENEX.Services
                             ExpiryDate = DateTime.Now.AddYears(1)
                         };
 
-                        // Only the legacy fields, category, dates and IsActive reach the database;
-                        // ProductName, ProductCode, Brand, Barcode, Size, UnitSize, ProductImage
-                        // and Status are set on the object but are not part of the INSERT.
                         InsertProduct(product);
                         result.SuccessCount++;
                     }
@@ -491,27 +488,31 @@ namespace OBRENEX.Services
                 conn.Open();
 
                 const string query = @"
-                    INSERT INTO Products (user_id, user_uuid, GenericName, TradeName, Manufacturer, PackageType, 
-                    CostPrice, SellingPrice, QuantityInStock, ReorderLevel, ManufactureDate, ExpiryDate, Category, AddedDate, IsActive)
-                    VALUES (@user_id, @user_uuid, @genericName, @tradeName, @manufacturer, @packageType, 
-                    @costPrice, @sellingPrice, @quantityInStock, @reorderLevel, @manufactureDate, @expiryDate, @category, @addedDate, @isActive);";
+                    INSERT INTO Products (user_id, user_uuid, ProductName, ProductCode, Brand, Barcode, Size, UnitSize, ProductImage, Status, Manufacturer, PackageType, 
+                    PurchasePrice, SalePrice, CostPrice, SellingPrice, QuantityInStock, ReorderLevel, Category, AddedDate, IsActive)
+                    VALUES (@user_id, @user_uuid, @productName, @productCode, @brand, @barcode, @size, @unitSize, @productImage, @status, @manufacturer, @packageType, 
+                    @costPrice, @sellingPrice, @costPrice, @sellingPrice, @quantityInStock, @reorderLevel, @category, @addedDate, @isActive);";
 
                 using (var cmd = new MySqlCommand(query, conn))
                 {
                     cmd.Parameters.AddWithValue("@user_id", CurrentUser.Instance?.user_id ?? (object)DBNull.Value);
                     cmd.Parameters.AddWithValue("@user_uuid", CurrentUser.Instance?.user_uuid ?? "");
-                    cmd.Parameters.AddWithValue("@genericName", Product.GenericName);
-                    cmd.Parameters.AddWithValue("@tradeName", Product.TradeName);
+                    cmd.Parameters.AddWithValue("@productName", Product.ProductName ?? Product.TradeName);
+                    cmd.Parameters.AddWithValue("@productCode", Product.ProductCode ?? "");
+                    cmd.Parameters.AddWithValue("@brand", Product.Brand ?? "");
+                    cmd.Parameters.AddWithValue("@barcode", Product.Barcode ?? "");
+                    cmd.Parameters.AddWithValue("@size", Product.Size ?? "");
+                    cmd.Parameters.AddWithValue("@unitSize", Product.UnitSize);
+                    cmd.Parameters.AddWithValue("@productImage", Product.ProductImage ?? "");
+                    cmd.Parameters.AddWithValue("@status", Product.Status ?? "Active");
                     cmd.Parameters.AddWithValue("@manufacturer", Product.Manufacturer);
                     cmd.Parameters.AddWithValue("@packageType", Product.PackageType);
                     cmd.Parameters.AddWithValue("@costPrice", Product.CostPrice);
                     cmd.Parameters.AddWithValue("@sellingPrice", Product.SellingPrice);
                     cmd.Parameters.AddWithValue("@quantityInStock", Product.QuantityInStock);
                     cmd.Parameters.AddWithValue("@reorderLevel", Product.ReorderLevel);
-                    // Dates are sent as "yyyy-MM-dd" text, so the time of day in ManufactureDate
-                    // and AddedDate is dropped.
-                    cmd.Parameters.AddWithValue("@manufactureDate", Product.ManufactureDate.ToString("yyyy-MM-dd"));
-                    cmd.Parameters.AddWithValue("@expiryDate", Product.ExpiryDate.ToString("yyyy-MM-dd"));
+                    // The date is sent as "yyyy-MM-dd" text, so the time of day in AddedDate is
+                    // dropped.
                     cmd.Parameters.AddWithValue("@category", Product.Category);
                     cmd.Parameters.AddWithValue("@addedDate", Product.AddedDate.ToString("yyyy-MM-dd"));
                     cmd.Parameters.AddWithValue("@isActive", Product.IsActive ? 1 : 0);

@@ -181,7 +181,7 @@ namespace OBRENEX.Services
                     return true;
                 }
 
-                var servers = await LanDiscoveryService.Instance.DiscoverServersAsync(mysqlConfig.LanDiscoveryPort);
+                var servers = await LanDiscoveryService.Instance.DiscoverServersAsync(5000);
                 if (servers == null || servers.Count == 0)
                 {
                     return false;
@@ -284,6 +284,10 @@ namespace OBRENEX.Services
         private async Task<int> SyncDataToMySQL(string tableName, DataTable localData, MySqlConnection mysqlConnection)
         {
             int recordsSynced = 0;
+
+            // The upsert writes SyncedAt and LocalId, which no initializer creates on the master.
+            try { new MySqlCommand($"ALTER TABLE `{tableName}` ADD COLUMN SyncedAt DATETIME", mysqlConnection).ExecuteNonQuery(); } catch { }
+            try { new MySqlCommand($"ALTER TABLE `{tableName}` ADD COLUMN LocalId INTEGER", mysqlConnection).ExecuteNonQuery(); } catch { }
 
             foreach (DataRow row in localData.Rows)
             {

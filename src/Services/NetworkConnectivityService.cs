@@ -149,7 +149,7 @@ namespace OBRENEX.Services
                 {
                     var connectTask = client.ConnectAsync(host, port);
                     var result = await Task.WhenAny(connectTask, Task.Delay(timeoutMs));
-                    return result == connectTask;
+                    return result == connectTask && connectTask.IsCompletedSuccessfully;
                 }
             }
             catch
@@ -206,6 +206,7 @@ namespace OBRENEX.Services
                         result.Summary = $"Host '{host}' is reachable at network level but MySQL port {port} is closed or not listening.";
                         return result;
                     }
+                    await connectTask.ConfigureAwait(false);
                     result.PortOpen = true;
                 }
             }
@@ -259,11 +260,11 @@ namespace OBRENEX.Services
                 result.MySqlReachable = false;
                 result.DatabaseAccessible = false;
 
-                if (ex.Number == 1045)
+                if (ex.Number == 1045 || (ex.InnerException as MySql.Data.MySqlClient.MySqlException)?.Number == 1045)
                 {
                     result.Errors.Add("MySQL username/password is incorrect.");
                 }
-                else if (ex.Number == 1049)
+                else if (ex.Number == 1049 || (ex.InnerException as MySql.Data.MySqlClient.MySqlException)?.Number == 1049)
                 {
                     result.Errors.Add($"Database '{database}' does not exist on the server.");
                 }

@@ -188,14 +188,14 @@ namespace OBRENEX.Views
             try
             {
                 // Create CSV template with headers and sample data
-                string csvTemplate = "Name,PhoneNumber,Email,Address,City,CurrentCredit\n";
+                string csvTemplate = "Name,PhoneNumber,Email,Address,City,LicenseNumber,CurrentCredit\n";
                 // The sample rows follow the header column order Name, PhoneNumber, Email,
-                // Address, City, CurrentCredit. This is the layout that the confirmation text
-                // tells the user to import.
-                csvTemplate += "Sample Customer One,03000000001,customer1@mail.example,House 10 Gulshan,Lahore,5000.00\n";
-                csvTemplate += "Sample Customer Two,03000000002,customer2@mail.example,Street 45 Garden,Karachi,10000.00\n";
-                csvTemplate += "Sample Customer Three,03000000003,customer3@mail.example,Shop Plaza,Islamabad,2500.00\n";
-                csvTemplate += "Sample Customer Four,03000000004,customer4@mail.example,Apartment 5,Lahore,7500.00\n";
+                // Address, City, LicenseNumber, CurrentCredit, the order the import reads. This is
+                // the layout that the confirmation text tells the user to import.
+                csvTemplate += "Sample Customer One,03000000001,customer1@mail.example,House 10 Gulshan,Lahore,,5000.00\n";
+                csvTemplate += "Sample Customer Two,03000000002,customer2@mail.example,Street 45 Garden,Karachi,,10000.00\n";
+                csvTemplate += "Sample Customer Three,03000000003,customer3@mail.example,Shop Plaza,Islamabad,,2500.00\n";
+                csvTemplate += "Sample Customer Four,03000000004,customer4@mail.example,Apartment 5,Lahore,,7500.00\n";
                 
                 SaveFileDialog dialog = new SaveFileDialog
                 {
@@ -208,7 +208,7 @@ namespace OBRENEX.Views
                 if (dialog.ShowDialog() == true)
                 {
                     File.WriteAllText(dialog.FileName, csvTemplate);
-                    MessageBox.Show($"Customer CSV template saved to: {dialog.FileName}\n\nColumns: Name, PhoneNumber, Email, Address, City, CurrentCredit\n\nYou can edit this file and import it back using the CSV Import button.", 
+                    MessageBox.Show($"Customer CSV template saved to: {dialog.FileName}\n\nColumns: Name, PhoneNumber, Email, Address, City, LicenseNumber, CurrentCredit\n\nYou can edit this file and import it back using the CSV Import button.", 
                         "Template Downloaded", 
                         MessageBoxButton.OK, 
                         MessageBoxImage.Information);

@@ -493,7 +493,7 @@ namespace OBRENEX.Views
                     var mysqlConfig = MySQLConfig.Instance;
                     if (mysqlConfig != null && mysqlConfig.IsConfigValid())
                     {
-                        string mysqlDumpPath = FindMysqlDumpExecutable();
+                        string mysqlDumpPath = GoogleDriveBackupService.FindMysqlDumpExecutable();
                         if (string.IsNullOrWhiteSpace(mysqlDumpPath))
                         {
                             throw new FileNotFoundException(
@@ -502,7 +502,7 @@ namespace OBRENEX.Views
                         }
 
                         string mysqlBackupPath = Path.Combine(backupFolder, $"local_backup_{DateTime.Now:yyyyMMdd_HHmmss}.sql");
-                        CreateMysqlDumpBackup(mysqlConfig, mysqlDumpPath, mysqlBackupPath);
+                        GoogleDriveBackupService.CreateMysqlDumpBackup(mysqlConfig, mysqlDumpPath, mysqlBackupPath);
                         CleanupLocalBackupFiles(backupFolder, GetMaxLocalBackupCount());
                         RefreshRecentBackups();
                         LocalBackupStatusTextBlock.Text = "MySQL backup created: " + mysqlBackupPath;
@@ -571,103 +571,6 @@ namespace OBRENEX.Views
             catch (Exception)
             {
                 // Silent cleanup failure.
-            }
-        }
-
-        private static string FindMysqlDumpExecutable()
-        {
-            var candidatePaths = new List<string>();
-
-            const string mysqlDumpExeName = "mysqldump.exe";
-            string pathEnv = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
-            // PATH is split on ';', the Windows separator. Empty entries are dropped.
-            foreach (string path in pathEnv.Split(';'))
-            {
-                if (!string.IsNullOrWhiteSpace(path))
-                {
-                    candidatePaths.Add(path);
-                }
-            }
-
-            // PATH entries are searched first and the Laragon folders last. The first folder that
-            // holds the executable wins, so a copy on PATH takes priority.
-            string laragonMysqlRoot = Path.Combine("C:\\", "laragon", "bin", "mysql");
-            if (Directory.Exists(laragonMysqlRoot))
-            {
-                // Every nested folder is scanned and "bin" is appended to it. This covers
-                // version-named subfolders at any depth.
-                foreach (var directory in Directory.GetDirectories(laragonMysqlRoot, "*", SearchOption.AllDirectories))
-                {
-                    candidatePaths.Add(Path.Combine(directory, "bin"));
-                }
-            }
-
-            foreach (var folder in candidatePaths)
-            {
-                string candidate = Path.Combine(folder, mysqlDumpExeName);
-                if (File.Exists(candidate))
-                {
-                    return candidate;
-                }
-            }
-
-            // Returns null when nothing is found; the caller turns that into a
-            // FileNotFoundException.
-            return null;
-        }
-
-        private static void CreateMysqlDumpBackup(MySQLConfig mysqlConfig, string mysqlDumpPath, string outputPath)
-        {
-            // The config is checked again here because this method is static and can be called
-            // without the check done in CreateLocalBackup.
-            if (mysqlConfig == null || !mysqlConfig.IsConfigValid())
-            {
-                throw new InvalidOperationException("MySQL configuration is invalid or missing.");
-            }
-
-            // ArgumentList passes each item as a separate, individually quoted argument, so spaces
-            // in the host, user or path need no manual escaping.
-            var startInfo = new ProcessStartInfo
-            {
-                FileName = mysqlDumpPath,
-                ArgumentList =
-                {
-                    "--host", $"{mysqlConfig.Host}",
-                    "--port", $"{mysqlConfig.Port}",
-                    "--user", $"{mysqlConfig.Username}",
-                    $"--password={mysqlConfig.Password}",
-                    "--databases", $"{mysqlConfig.Database}",
-                    "--result-file", $"{outputPath}"
-                },
-                RedirectStandardError = true,
-                RedirectStandardOutput = true,
-                UseShellExecute = false,
-                CreateNoWindow = true
-            };
-
-            using (var process = Process.Start(startInfo))
-            {
-                if (process == null)
-                {
-                    throw new InvalidOperationException("Unable to start MySQL dump process.");
-                }
-
-                string stdErr = process.StandardError.ReadToEnd();
-                string stdOut = process.StandardOutput.ReadToEnd();
-                // The wait is limited to 120000 ms, which is 2 minutes.
-                process.WaitForExit(120000);
-
-                // The error message prefers stderr and falls back to stdout when stderr is blank.
-                if (process.ExitCode != 0)
-                {
-                    throw new InvalidOperationException(string.IsNullOrWhiteSpace(stdErr) ? stdOut : stdErr);
-                }
-
-                // A zero exit code alone is not trusted; the output file must also exist.
-                if (!File.Exists(outputPath))
-                {
-                    throw new FileNotFoundException("MySQL dump completed but no backup file was created.", outputPath);
-                }
             }
         }
 

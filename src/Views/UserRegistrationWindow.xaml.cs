@@ -103,6 +103,15 @@ namespace OBRENEX.Views
             try
             {
                 // 1. Save locally immediately
+                new Database.UserService().CreateUser(new Models.User
+                {
+                    user_uuid = _pharmacyUuid,
+                    Username = UsernameTextBox.Text.Trim(),
+                    PhoneNumber = PhoneTextBox.Text.Trim(),
+                    Role = "admin",
+                    is_owner = true,
+                    IsActive = true
+                }, PasswordBox.Password);
                 SaveAdminUserLocally();
 
                 // 2. Sync to server
