@@ -511,9 +511,9 @@ namespace OBRENEX.Services
                     cmd.Parameters.AddWithValue("@sellingPrice", Product.SellingPrice);
                     cmd.Parameters.AddWithValue("@quantityInStock", Product.QuantityInStock);
                     cmd.Parameters.AddWithValue("@reorderLevel", Product.ReorderLevel);
+                    cmd.Parameters.AddWithValue("@category", Product.Category);
                     // The date is sent as "yyyy-MM-dd" text, so the time of day in AddedDate is
                     // dropped.
-                    cmd.Parameters.AddWithValue("@category", Product.Category);
                     cmd.Parameters.AddWithValue("@addedDate", Product.AddedDate.ToString("yyyy-MM-dd"));
                     cmd.Parameters.AddWithValue("@isActive", Product.IsActive ? 1 : 0);
 

@@ -125,7 +125,7 @@ namespace OBRENEX.Services
             {
                 if (item.Type != QueueType)
                 {
-                    PendingSyncQueueService.Instance.Enqueue(item.Type, null!);
+                    PendingSyncQueueService.Instance.EnqueueRaw(item.Type, item.PayloadJson);
                     continue;
                 }
 

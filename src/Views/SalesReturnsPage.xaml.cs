@@ -1392,8 +1392,7 @@ namespace OBRENEX.Views
                 // fails, the exception is swallowed and only the barcode part is lost.
                 if (currentSale != null && !string.IsNullOrWhiteSpace(currentSale.InvoiceNumber))
                 {
-                    string invoiceCode = OBRENEX.Services.BarcodeService.GenerateInvoiceBarcode(currentSale.InvoiceNumber);
-                    using (var bmp = OBRENEX.Services.BarcodeService.GenerateInvoiceBarcodeImage(invoiceCode))
+                    using (var bmp = OBRENEX.Services.BarcodeService.GenerateInvoiceBarcodeImage(currentSale.InvoiceNumber))
                     {
                         if (bmp != null)
                         {

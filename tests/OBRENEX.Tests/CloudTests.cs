@@ -26,6 +26,7 @@ namespace OBRENEX.Tests
     {
         private readonly Process _process;
         private readonly string _savedUrl = CloudSyncConfig.Instance.ApiBaseUrl;
+        private readonly string _savedDevice = CloudSyncConfig.Instance.DeviceId;
         public string Url { get; }
         public string Releases { get; } = Directory.CreateTempSubdirectory("obrenex-releases").FullName;
 
@@ -62,6 +63,7 @@ namespace OBRENEX.Tests
             _process.WaitForExit();
             CloudSyncConfig.Instance.ApiBaseUrl = _savedUrl;
             CloudSyncConfig.Instance.ApiKey = "";
+            CloudSyncConfig.Instance.DeviceId = _savedDevice;
             CloudSyncConfig.ResetCloudRegistration();
             Directory.Delete(Releases, true);
         }
@@ -75,12 +77,6 @@ namespace OBRENEX.Tests
         public CloudTests(CloudStub stub)
         {
             _stub = stub;
-            // Calls to other hosts go to a closed loopback proxy; the connectivity service is made
-            // without its constructor, so its probe loop never starts and it reports offline.
-            HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9", true);
-            var field = typeof(NetworkConnectivityService).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static)!;
-            if (field.GetValue(null) == null)
-                field.SetValue(null, RuntimeHelpers.GetUninitializedObject(typeof(NetworkConnectivityService)));
         }
 
         [Fact]

@@ -84,7 +84,7 @@ namespace OBRENEX.Tests
         }
 
         [Fact]
-        public void ExcelReportsHoldTheSalesAndProducts()
+        public void ExcelReportsHoldTheSalesProductsAndStockValue()
         {
             var product = ProductsTests.NewProduct(TestDatabase.Unique("Salt "), 4);
             var sale = SalesTests.NewSale(product, 2);
@@ -94,7 +94,10 @@ namespace OBRENEX.Tests
             var productsPath = ProductsTests.TempFile(".xlsx");
 
             reports.GenerateSalesReport(sales, DateTime.Today, DateTime.Today, salesPath);
-            reports.GenerateProductsReport(new List<Product> { new ProductService().GetProductById(product.Id) }, productsPath);
+            var stock = new List<Product> { new ProductService().GetProductById(product.Id) };
+            reports.GenerateProductsReport(stock, productsPath);
+            var valuationPath = ProductsTests.TempFile(".xlsx");
+            reports.GenerateInventoryValuation(stock, valuationPath);
 
             using (var workbook = new XLWorkbook(salesPath))
             {
@@ -107,6 +110,11 @@ namespace OBRENEX.Tests
             {
                 Assert.Equal((product.ProductName, 4, 6m), (workbook.Worksheet("Products").Cell("C2").GetString(), workbook.Worksheet("Products").Cell("H2").GetValue<int>(), workbook.Worksheet("Products").Cell("F2").GetValue<decimal>()));
                 Assert.Equal(24m, workbook.Worksheet("Summary").Cell("B4").GetValue<decimal>());
+            }
+            using (var workbook = new XLWorkbook(valuationPath))
+            {
+                var sheet = workbook.Worksheet("Inventory Valuation");
+                Assert.Equal((product.ProductName, 24m, 40m, 16m), (sheet.Cell("A4").GetString(), sheet.Cell("D6").GetValue<decimal>(), sheet.Cell("F6").GetValue<decimal>(), sheet.Cell("G6").GetValue<decimal>()));
             }
         }
     }

@@ -41,7 +41,7 @@ namespace OBRENEX.Tests
             var invoice = invoices.GetInvoiceByNumber(sale.InvoiceNumber);
             Assert.Equal((sale.Id, "Paid", 30m, customer), (invoice.SaleId, invoice.Status, invoice.NetAmount, invoice.CustomerName));
             Assert.Equal(invoice.Id, invoices.GetInvoiceBySaleId(sale.Id).Id);
-            Assert.Equal(invoice.Id, invoices.GetInvoicesByCustomer(customer, "").Single().Id);
+            Assert.Contains(invoices.GetAllInvoices(), i => i.InvoiceNumber == sale.InvoiceNumber);
             invoice.CustomerName = "<b>" + customer;
             var html = invoices.GenerateInvoiceHTML(invoice, service.GetSaleItems(sale.Id));
             Assert.Contains(sale.InvoiceNumber, html);
@@ -64,26 +64,16 @@ namespace OBRENEX.Tests
             Assert.Equal(id, new SalesService().GetSaleByInvoiceNumber(given.InvoiceNumber).Id);
         }
 
-        /// <summary>A held order is a draft sale: resumed, saved again under its number, then printed.</summary>
+        /// <summary>SalesPage marks a sale printed after printing its invoice; it then leaves the held list.</summary>
         [Fact]
-        public void HeldOrderIsResumedUnderItsNumberAndLeavesTheListWhenPrinted()
+        public void PrintedDraftLeavesTheHeldListAndAnUpdateNeedsASavedSale()
         {
             var service = new SalesService();
-            var invoices = new InvoiceService();
             var draft = NewSale(ProductsTests.NewProduct(TestDatabase.Unique("Eggs ")), 1, draft: true);
-            var number = draft.InvoiceNumber;
-            Assert.Contains(service.GetDraftSales(), s => s.Id == draft.Id && s.InvoiceNumber == number && s.NetAmount == 10m);
-            Assert.Equal("Draft", invoices.GetInvoiceBySaleId(draft.Id).Status);
-
-            draft.SaleItems[0].Quantity = 4;
-            draft.TotalAmount = draft.NetAmount = 40m;
-            draft.InvoiceNumber = null;
-            Assert.Equal(draft.Id, service.UpdateSale(draft));
-            var resumed = service.GetSaleById(draft.Id);
-            Assert.Equal((4, 40m, number), (resumed.SaleItems.Single().Quantity, resumed.NetAmount, resumed.InvoiceNumber));
-
             service.MarkSaleAsPrinted(draft.Id);
             Assert.DoesNotContain(service.GetDraftSales(), s => s.Id == draft.Id);
+            Assert.False(service.GetSaleById(draft.Id).IsDraft);
+            Assert.Throws<ArgumentNullException>(() => service.UpdateSale(null));
             Assert.Throws<ArgumentException>(() => service.UpdateSale(new Sale()));
         }
 

@@ -1,8 +1,4 @@
 using System;
-using System.Net;
-using System.Net.Http;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using OBRENEX.Database;
 using OBRENEX.Models;
@@ -14,17 +10,6 @@ namespace OBRENEX.Tests
     [Collection("db")]
     public class SessionTests
     {
-        public SessionTests()
-        {
-            // No request may leave loopback: every HTTP call goes to a closed loopback port (the
-            // cloud and the connectivity probes then fail), and the connectivity service is made
-            // without its constructor, so its probe loop never starts and it reports offline.
-            HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9", true);
-            var field = typeof(NetworkConnectivityService).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static)!;
-            if (field.GetValue(null) == null)
-                field.SetValue(null, RuntimeHelpers.GetUninitializedObject(typeof(NetworkConnectivityService)));
-        }
-
         /// <summary>The registration wizard's two steps: the business with its trial, then the owner account.</summary>
         private static async Task<(string Username, string Uuid, string Device, RegistrationSyncResult Result)> RegisterOwnerAsync()
         {

@@ -1,8 +1,13 @@
 using System;
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using MySql.Data.MySqlClient;
 using OBRENEX.Config;
 using OBRENEX.Database;
 using OBRENEX.Models;
+using OBRENEX.Services;
 using Xunit;
 
 namespace OBRENEX.Tests
@@ -15,6 +20,12 @@ namespace OBRENEX.Tests
     {
         public TestDatabase()
         {
+            // No test may reach a host but loopback: the cloud URLs point here and other requests go to a closed port.
+            HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9", true);
+            Environment.SetEnvironmentVariable("BOTTLEPOS_API_BASE_URL", "http://127.0.0.1:9");
+            // The connectivity service is made without its constructor: its probe loop never starts and it reports offline.
+            typeof(NetworkConnectivityService).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static)!
+                .SetValue(null, RuntimeHelpers.GetUninitializedObject(typeof(NetworkConnectivityService)));
             var config = MySQLConfig.Instance;
             var server = $"Server={config.Host};Port={config.Port};Uid={config.Username};Pwd={config.Password};";
             using (var connection = new MySqlConnection(server))
@@ -36,16 +47,17 @@ namespace OBRENEX.Tests
         public static User SignInNewOwner()
         {
             var service = new UserService();
-            var id = service.CreateUser(new User
+            var username = Unique("owner");
+            service.CreateUser(new User
             {
-                Username = Unique("owner"),
+                Username = username,
                 FullName = "Test Owner",
                 Role = "admin",
                 is_owner = true,
                 IsActive = true,
                 user_uuid = Guid.NewGuid().ToString()
             }, "secret123");
-            CurrentUser.Instance = service.GetUserById(id);
+            CurrentUser.Instance = service.GetUserByUsername(username);
             return CurrentUser.Instance!;
         }
 

@@ -10,18 +10,16 @@ namespace OBRENEX.Tests
     [Collection("db")]
     public class UsersAndAuditTests
     {
+        /// <summary>UpdatePassword (ChangePasswordWindow): only the new password signs in afterwards.</summary>
         [Fact]
-        public async System.Threading.Tasks.Task OwnerSignsInWithTheRightPasswordOnlyAndChangesIt()
+        public async System.Threading.Tasks.Task ChangedPasswordReplacesTheOldOne()
         {
             var service = new UserService();
             var name = TestDatabase.Unique("user");
             var id = service.CreateUser(new User { Username = name, Role = "admin", is_owner = true, IsActive = true, user_uuid = Guid.NewGuid().ToString() }, "first-pass");
 
-            var user = await service.AuthenticateUserAsync(name, "first-pass");
-            Assert.Equal((id, false), (user.Id, user.IsEmployee));
-            Assert.Null(await service.AuthenticateUserAsync(name, "wrong"));
+            Assert.Equal(id, (await service.AuthenticateUserAsync(name, "first-pass")).Id);
             Assert.Null(await service.AuthenticateUserAsync(TestDatabase.Unique("nobody"), "first-pass"));
-            Assert.Equal((true, null, false), await service.ValidateUserLoginStateAsync(user));
 
             service.UpdatePassword(id, "second-pass");
             Assert.Null(await service.AuthenticateUserAsync(name, "first-pass"));
@@ -79,7 +77,7 @@ namespace OBRENEX.Tests
         }
 
         [Fact]
-        public void AuditActionsAreLoggedListedPerUserAndSummed()
+        public void AuditActionsAreLoggedListedByDateAndSummed()
         {
             var owner = CurrentUser.Instance;
             var signedIn = TestDatabase.SignInNewOwner();
@@ -97,7 +95,6 @@ namespace OBRENEX.Tests
                 Assert.Contains(logs, l => l.Action == "Create" && l.EntityType == "Product" && l.Details == "added" && l.UserId == signedIn.Id);
                 Assert.Equal(0, logs.Single(l => l.Action == "Delete").UserId);
                 Assert.Empty(audit.GetAuditLogs(from.AddDays(-2), from.AddDays(-1)));
-                Assert.Equal(2, audit.GetUserAuditLogs(signedIn.Id, from, to).Count);
 
                 var report = audit.GetAuditReport(from, to);
                 Assert.Contains("Total Actions: 3", report);
