@@ -592,7 +592,12 @@ namespace OBRENEX.Views
             }
             catch { }
 
-            return new Border { Width = 240, Padding = new Thickness(6, 4, 6, 4), Background = Brushes.White, Child = stack };
+            // The receipt is in no window, so it is laid out here; PrintVisual draws nothing of an
+            // element that was never measured and arranged.
+            var receipt = new Border { Width = 240, Padding = new Thickness(6, 4, 6, 4), Background = Brushes.White, Child = stack };
+            receipt.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            receipt.Arrange(new Rect(receipt.DesiredSize));
+            return receipt;
         }
 
         private static TextBlock PrintLine(string text, double fontSize, bool bold = false)

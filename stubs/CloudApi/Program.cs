@@ -26,7 +26,7 @@ app.MapGet("/api/obrenex/businesses", () => Refuse(404));
 
 app.MapPost("/api/obrenex/sync-users", (JsonObject body) =>
 {
-    var deviceUuid = Text(body, "device_uuid");
+    var deviceUuid = Text(body, "device_uuid") is { Length: > 0 } device ? device : Text(body, "uuid"); // UserRegistrationWindow sends "uuid"
     if (deviceUuid == "" || body["users"] is not JsonArray list)
         return Results.Json(new { success = false, message = "device_uuid and users are required" }, statusCode: 422);
     lock (gate)
