@@ -157,8 +157,9 @@ namespace OBRENEX
 							await HandleNetworkReconnectAsync().ConfigureAwait(false);
 					};
 
-					// Start online update watcher in the background.
-					AppUpdateService.Instance.Start();
+					// Start online update watcher in the background. The services' DispatcherTimers
+					// must be made on the UI thread, whose dispatcher runs; their work stays in the background.
+					Dispatcher.Invoke(() => AppUpdateService.Instance.Start());
 					if (MySQLConfig.Instance.IsLanServerMode)
 					{
 						LanDiscoveryService.Instance.StartResponder();
@@ -168,10 +169,10 @@ namespace OBRENEX
 					// startup, and any fault surfaces through the unobserved task handler.
 					RegistrationSyncService.Instance.SyncPendingRegistrationsAsync();
 					BottlePosInfoSyncManager.Instance.Start();
-					SystemTelemetrySyncService.Instance.Start();
-				DeviceCloudSyncService.Instance.Start();
+					Dispatcher.Invoke(() => SystemTelemetrySyncService.Instance.Start());
+				Dispatcher.Invoke(() => DeviceCloudSyncService.Instance.Start());
 				// Touch the sync manager singleton so it starts on app launch
-				var _mapSyncInit = BottlePosLicenseSyncManager.Instance;
+				var _mapSyncInit = Dispatcher.Invoke(() => BottlePosLicenseSyncManager.Instance);
 					
 					// trigger an initial user sync for any cached accounts
 					System.Threading.Tasks.Task.Run(async () =>

@@ -523,8 +523,7 @@ namespace OBRENEX.Database
                 {
                     connection.Open();
 
-                    // AddedDate and IsActive are not in the SET list, so an update never changes
-                    // them. Deactivation therefore relies on Status alone.
+                    // AddedDate is not in the SET list, so an update never changes it.
                     string query = @"
                         UPDATE Products SET
                             user_id = @user_id,
@@ -541,6 +540,7 @@ namespace OBRENEX.Database
                             ProductCode = @productCode,
                             ProductImage = @productImage,
                             Status = @status,
+                            IsActive = @isActive,
                             Manufacturer = @manufacturer,
                             PackageType = @packageType,
                             CostPrice = @costPrice,
@@ -567,6 +567,7 @@ namespace OBRENEX.Database
                         command.Parameters.AddWithValue("@wholesalePrice", Product.WholesalePrice);
                         command.Parameters.AddWithValue("@productImage", ProductImageHelper.ToDataUri(Product.ProductImage));
                         command.Parameters.AddWithValue("@status", Product.Status ?? "Active");
+                        command.Parameters.AddWithValue("@isActive", Product.IsActive ? 1 : 0);
                         command.Parameters.AddWithValue("@manufacturer", Product.Manufacturer ?? "");
                         command.Parameters.AddWithValue("@packageType", Product.PackageType ?? "");
                         command.Parameters.AddWithValue("@costPrice", Product.PurchasePrice);

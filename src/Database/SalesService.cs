@@ -17,6 +17,21 @@ namespace OBRENEX.Database
         private bool? _saleItemsHasMedicineId;
 
         /// <summary>
+        /// Sales.CashierId refers to Users(Id), while an employee's Id is an EmployeeUsers Id: an
+        /// employee's sale is booked to the owner of its business (the same user_uuid).
+        /// </summary>
+        private static int CashierIdFor(Sale sale)
+        {
+            var user = CurrentUser.Instance;
+            if (user == null || !user.IsEmployee)
+            {
+                return sale.CashierId;
+            }
+
+            return new UserService().GetOwnerByUserUuid(user.user_uuid ?? "")?.Id ?? sale.CashierId;
+        }
+
+        /// <summary>
         /// Saves a new sale to the database.
         /// </summary>
         public int AddSale(Sale sale)
@@ -42,7 +57,7 @@ namespace OBRENEX.Database
                         command.Parameters.AddWithValue("@user_id", (object?)CurrentUser.Instance?.user_id ?? (object?)CurrentUser.Instance?.Id ?? System.DBNull.Value);
                         command.Parameters.AddWithValue("@user_uuid", CurrentUser.Instance?.user_uuid ?? "");
                         command.Parameters.AddWithValue("@saleDate", sale.SaleDate.ToString("yyyy-MM-dd HH:mm:ss"));
-                        command.Parameters.AddWithValue("@cashierId", sale.CashierId);
+                        command.Parameters.AddWithValue("@cashierId", CashierIdFor(sale));
                         command.Parameters.AddWithValue("@totalAmount", sale.TotalAmount);
                         command.Parameters.AddWithValue("@discountAmount", sale.DiscountAmount);
                         command.Parameters.AddWithValue("@taxAmount", sale.TaxAmount);
@@ -132,7 +147,7 @@ namespace OBRENEX.Database
                         command.Parameters.AddWithValue("@user_id", (object?)CurrentUser.Instance?.user_id ?? (object?)CurrentUser.Instance?.Id ?? System.DBNull.Value);
                         command.Parameters.AddWithValue("@user_uuid", CurrentUser.Instance?.user_uuid ?? "");
                         command.Parameters.AddWithValue("@saleDate", sale.SaleDate.ToString("yyyy-MM-dd HH:mm:ss"));
-                        command.Parameters.AddWithValue("@cashierId", sale.CashierId);
+                        command.Parameters.AddWithValue("@cashierId", CashierIdFor(sale));
                         command.Parameters.AddWithValue("@totalAmount", sale.TotalAmount);
                         command.Parameters.AddWithValue("@discountAmount", sale.DiscountAmount);
                         command.Parameters.AddWithValue("@taxAmount", sale.TaxAmount);

@@ -314,7 +314,7 @@ namespace OBRENEX.Database
         /// Matches the owner by the same user_uuid in Users with is_owner = 1. Any database error
         /// returns null, and the caller then treats the user as not blocked.
         /// </summary>
-        private User? GetOwnerByUserUuid(string userUuid)
+        internal User? GetOwnerByUserUuid(string userUuid)
         {
             try
             {

@@ -46,7 +46,7 @@ namespace OBRENEX.Services
             {
                 Interval = TimeSpan.FromMinutes(Math.Max(1, cfg.SyncIntervalMinutes))
             };
-            _timer.Tick += (_, __) => { _ = RunCycleAsync(); };
+            _timer.Tick += (_, __) => { _ = Task.Run(RunCycleAsync); };
             _timer.Start();
 
             _retryTimer = new DispatcherTimer
@@ -58,10 +58,10 @@ namespace OBRENEX.Services
                 // The retry timer is one-shot: it stops itself before running, and ScheduleRetry
                 // restarts it after each failure.
                 _retryTimer.Stop();
-                _ = RunCycleAsync();
+                _ = Task.Run(RunCycleAsync);
             };
 
-            _ = RunCycleAsync();
+            _ = Task.Run(RunCycleAsync);
         }
 
         public void Stop()

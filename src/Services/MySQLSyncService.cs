@@ -121,7 +121,15 @@ namespace OBRENEX.Services
                     
                     int totalRecordsSynced = 0;
 
-                    foreach (var tableName in _tablesToSync)
+                    // A master that is this computer's own database (as after a restart once the LAN
+                    // settings are saved) already holds every row: copying would duplicate them.
+                    var sameDatabase = GetDatabaseIdentity(mysqlConnection) == GetLocalDatabaseIdentity();
+                    if (sameDatabase)
+                    {
+                        result.ErrorMessage = "The MySQL server holds this computer's own database: nothing to sync.";
+                    }
+
+                    foreach (var tableName in sameDatabase ? new List<string>() : _tablesToSync)
                     {
                         try
                         {
@@ -198,6 +206,29 @@ namespace OBRENEX.Services
             catch (Exception)
             {
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// Server host, port and database of the local database
+        /// </summary>
+        private string GetLocalDatabaseIdentity()
+        {
+            using (var localConnection = new MySqlConnection(Config.DatabaseConfig.ConnectionString))
+            {
+                localConnection.Open();
+                return GetDatabaseIdentity(localConnection);
+            }
+        }
+
+        /// <summary>
+        /// Server host, port and database that a connection works on
+        /// </summary>
+        private string GetDatabaseIdentity(MySqlConnection connection)
+        {
+            using (var command = new MySqlCommand("SELECT CONCAT(@@hostname, ':', @@port, '/', DATABASE())", connection))
+            {
+                return Convert.ToString(command.ExecuteScalar());
             }
         }
 

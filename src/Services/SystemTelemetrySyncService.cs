@@ -40,7 +40,7 @@ namespace OBRENEX.Services
             {
                 Interval = TimeSpan.FromMinutes(Math.Max(1, config.SyncIntervalMinutes))
             };
-            _timer.Tick += (_, __) => _ = RunSyncAsync();
+            _timer.Tick += (_, __) => _ = Task.Run(RunSyncAsync);
             _timer.Start();
 
             _retryTimer = new DispatcherTimer
@@ -50,7 +50,7 @@ namespace OBRENEX.Services
             _retryTimer.Tick += (_, __) =>
             {
                 _retryTimer!.Stop();
-                _ = RunSyncAsync();
+                _ = Task.Run(RunSyncAsync);
             };
 
             _ = Task.Run(async () =>

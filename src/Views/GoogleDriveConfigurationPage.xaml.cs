@@ -86,14 +86,14 @@ namespace OBRENEX.Views
                 InstructionsTextBlock.Inlines.Add(new LineBreak());
                 InstructionsTextBlock.Inlines.Add(new Run("2. Enable Google Drive API for that project."));
                 InstructionsTextBlock.Inlines.Add(new LineBreak());
-                InstructionsTextBlock.Inlines.Add(new Run("3. Create or download a service account JSON key file."));
+                InstructionsTextBlock.Inlines.Add(new Run("3. Create an OAuth client ID of type Desktop app and download its JSON file."));
                 InstructionsTextBlock.Inlines.Add(new LineBreak());
                 InstructionsTextBlock.Inlines.Add(new Run("4. Use the 'Select google_credentials.json' button to choose the downloaded file."));
                 InstructionsTextBlock.Inlines.Add(new LineBreak());
                 InstructionsTextBlock.Inlines.Add(new Run("5. Click 'Connect Google Account' and sign in with the Google account you want to use."));
                 InstructionsTextBlock.Inlines.Add(new LineBreak());
                 InstructionsTextBlock.Inlines.Add(new Run("6. Save the settings and click 'Backup Now' to test the upload."));
-                InstructionsTipTextBlock.Text = "Tip: The JSON file is usually named google_credentials.json and should be downloaded from Google Cloud Console under Service Accounts > Keys.";
+                InstructionsTipTextBlock.Text = "Tip: The JSON file is usually named google_credentials.json and should be downloaded from Google Cloud Console under APIs & Services > Credentials > OAuth 2.0 Client IDs (Desktop app).";
             }
             else if (showLocal)
             {

@@ -93,7 +93,7 @@ namespace OBRENEX.Views
                 filteredProducts = lowStockProducts.Where(m =>
                     (((dynamic)m).ProductName as string)?.ToLower().Contains(searchTerm) == true ||
                     (((dynamic)m).Category as string)?.ToLower().Contains(searchTerm) == true ||
-                    (((dynamic)m).Size as string)?.ToLower().Contains(searchTerm) == true
+                    (((dynamic)m).Unit as string)?.ToLower().Contains(searchTerm) == true
                 ).ToList<object>();
             }
 
@@ -307,7 +307,7 @@ namespace OBRENEX.Views
                         $"{((dynamic)row).Rank},",
                         $"\"{EscapeCsv(((dynamic)row).ProductName)}\",",
                         $"\"{EscapeCsv(((dynamic)row).Category)}\",",
-                        $"\"{EscapeCsv(((dynamic)row).Size)}\",",
+                        $"\"{EscapeCsv(((dynamic)row).Unit)}\",",
                         $"{((dynamic)row).UnitSize},",
                         $"{((dynamic)row).Stock},",
                         $"{((dynamic)row).SalePrice:0.00},",

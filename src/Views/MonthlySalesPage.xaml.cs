@@ -44,6 +44,9 @@ namespace OBRENEX.Views
 
                 // Load sales for this month (offload DB read to background thread)
                 monthSales = await Task.Run(() => salesService.GetSalesByDate(firstOfMonth, firstOfNext, false));
+                // The headers come without items; the summary counts products from them.
+                var itemsBySale = (await Task.Run(() => salesService.GetSaleItemsForSales(monthSales.Select(s => s.Id)))).ToLookup(i => i.SaleId);
+                monthSales.ForEach(s => s.SaleItems = itemsBySale[s.Id].ToList());
                 // Filtering later rebuilds filteredSales from monthSales, so this is a separate
                 // copy and monthSales keeps the full month.
                 filteredSales = new List<Sale>(monthSales);

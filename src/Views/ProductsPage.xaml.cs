@@ -300,7 +300,7 @@ namespace OBRENEX.Views
                     Category = CategoryBox.Text,
                     Size = size,
                     UnitSize = unitSize,
-                    Brand = BrandBox.Text,
+                    Brand = BrandBox.Text == "Please select Brand" ? string.Empty : BrandBox.Text,
                     Barcode = productBarcode,
                     PiecesPerPack = 1,
                     QuantityInStock = quantity,
@@ -315,7 +315,7 @@ namespace OBRENEX.Views
                     // Map to legacy/extended product fields
                     GenericName = ProductNameBox.Text,
                     TradeName = ProductNameBox.Text,
-                    Manufacturer = BrandBox.Text,
+                    Manufacturer = BrandBox.Text == "Please select Brand" ? string.Empty : BrandBox.Text,
                     PackageType = string.Empty,
                     CostPrice = purchasePrice,
                     SellingPrice = salePrice,
@@ -1187,13 +1187,13 @@ namespace OBRENEX.Views
 
                         Product.ProductName = nameBox.Text;
                         Product.Category = categoryBox.Text;
-                        Product.Brand = brandBox.Text;
+                        Product.Brand = brandBox.Text == "Please select Brand" ? string.Empty : brandBox.Text;
                         Product.Barcode = barcodeBox.Text;
                         // Unparseable numbers are saved as 0 rather than rejected.
                         Product.QuantityInStock = int.TryParse(quantityBox.Text, out int qty) ? qty : 0;
                         Product.Size = sizeBox.Text;
                         Product.UnitSize = int.TryParse(unitSizeBox.Text, out int unitSz) ? unitSz : 0;
-                        Product.CostPrice = decimal.TryParse(purchasePriceBox.Text, out decimal p) ? p : 0;
+                        Product.PurchasePrice = decimal.TryParse(purchasePriceBox.Text, out decimal p) ? p : 0;
                         Product.SalePrice = decimal.TryParse(salePriceBox.Text, out decimal sale) ? sale : 0;
                         Product.Status = statusBox.Text;
                         // IsActive follows the status text, so "Active" in any case counts as

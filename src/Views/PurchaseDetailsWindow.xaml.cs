@@ -118,6 +118,9 @@ namespace OBRENEX.Views
                         TextWrapping = TextWrapping.Wrap,
                         Width = 750
                     };
+                    // Laid out first: PrintVisual draws nothing of an element in no window.
+                    textBlock.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+                    textBlock.Arrange(new Rect(textBlock.DesiredSize));
 
                     dialog.PrintVisual(
                         textBlock,

@@ -45,6 +45,8 @@ namespace OBRENEX.Views
             cartItems = new ObservableCollection<SaleItem>();
             CartItemsControl.ItemsSource = cartItems;
             PreviewKeyDown += SalesPage_PreviewKeyDown;
+            // The page takes the keyboard once shown, so F1-F5 reach it without a click first.
+            Loaded += (s, e) => FocusProductSearch();
             ApplyDefaultDiscountTax();
             UpdateTotals();
         }

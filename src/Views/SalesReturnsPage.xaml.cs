@@ -1427,6 +1427,10 @@ namespace OBRENEX.Views
 
             receiptBorder.Child = printStack;
 
+            // The receipt is in no window, so it is laid out here; PrintVisual draws nothing of an
+            // element that was never measured and arranged.
+            receiptBorder.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            receiptBorder.Arrange(new Rect(receiptBorder.DesiredSize));
             return receiptBorder;
         }
 

@@ -63,6 +63,9 @@ namespace OBRENEX.Views
                     // await, execution resumes on the UI thread, where the text blocks can be set.
                     // The end date is tomorrow's midnight.
                     todaySales = await System.Threading.Tasks.Task.Run(() => salesService.GetSalesByDate(today, today.AddDays(1), false));
+                    // The headers come without items; the summary counts products from them.
+                    var itemsBySale = (await System.Threading.Tasks.Task.Run(() => salesService.GetSaleItemsForSales(todaySales.Select(s => s.Id)))).ToLookup(i => i.SaleId);
+                    todaySales.ForEach(s => s.SaleItems = itemsBySale[s.Id].ToList());
                     // Default: show all
                     filteredSales = new List<Sale>(todaySales);
                     decimal totalSales = todaySales.Sum(s => s.NetAmount);

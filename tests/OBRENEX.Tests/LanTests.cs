@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
@@ -109,6 +110,21 @@ namespace OBRENEX.Tests
                 Directory.Delete(folder, true);
                 TestDatabase.Scalar($"DROP DATABASE `{master}`");
             }
+        }
+
+        [Fact]
+        public async Task SyncData_ToThisComputersOwnDatabaseCopiesNothing()
+        {
+            TestDatabase.Scalar("INSERT INTO Suppliers (Name, CreatedDate) VALUES (@n, NOW())", ("@n", TestDatabase.Unique("OwnSupplier")));
+            string Counts() => string.Join(",", new[] { "Users", "Products", "Suppliers", "Sales", "SaleItems", "Purchases" }
+                .Select(table => TestDatabase.Scalar($"SELECT COUNT(*) FROM {table}")));
+            var before = Counts();
+
+            var result = await MySQLSyncService.Instance.SyncDataAsync("pc-own", "Master PC", null, true);
+
+            Assert.True(result.IsSuccess, result.ErrorMessage);
+            Assert.Equal((0, "The MySQL server holds this computer's own database: nothing to sync."), (result.RecordsSynced, result.ErrorMessage));
+            Assert.Equal(before, Counts());
         }
 
         [Fact]

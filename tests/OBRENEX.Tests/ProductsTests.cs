@@ -52,6 +52,27 @@ namespace OBRENEX.Tests
             Assert.Null(service.GetProductById(product.Id));
         }
 
+        /// <summary>ProductsPage's edit dialog: an Inactive product saved as Active with a new purchase price.</summary>
+        [Fact]
+        public void ProductEditedBackToActiveIsSellableAtItsNewPurchasePrice()
+        {
+            var service = new ProductService();
+            var name = TestDatabase.Unique("Oil ");
+            var product = new Product { ProductName = name, Category = "Grocery", Barcode = TestDatabase.Unique("bc"), QuantityInStock = 5, PurchasePrice = 6m, SalePrice = 10m, Status = "Inactive", IsActive = false };
+            service.AddProduct(product);
+            product = service.GetProductByBarcode(product.Barcode);
+            Assert.Empty(service.SearchProducts(name));
+
+            product.PurchasePrice = 8m;
+            product.Status = "Active";
+            product.IsActive = true;
+            service.UpdateProduct(product);
+            Assert.Contains(service.SearchProducts(name), p => p.Id == product.Id);
+            Assert.Contains(service.GetAllProducts(), p => p.Id == product.Id);
+            var edited = service.GetProductById(product.Id);
+            Assert.Equal((8m, 8m), (edited.PurchasePrice, edited.CostPrice));
+        }
+
         [Fact]
         public void LowStockListsActiveProductsBelowTen()
         {

@@ -52,6 +52,39 @@ namespace OBRENEX.Tests
             Assert.Equal(10m, new SalesService().GetLastPurchasePrice(customer.Name, phone, product.Id));
         }
 
+        /// <summary>Sales.CashierId refers to Users: an employee's held and finished sale is booked to its owner.</summary>
+        [Fact]
+        public void EmployeeSaleIsBookedToTheOwnerOfItsBusiness()
+        {
+            var signedIn = CurrentUser.Instance;
+            var owner = TestDatabase.SignInNewOwner();
+            try
+            {
+                var product = ProductsTests.NewProduct(TestDatabase.Unique("Soap "));
+                var users = new UserService();
+                var name = TestDatabase.Unique("emp");
+                users.CreateEmployeeUser(new User { user_id = owner.user_id, user_uuid = owner.user_uuid, Username = name, Role = "cashier", IsActive = true },
+                    "secret123", null, owner.user_id ?? owner.Id, owner.user_uuid);
+                // The employee's Id is one that no Users row holds.
+                TestDatabase.Scalar("UPDATE EmployeeUsers SET Id = (SELECT MAX(Id) + 1000 FROM Users) WHERE Username = @n", ("@n", name));
+                CurrentUser.Instance = users.GetUserByUsername(name);
+                Assert.True(CurrentUser.Instance!.IsEmployee);
+
+                var service = new SalesService();
+                var sale = Cart(product, 1, true);
+                sale.Id = service.AddSale(sale);
+                sale.IsDraft = false;
+                service.UpdateSale(sale);
+
+                CurrentUser.Instance = owner;
+                Assert.Equal((owner.Id, false), (service.GetSaleById(sale.Id)!.CashierId, service.GetSaleById(sale.Id)!.IsDraft));
+            }
+            finally
+            {
+                CurrentUser.Instance = signedIn;
+            }
+        }
+
         [Fact]
         public void HeldOrderIsListedReopenedAndFinishedAsASale()
         {
