@@ -290,6 +290,9 @@ namespace OBRENEX.Views
                     }
                 }
 
+                // The placeholder means no brand was chosen.
+                string brand = BrandBox.Text == "Please select Brand" ? string.Empty : BrandBox.Text;
+
                 // Purchase and sale prices are written to both PurchasePrice/SalePrice and
                 // CostPrice/SellingPrice. The grid reads the first pair and the inventory summary
                 // reads the second, so both pairs must hold the same values for the two views to
@@ -300,7 +303,7 @@ namespace OBRENEX.Views
                     Category = CategoryBox.Text,
                     Size = size,
                     UnitSize = unitSize,
-                    Brand = BrandBox.Text == "Please select Brand" ? string.Empty : BrandBox.Text,
+                    Brand = brand,
                     Barcode = productBarcode,
                     PiecesPerPack = 1,
                     QuantityInStock = quantity,
@@ -315,7 +318,7 @@ namespace OBRENEX.Views
                     // Map to legacy/extended product fields
                     GenericName = ProductNameBox.Text,
                     TradeName = ProductNameBox.Text,
-                    Manufacturer = BrandBox.Text == "Please select Brand" ? string.Empty : BrandBox.Text,
+                    Manufacturer = brand,
                     PackageType = string.Empty,
                     CostPrice = purchasePrice,
                     SellingPrice = salePrice,
