@@ -1,6 +1,8 @@
 using System;
+using System.Data.Common;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.Json;
 
 namespace OBRENEX.Config
@@ -59,7 +61,8 @@ namespace OBRENEX.Config
 
         /// <summary>
         /// Any unreadable, unparsable or incomplete file is overwritten with defaults, so hand
-        /// edits that leave Host, Port, Username or Database empty are lost on the next start.
+        /// edits that leave Port, Username or Database empty, or Host without LAN discovery, are
+        /// lost on the next start.
         /// </summary>
         private static MySQLConfig LoadOrCreateConfig()
         {
@@ -78,7 +81,8 @@ namespace OBRENEX.Config
                         // ConnectionString has a private setter, so it is rebuilt here rather than
                         // trusted from the file. IsConfigValid depends on it being set.
                         config.BuildConnectionString();
-                        if (config.IsConfigValid())
+                        if (config.IsConfigValid() ||
+                            (config.UseLanDiscovery && !string.IsNullOrEmpty(config.ConnectionString)))
                         {
                             return config;
                         }
@@ -198,7 +202,7 @@ namespace OBRENEX.Config
                     ConnectionString = "";
                     return;
                 }
-                ConnectionString = $"Server={Host};Port={Port};Database={Database};Uid={Username};Pwd={Password};Pooling=true;Minimum Pool Size=1;Maximum Pool Size=50;Connection Lifetime=300;Connection Timeout=5;Default Command Timeout=15;";
+                ConnectionString = $"{Pair("Server", Host)};{Pair("Port", Port)};{Pair("Database", Database)};{Pair("Uid", Username)};{Pair("Pwd", Password)};Pooling=true;Minimum Pool Size=1;Maximum Pool Size=50;Connection Lifetime=300;Connection Timeout=5;Default Command Timeout=15;";
             }
             else
             {
@@ -209,8 +213,15 @@ namespace OBRENEX.Config
                     ConnectionString = "";
                     return;
                 }
-                ConnectionString = $"Server={Host};Port={Port};Database={Database};Uid={Username};Pwd={Password};Pooling=true;Minimum Pool Size=1;Maximum Pool Size=50;Connection Lifetime=300;Connection Timeout=5;Default Command Timeout=15;";
+                ConnectionString = $"{Pair("Server", Host)};{Pair("Port", Port)};{Pair("Database", Database)};{Pair("Uid", Username)};{Pair("Pwd", Password)};Pooling=true;Minimum Pool Size=1;Maximum Pool Size=50;Connection Lifetime=300;Connection Timeout=5;Default Command Timeout=15;";
             }
+        }
+
+        private static string Pair(string key, string? value)
+        {
+            var sb = new StringBuilder();
+            DbConnectionStringBuilder.AppendKeyValuePair(sb, key, value ?? "");
+            return sb.ToString();
         }
 
         /// <summary>

@@ -57,6 +57,13 @@ namespace OBRENEX.Tests
                 var read = MySQLConfig.Instance;
                 Assert.Equal(("server.example", "3307", true, false, 40300, "shop", false, 9), (read.Host, read.Port, read.UseLanDiscovery, read.IsLanServerMode, read.LanDiscoveryPort, read.Database, read.EnableSync, read.SyncIntervalMinutes));
                 Assert.StartsWith("Server=server.example;Port=3307;Database=shop;Uid=clerk;Pwd=pw;", read.ConnectionString);
+
+                // A LAN client waiting for discovery has no Host yet; its settings are kept.
+                read.UpdateAndSave("", "3307", true, false, 40300, "clerk", "p;w=1", "shop", false, 9);
+                instance.SetValue(null, null);
+                var lan = MySQLConfig.Instance;
+                Assert.Equal(("", true, "shop"), (lan.Host, lan.UseLanDiscovery, lan.Database));
+                Assert.Equal("p;w=1", new MySql.Data.MySqlClient.MySqlConnectionStringBuilder(lan.ConnectionString).Password);
             }
             finally
             {
