@@ -22,7 +22,7 @@ namespace OBRENEX.Database
                     // A row is visible when it matches the user's uuid, the user's id, or has no
                     // uuid and either matches the id or has no owner; rows with no owner are
                     // shared.
-                    var query = "SELECT * FROM Brands WHERE (user_uuid = @user_uuid OR (@user_id IS NOT NULL AND user_id = @user_id) OR (COALESCE(user_uuid, '') = '' AND (user_id = @user_id OR user_id IS NULL))) ORDER BY Name";
+                    var query = "SELECT * FROM Brands WHERE ((@user_uuid <> '' AND user_uuid = @user_uuid) OR (@user_id IS NOT NULL AND user_id = @user_id) OR (COALESCE(user_uuid, '') = '' AND (user_id = @user_id OR user_id IS NULL))) ORDER BY Name";
                     using (var command = new MySqlCommand(query, connection))
                     {
                         command.Parameters.AddWithValue("@user_uuid", CurrentUser.Instance?.user_uuid ?? "");
@@ -55,7 +55,7 @@ namespace OBRENEX.Database
                     connection.Open();
                     // The same visibility rule as GetAllBrands; if several rows match, only the
                     // first is returned.
-                    var query = "SELECT * FROM Brands WHERE Name = @name AND (user_uuid = @user_uuid OR (@user_id IS NOT NULL AND user_id = @user_id) OR (COALESCE(user_uuid, '') = '' AND (user_id = @user_id OR user_id IS NULL)))";
+                    var query = "SELECT * FROM Brands WHERE Name = @name AND ((@user_uuid <> '' AND user_uuid = @user_uuid) OR (@user_id IS NOT NULL AND user_id = @user_id) OR (COALESCE(user_uuid, '') = '' AND (user_id = @user_id OR user_id IS NULL)))";
                     using (var command = new MySqlCommand(query, connection))
                     {
                         command.Parameters.AddWithValue("@name", name ?? string.Empty);
@@ -107,10 +107,11 @@ namespace OBRENEX.Database
 
                     // The Id is found by name and uuid instead of LAST_INSERT_ID so it also works
                     // when the insert was ignored; if no row matches, the null converts to 0.
-                    using (var idCmd = new MySqlCommand("SELECT Id FROM Brands WHERE Name = @name AND user_uuid = @user_uuid LIMIT 1", connection))
+                    using (var idCmd = new MySqlCommand("SELECT Id FROM Brands WHERE Name = @name AND user_uuid = @user_uuid AND (@user_uuid <> '' OR user_id = @user_id) LIMIT 1", connection))
                     {
                         idCmd.Parameters.AddWithValue("@name", brand.Name ?? string.Empty);
                         idCmd.Parameters.AddWithValue("@user_uuid", CurrentUser.Instance?.user_uuid ?? "");
+                        idCmd.Parameters.AddWithValue("@user_id", CurrentUser.Instance?.user_id ?? (object?)CurrentUser.Instance?.Id ?? DBNull.Value);
                         return Convert.ToInt32(idCmd.ExecuteScalar());
                     }
                 }
@@ -133,7 +134,7 @@ namespace OBRENEX.Database
                     connection.Open();
                     // Only brands with the caller's uuid change, so shared or unowned brands are
                     // left untouched, with no error.
-                    var query = "UPDATE Brands SET Name = @name, Status = @status, IsActive = @isActive, user_id = @user_id, user_uuid = @user_uuid WHERE Id = @id AND user_uuid = @user_uuid";
+                    var query = "UPDATE Brands SET Name = @name, Status = @status, IsActive = @isActive, user_id = @user_id, user_uuid = @user_uuid WHERE Id = @id AND user_uuid = @user_uuid AND (@user_uuid <> '' OR user_id = @user_id)";
                     using (var command = new MySqlCommand(query, connection))
                     {
                         command.Parameters.AddWithValue("@name", brand.Name ?? string.Empty);
@@ -164,11 +165,12 @@ namespace OBRENEX.Database
                     connection.Open();
                     // Restricted to the current uuid, so deleting a brand that is visible but
                     // owned by no one removes nothing.
-                    var query = "DELETE FROM Brands WHERE Id = @id AND user_uuid = @user_uuid";
+                    var query = "DELETE FROM Brands WHERE Id = @id AND user_uuid = @user_uuid AND (@user_uuid <> '' OR user_id = @user_id)";
                     using (var command = new MySqlCommand(query, connection))
                     {
                         command.Parameters.AddWithValue("@id", id);
                         command.Parameters.AddWithValue("@user_uuid", CurrentUser.Instance?.user_uuid ?? "");
+                        command.Parameters.AddWithValue("@user_id", CurrentUser.Instance?.user_id ?? (object?)CurrentUser.Instance?.Id ?? DBNull.Value);
                         command.ExecuteNonQuery();
                     }
                 }
