@@ -32,7 +32,7 @@ namespace OBRENEX.Database
                 // repeated in GetCategoryByName and should change with it.
                 string query = @"SELECT Id, user_id, user_uuid, Name, Status, IsActive, CreatedDate 
                                  FROM Categories 
-                                 WHERE (user_uuid = @user_uuid OR (@user_id IS NOT NULL AND user_id = @user_id) OR (COALESCE(user_uuid, '') = '' AND (user_id = @user_id OR user_id IS NULL))) 
+                                 WHERE ((@user_uuid <> '' AND user_uuid = @user_uuid) OR (@user_id IS NOT NULL AND user_id = @user_id) OR (COALESCE(user_uuid, '') = '' AND (user_id = @user_id OR user_id IS NULL))) 
                                  ORDER BY Name";
 
                 using var cmd = new MySqlCommand(query, conn);
@@ -69,7 +69,7 @@ namespace OBRENEX.Database
                 using var conn = new MySqlConnection(DatabaseConfig.ConnectionString);
                 conn.Open();
 
-                const string sql = "SELECT * FROM Categories WHERE Name = @name AND (user_uuid = @user_uuid OR (@user_id IS NOT NULL AND user_id = @user_id) OR (COALESCE(user_uuid, '') = '' AND (user_id = @user_id OR user_id IS NULL)))";
+                const string sql = "SELECT * FROM Categories WHERE Name = @name AND ((@user_uuid <> '' AND user_uuid = @user_uuid) OR (@user_id IS NOT NULL AND user_id = @user_id) OR (COALESCE(user_uuid, '') = '' AND (user_id = @user_id OR user_id IS NULL)))";
 
                 using var cmd = new MySqlCommand(sql, conn);
                 cmd.Parameters.AddWithValue("@name", name ?? string.Empty);
@@ -107,6 +107,7 @@ namespace OBRENEX.Database
                 const string sql = @"INSERT IGNORE INTO Categories (user_id, user_uuid, Name, Status, IsActive, CreatedDate)
                                      VALUES (@user_id, @user_uuid, @name, @status, @isActive, @createdDate);";
 
+                long newId;
                 using (var cmd = new MySqlCommand(sql, conn))
                 {
                     cmd.Parameters.AddWithValue("@user_id", CurrentUser.Instance?.user_id ?? CurrentUser.Instance?.Id ?? (object)DBNull.Value);
@@ -120,14 +121,19 @@ namespace OBRENEX.Database
                     cmd.Parameters.AddWithValue("@createdDate", category.CreatedDate.ToString("yyyy-MM-dd HH:mm:ss"));
 
                     cmd.ExecuteNonQuery();
+                    newId = cmd.LastInsertedId;
                 }
 
+                if (newId > 0)
+                    return Convert.ToInt32(newId);
+
                 // Get the new ID
-                 const string idSql = "SELECT Id FROM Categories WHERE Name = @name AND user_uuid = @user_uuid LIMIT 1";
+                 const string idSql = "SELECT Id FROM Categories WHERE Name = @name AND user_uuid = @user_uuid AND (@user_uuid <> '' OR user_id = @user_id) LIMIT 1";
                  using (var idCmd = new MySqlCommand(idSql, conn))
                  {
                      idCmd.Parameters.AddWithValue("@name", category.Name ?? string.Empty);
                      idCmd.Parameters.AddWithValue("@user_uuid", CurrentUser.Instance?.user_uuid ?? "");
+                     idCmd.Parameters.AddWithValue("@user_id", CurrentUser.Instance?.user_id ?? CurrentUser.Instance?.Id ?? (object)DBNull.Value);
                      return Convert.ToInt32(idCmd.ExecuteScalar());
                  }
             }
@@ -150,7 +156,7 @@ namespace OBRENEX.Database
                 // Only rows whose user_uuid matches the caller's are changed, so legacy rows found
                 // through the id or empty-uuid branches of the read filter cannot be updated here.
                 // Zero matched rows is not reported.
-                const string sql = @"UPDATE Categories SET Name = @name, Status = @status, IsActive = @isActive, user_id = @user_id, user_uuid = @user_uuid WHERE Id = @id AND user_uuid = @user_uuid";
+                const string sql = @"UPDATE Categories SET Name = @name, Status = @status, IsActive = @isActive, user_id = @user_id, user_uuid = @user_uuid WHERE Id = @id AND user_uuid = @user_uuid AND (@user_uuid <> '' OR user_id = @user_id)";
 
                 using var cmd = new MySqlCommand(sql, conn);
                 cmd.Parameters.AddWithValue("@name", category.Name ?? string.Empty);
@@ -180,11 +186,12 @@ namespace OBRENEX.Database
 
                 // Same uuid-only ownership rule as UpdateCategory; deleting an Id that is absent
                 // or owned by someone else silently affects no rows.
-                const string sql = "DELETE FROM Categories WHERE Id = @id AND user_uuid = @user_uuid";
+                const string sql = "DELETE FROM Categories WHERE Id = @id AND user_uuid = @user_uuid AND (@user_uuid <> '' OR user_id = @user_id)";
 
                 using var cmd = new MySqlCommand(sql, conn);
                 cmd.Parameters.AddWithValue("@id", id);
                 cmd.Parameters.AddWithValue("@user_uuid", CurrentUser.Instance?.user_uuid ?? "");
+                cmd.Parameters.AddWithValue("@user_id", CurrentUser.Instance?.user_id ?? CurrentUser.Instance?.Id ?? (object)DBNull.Value);
                 cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
