@@ -137,7 +137,7 @@ namespace OBRENEX.Database
                     {
                         // default replacements
                         if (req == "Id") selectParts.Add("NULL AS Id");
-                        else if (req == "PiecesPerPack" || req == "QuantityInStock" || req == "ReorderLevel" || req == "IsActive") selectParts.Add("0 AS " + req);
+                        else if (req == "user_id" || req == "UnitSize" || req == "PiecesPerPack" || req == "QuantityInStock" || req == "ReorderLevel" || req == "IsActive") selectParts.Add("0 AS " + req);
                         else if (req == "PurchasePrice" || req == "SalePrice" || req == "WholesalePrice" || req == "CostPrice" || req == "SellingPrice") selectParts.Add("0.0 AS " + req);
                         else selectParts.Add("'' AS " + req);
                     }
@@ -148,9 +148,18 @@ namespace OBRENEX.Database
 
                 // The INSERT runs before the DROP. If the copy throws, the original Products table
                 // is still in place.
+                ExecuteCommand(connection, "DELETE FROM Products_new;");
                 ExecuteCommand(connection, $"INSERT INTO Products_new ({colsNew}) SELECT {selectQuery} FROM Products;");
-                ExecuteCommand(connection, "DROP TABLE Products;");
-                ExecuteCommand(connection, "RENAME TABLE Products_new TO Products;");
+                ExecuteCommand(connection, "SET FOREIGN_KEY_CHECKS = 0;");
+                try
+                {
+                    ExecuteCommand(connection, "DROP TABLE Products;");
+                    ExecuteCommand(connection, "RENAME TABLE Products_new TO Products;");
+                }
+                finally
+                {
+                    ExecuteCommand(connection, "SET FOREIGN_KEY_CHECKS = 1;");
+                }
             }
             catch (Exception ex)
             {
