@@ -120,7 +120,7 @@ namespace OBRENEX.Database
                 {
                     if (string.IsNullOrWhiteSpace(lines[i])) continue;
 
-                    var parts = lines[i].Split(',');
+                    var parts = SplitCsvLine(lines[i]);
                     if (parts.Length >= 9)
                     {
                         try
@@ -153,6 +153,40 @@ namespace OBRENEX.Database
             {
                 throw new Exception("Error importing Products: " + ex.Message);
             }
+        }
+
+        internal static string[] SplitCsvLine(string line)
+        {
+            var fields = new List<string>();
+            var current = new StringBuilder();
+            bool inQuotes = false;
+            for (int c = 0; c < line.Length; c++)
+            {
+                char ch = line[c];
+                if (ch == '"')
+                {
+                    if (inQuotes && c + 1 < line.Length && line[c + 1] == '"')
+                    {
+                        current.Append('"');
+                        c++;
+                    }
+                    else
+                    {
+                        inQuotes = !inQuotes;
+                    }
+                }
+                else if (ch == ',' && !inQuotes)
+                {
+                    fields.Add(current.ToString());
+                    current.Clear();
+                }
+                else
+                {
+                    current.Append(ch);
+                }
+            }
+            fields.Add(current.ToString());
+            return fields.ToArray();
         }
     }
 }
