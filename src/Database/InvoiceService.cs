@@ -511,6 +511,8 @@ namespace OBRENEX.Database
             <h1>🧾 PHARMACY INVOICE</h1>
             <p>داروخانہ انوائس</p>
                 <p style='margin-top: 12px;'>Quavefen POS</p>
+        </div>
+        <div class='invoice-info'>
             <div class='info-section'>
                 <label>Invoice Number / انوائس نمبر</label>
                 <span>{WebUtility.HtmlEncode(invoice.InvoiceNumber ?? "")}</span>
