@@ -14,20 +14,20 @@ namespace OBRENEX.Database
             try
             {
                 // Rx numbers use the full date plus four hex characters from a new GUID. This
-                // gives 65536 possible suffixes per day, and two numbers on the same day can
-                // collide because nothing checks for a clash.
+                // gives 65536 possible suffixes per day, and a number already stored is
+                // regenerated.
                 prescription.PrescriptionNumber = GeneratePrescriptionNumber();
                 prescription.CreatedDate = DateTime.Now;
 
                 using (var conn = new MySqlConnection(DatabaseConfig.ConnectionString))
                 {
                     conn.Open();
-                    // Unlike invoices, the prescription insert writes no user_id or user_uuid.
+                    // Like invoices, the prescription insert writes the user_uuid of the current user.
                     string query = @"
                         INSERT INTO Prescriptions (PrescriptionNumber, DoctorName, PatientName, PatientPhone, 
-                        PrescriptionDate, ProductDetails, DaysSupply, TotalCost, IsPrepared, CreatedDate)
+                        PrescriptionDate, ProductDetails, DaysSupply, TotalCost, IsPrepared, CreatedDate, user_uuid)
                         VALUES (@prescriptionNumber, @doctorName, @patientName, @patientPhone, 
-                        @prescriptionDate, @ProductDetails, @daysSupply, @totalCost, @isPrepared, @createdDate);
+                        @prescriptionDate, @ProductDetails, @daysSupply, @totalCost, @isPrepared, @createdDate, @user_uuid);
                         SELECT LAST_INSERT_ID();";
 
                     using (var cmd = new MySqlCommand(query, conn))
@@ -42,6 +42,7 @@ namespace OBRENEX.Database
                         cmd.Parameters.AddWithValue("@totalCost", prescription.TotalCost);
                         cmd.Parameters.AddWithValue("@isPrepared", prescription.IsPrepared ? 1 : 0);
                         cmd.Parameters.AddWithValue("@createdDate", prescription.CreatedDate.ToString("yyyy-MM-dd HH:mm:ss"));
+                        cmd.Parameters.AddWithValue("@user_uuid", CurrentUser.Instance?.user_uuid ?? "");
 
                         return Convert.ToInt32(cmd.ExecuteScalar());
                     }
@@ -55,13 +56,26 @@ namespace OBRENEX.Database
 
         private string GeneratePrescriptionNumber()
         {
-            return "RX-" + DateTime.Now.ToString("yyyyMMdd") + "-" + Guid.NewGuid().ToString().Substring(0, 4).ToUpper();
+            string number;
+            using (var conn = new MySqlConnection(DatabaseConfig.ConnectionString))
+            {
+                conn.Open();
+                while (true)
+                {
+                    number = "RX-" + DateTime.Now.ToString("yyyyMMdd") + "-" + Guid.NewGuid().ToString().Substring(0, 4).ToUpper();
+                    using (var cmd = new MySqlCommand("SELECT COUNT(*) FROM Prescriptions WHERE PrescriptionNumber = @n", conn))
+                    {
+                        cmd.Parameters.AddWithValue("@n", number);
+                        if (Convert.ToInt64(cmd.ExecuteScalar()) == 0) break;
+                    }
+                }
+            }
+            return number;
         }
 
         /// <summary>
-        /// Lists unprepared prescriptions across all accounts, because this query does not filter
-        /// by user_uuid. MarkPrescriptionAsComplete does filter by user, so a listed row may refuse
-        /// to update.
+        /// Lists unprepared prescriptions of the current account, filtered by user_uuid, matching
+        /// the filter used by MarkPrescriptionAsComplete.
         /// </summary>
         public List<Prescription> GetPendingPrescriptions()
         {
@@ -71,9 +85,10 @@ namespace OBRENEX.Database
                 using (var conn = new MySqlConnection(DatabaseConfig.ConnectionString))
                 {
                     conn.Open();
-                    string query = "SELECT * FROM Prescriptions WHERE IsPrepared = 0 ORDER BY PrescriptionDate DESC";
+                    string query = "SELECT * FROM Prescriptions WHERE IsPrepared = 0 AND user_uuid = @user_uuid ORDER BY PrescriptionDate DESC";
                     using (var cmd = new MySqlCommand(query, conn))
                     {
+                        cmd.Parameters.AddWithValue("@user_uuid", CurrentUser.Instance?.user_uuid ?? "");
                         using (var reader = cmd.ExecuteReader())
                         {
                             while (reader.Read())
