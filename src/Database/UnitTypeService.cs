@@ -16,7 +16,7 @@ namespace OBRENEX.Database
                 using (var connection = new MySqlConnection(DatabaseConfig.ConnectionString))
                 {
                     connection.Open();
-                    string query = "SELECT * FROM UnitTypes WHERE (user_uuid = @user_uuid OR (@user_id IS NOT NULL AND user_id = @user_id) OR (COALESCE(user_uuid, '') = '' AND (user_id = @user_id OR user_id IS NULL))) ORDER BY Name";
+                    string query = "SELECT * FROM UnitTypes WHERE ((@user_uuid <> '' AND user_uuid = @user_uuid) OR (@user_id IS NOT NULL AND user_id = @user_id) OR (COALESCE(user_uuid, '') = '' AND (user_id = @user_id OR user_id IS NULL))) ORDER BY Name";
                     using (var command = new MySqlCommand(query, connection))
                     {
                         command.Parameters.AddWithValue("@user_uuid", CurrentUser.Instance?.user_uuid ?? "");
@@ -45,7 +45,7 @@ namespace OBRENEX.Database
                 using (var connection = new MySqlConnection(DatabaseConfig.ConnectionString))
                 {
                     connection.Open();
-                    string query = "SELECT * FROM UnitTypes WHERE Name = @name AND (user_uuid = @user_uuid OR (@user_id IS NOT NULL AND user_id = @user_id) OR (COALESCE(user_uuid, '') = '' AND (user_id = @user_id OR user_id IS NULL)))";
+                    string query = "SELECT * FROM UnitTypes WHERE Name = @name AND ((@user_uuid <> '' AND user_uuid = @user_uuid) OR (@user_id IS NOT NULL AND user_id = @user_id) OR (COALESCE(user_uuid, '') = '' AND (user_id = @user_id OR user_id IS NULL)))";
                     using (var command = new MySqlCommand(query, connection))
                     {
                         command.Parameters.AddWithValue("@name", name ?? string.Empty);
@@ -90,10 +90,11 @@ namespace OBRENEX.Database
                         command.ExecuteNonQuery();
                     }
 
-                    using (var idCmd = new MySqlCommand("SELECT Id FROM UnitTypes WHERE Name = @name AND user_uuid = @user_uuid LIMIT 1", connection))
+                    using (var idCmd = new MySqlCommand("SELECT Id FROM UnitTypes WHERE Name = @name AND user_uuid = @user_uuid AND (@user_uuid <> '' OR user_id = @user_id) LIMIT 1", connection))
                     {
                         idCmd.Parameters.AddWithValue("@name", unitType.Name ?? string.Empty);
                         idCmd.Parameters.AddWithValue("@user_uuid", CurrentUser.Instance?.user_uuid ?? "");
+                        idCmd.Parameters.AddWithValue("@user_id", (object?)CurrentUser.Instance?.user_id ?? (object?)CurrentUser.Instance?.Id ?? DBNull.Value);
                         return Convert.ToInt32(idCmd.ExecuteScalar());
                     }
                 }
@@ -111,7 +112,7 @@ namespace OBRENEX.Database
                 using (var connection = new MySqlConnection(DatabaseConfig.ConnectionString))
                 {
                     connection.Open();
-                    string query = "UPDATE UnitTypes SET Name = @name, ShortCode = @shortCode, Category = @category, BaseUnit = @baseUnit, ConversionFactor = @conversionFactor, Status = @status, IsActive = @isActive, user_id = @user_id, user_uuid = @user_uuid WHERE Id = @id AND user_uuid = @user_uuid";
+                    string query = "UPDATE UnitTypes SET Name = @name, ShortCode = @shortCode, Category = @category, BaseUnit = @baseUnit, ConversionFactor = @conversionFactor, Status = @status, IsActive = @isActive, user_id = @user_id, user_uuid = @user_uuid WHERE Id = @id AND ((@user_uuid <> '' AND user_uuid = @user_uuid) OR (@user_id IS NOT NULL AND user_id = @user_id))";
                     using (var command = new MySqlCommand(query, connection))
                     {
                         command.Parameters.AddWithValue("@name", unitType.Name ?? string.Empty);
@@ -141,11 +142,12 @@ namespace OBRENEX.Database
                 using (var connection = new MySqlConnection(DatabaseConfig.ConnectionString))
                 {
                     connection.Open();
-                    string query = "DELETE FROM UnitTypes WHERE Id = @id AND user_uuid = @user_uuid";
+                    string query = "DELETE FROM UnitTypes WHERE Id = @id AND user_uuid = @user_uuid AND (@user_uuid <> '' OR user_id = @user_id)";
                     using (var command = new MySqlCommand(query, connection))
                     {
                         command.Parameters.AddWithValue("@id", id);
                         command.Parameters.AddWithValue("@user_uuid", CurrentUser.Instance?.user_uuid ?? "");
+                        command.Parameters.AddWithValue("@user_id", (object?)CurrentUser.Instance?.user_id ?? (object?)CurrentUser.Instance?.Id ?? DBNull.Value);
                         command.ExecuteNonQuery();
                     }
                 }
@@ -183,7 +185,7 @@ namespace OBRENEX.Database
                 ShortCode = ReaderHasColumn(reader, "ShortCode") ? (reader["ShortCode"]?.ToString() ?? string.Empty) : string.Empty,
                 Category = ReaderHasColumn(reader, "Category") ? (reader["Category"]?.ToString() ?? string.Empty) : string.Empty,
                 BaseUnit = ReaderHasColumn(reader, "BaseUnit") ? (reader["BaseUnit"]?.ToString() ?? string.Empty) : string.Empty,
-                ConversionFactor = ReaderHasColumn(reader, "ConversionFactor") ? Convert.ToInt32(reader["ConversionFactor"] ?? 1) : 1,
+                ConversionFactor = ReaderHasColumn(reader, "ConversionFactor") && reader["ConversionFactor"] != DBNull.Value ? Convert.ToInt32(reader["ConversionFactor"]) : 1,
                 Status = reader["Status"]?.ToString() ?? "Active",
                 IsActive = reader["IsActive"] != DBNull.Value && Convert.ToBoolean(reader["IsActive"]),
                 CreatedDate = DateTime.TryParse(reader["CreatedDate"]?.ToString(), out var created) ? created : DateTime.Now

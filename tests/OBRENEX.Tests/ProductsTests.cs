@@ -161,6 +161,8 @@ namespace OBRENEX.Tests
             units.UpdateUnitType(new UnitType { Id = unitId, Name = name + "Z", ShortCode = "CT", ConversionFactor = 12, Status = "Active", IsActive = true });
             var unit = units.GetUnitTypeByName(name + "Z");
             Assert.Equal(("CT", 12), (unit.ShortCode, unit.ConversionFactor));
+            TestDatabase.Scalar("UPDATE UnitTypes SET ConversionFactor = NULL WHERE Id = @n", ("@n", unitId));
+            Assert.Equal(1, units.GetUnitTypeByName(name + "Z").ConversionFactor);
             units.DeleteUnitType(unitId);
             Assert.DoesNotContain(units.GetAllUnitTypes(), u => u.Id == unitId);
         }
