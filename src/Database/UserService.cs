@@ -172,7 +172,7 @@ namespace OBRENEX.Database
 
                     var cmd = new MySqlCommand("SELECT *, 1 AS IsEmployee FROM EmployeeUsers WHERE CreatedByOwnerId = @ownerId OR CreatedByOwnerUuid = @ownerUuid ORDER BY CreatedDate DESC", connection);
                     cmd.Parameters.AddWithValue("@ownerId", ownerId);
-                    cmd.Parameters.AddWithValue("@ownerUuid", ownerUuid ?? string.Empty);
+                    cmd.Parameters.AddWithValue("@ownerUuid", string.IsNullOrEmpty(ownerUuid) ? (object)DBNull.Value : ownerUuid);
 
                     using (var reader = cmd.ExecuteReader())
                     {
@@ -264,9 +264,9 @@ namespace OBRENEX.Database
             var remoteState = await ResolveRemoteUserStateAsync(user);
             if (remoteState.Success)
             {
-                // The local IsActive is already known to be true here, so only the server status
-                // string decides the result.
-                if (!ShouldAllowLogin(user.IsActive, remoteState.ServerStatus))
+                // The local IsActive is already known to be true here, so the server status
+                // string and any refusal message from the server decide the result.
+                if (remoteState.Message != null || !ShouldAllowLogin(user.IsActive, remoteState.ServerStatus))
                 {
                     return (false, remoteState.Message ?? $"Your account status is '{remoteState.ServerStatus}'. Login is not allowed.", false);
                 }
