@@ -33,13 +33,13 @@ namespace OBRENEX
                 ApplySidebarPermissions();
 
                 // The opening page follows the sales permission. Users who can sell land on Sales,
-                // and everyone else lands on the Dashboard.
+                // and everyone else with dashboard permission lands on the Dashboard.
                 if (PermissionHelper.CanProcessSales(CurrentUser.Instance))
                 {
                     LoadSales();
                     SetActiveButton(SalesBtn);
                 }
-                else
+                else if (PermissionHelper.CanViewDashboard(CurrentUser.Instance))
                 {
                     LoadDashboard();
                     SetActiveButton(DashboardBtn);
