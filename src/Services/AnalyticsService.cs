@@ -90,7 +90,8 @@ namespace OBRENEX.Services
 
             var filteredSales = sales.Where(s => s.SaleDate >= startDate && s.SaleDate <= endDate).ToList();
             analytics.TotalCustomerRevenue = filteredSales.Sum(s => s.NetAmount);
-            analytics.AverageCustomerValue = uniqueCustomers > 0 ? analytics.TotalCustomerRevenue / uniqueCustomers : 0;
+            var periodCustomers = filteredSales.Select(s => s.CustomerName).Distinct().Count();
+            analytics.AverageCustomerValue = periodCustomers > 0 ? analytics.TotalCustomerRevenue / periodCustomers : 0;
 
             // Top customers
             var topCustomerList = filteredSales
@@ -126,8 +127,7 @@ namespace OBRENEX.Services
 
             // Inventory turnover
             decimal inventoryValue = Products.Sum(m => m.QuantityInStock * m.CostPrice);
-            int totalSold = saleItems.Sum(s => s.Quantity);
-            analytics.InventoryTurnover = inventoryValue > 0 ? totalSold / (inventoryValue / Products.Sum(m => m.SellingPrice)) : 0;
+            analytics.InventoryTurnover = inventoryValue > 0 ? saleItems.Sum(s => s.Quantity * (Products.FirstOrDefault(m => m.Id == s.ProductId)?.CostPrice ?? 0m)) / inventoryValue : 0;
 
             // Product performance
             var productPerformance = new Dictionary<int, ProductPerformance>();
