@@ -129,8 +129,7 @@ namespace OBRENEX.Services
             var cfg = AppUpdateConfig.Instance;
             var cloud = CloudSyncConfig.Instance;
             var baseUrl = ResolveBaseUrl(cfg.UpdateServerBaseUrl, cloud.ApiBaseUrl);
-            if (!cfg.Enabled && string.IsNullOrWhiteSpace(cfg.UpdateServerBaseUrl) && string.IsNullOrWhiteSpace(cloud.ApiBaseUrl) &&
-                string.IsNullOrWhiteSpace(baseUrl))
+            if (!cfg.Enabled)
             {
                 return;
             }
