@@ -264,7 +264,11 @@ namespace OBRENEX.Services
                                     EntityType = reader["EntityType"]?.ToString() ?? "",
                                     EntityId = reader["EntityId"] != DBNull.Value ? Convert.ToInt32(reader["EntityId"]) : 0,
                                     Details = reader["Details"]?.ToString() ?? "",
-                                    ActionDate = reader["ActionDate"] != DBNull.Value ? DateTime.Parse(reader["ActionDate"].ToString()) : DateTime.Now
+                                    OldValue = reader["OldValue"]?.ToString() ?? "",
+                                    NewValue = reader["NewValue"]?.ToString() ?? "",
+                                    ActionDate = reader["ActionDate"] != DBNull.Value ? DateTime.Parse(reader["ActionDate"].ToString()) : DateTime.Now,
+                                    IpAddress = reader["IpAddress"]?.ToString() ?? "",
+                                    Result = reader["Result"]?.ToString() ?? "Success"
                                 });
                             }
                         }
