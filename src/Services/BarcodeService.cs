@@ -485,8 +485,8 @@ namespace OBRENEX.Services
                 int gap = 36;
 
                 // The content easily exceeds the 520x120 canvas; the barcode alone is over 1000 px
-                // wide with its border. The offsets below then clamp to 0, and the canvas shows
-                // only the top-left part.
+                // wide with its border. It is scaled down below, keeping its proportions, to fit
+                // the canvas.
                 int combinedWidth = paddedBarcode.Width + gap + paddedQr.Width;
                 int combinedHeight = Math.Max(paddedBarcode.Height, paddedQr.Height) + 60; // extra for label
 
@@ -522,14 +522,17 @@ namespace OBRENEX.Services
                 using (var g = Graphics.FromImage(canvas))
                 {
                     g.Clear(Color.White);
-                    g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
+                    g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                     g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
 
-                    int offsetX = Math.Max(0, (targetWidth - combined.Width) / 2);
-                    int offsetY = Math.Max(0, (targetHeight - combined.Height) / 2);
-                    // Drawn at its own size with no scaling, so anything past the canvas edge is
-                    // cropped rather than shrunk.
-                    g.DrawImage(combined, offsetX, offsetY, combined.Width, combined.Height);
+                    float fit = Math.Min(1f, Math.Min((float)targetWidth / combined.Width, (float)targetHeight / combined.Height));
+                    int drawWidth = Math.Max(1, (int)(combined.Width * fit));
+                    int drawHeight = Math.Max(1, (int)(combined.Height * fit));
+                    int offsetX = Math.Max(0, (targetWidth - drawWidth) / 2);
+                    int offsetY = Math.Max(0, (targetHeight - drawHeight) / 2);
+                    // Shrunk to fit the canvas while keeping its proportions, so nothing is
+                    // cropped.
+                    g.DrawImage(combined, offsetX, offsetY, drawWidth, drawHeight);
                 }
 
                 combined.Dispose();
