@@ -96,10 +96,7 @@ namespace OBRENEX.Services
                         if (string.IsNullOrWhiteSpace(line))
                             continue;
 
-                        // A plain split on commas does not honour quoting, so a quoted field that
-                        // contains a comma shifts every later column and can push the row past the
-                        // length check with the wrong values.
-                        var columns = line.Split(',');
+                        var columns = Database.ImportExportService.SplitCsvLine(line);
 
                         // Expected CSV format: ProductName,ProductCode,Category,Brand,Barcode,Size,UnitSize,QuantityInStock,PurchasePrice,SalePrice,ProductImage,Status
                         if (columns.Length < 12)
@@ -128,7 +125,7 @@ namespace OBRENEX.Services
                             SalePrice = decimal.TryParse(columns[9].Trim(), out var salePrice) ? salePrice : 0m,
                             ProductImage = columns[10].Trim().Trim('"'),
                             Status = string.IsNullOrWhiteSpace(columns[11].Trim()) ? "Active" : columns[11].Trim(),
-                            IsActive = columns[11].Trim().Equals("Active", StringComparison.OrdinalIgnoreCase),
+                            IsActive = string.IsNullOrWhiteSpace(columns[11].Trim()) || columns[11].Trim().Equals("Active", StringComparison.OrdinalIgnoreCase),
                             AddedDate = DateTime.Now,
 
                             // Set default values for legacy fields
@@ -249,7 +246,7 @@ namespace OBRENEX.Services
                         if (string.IsNullOrWhiteSpace(line))
                             continue;
 
-                        var columns = line.Split(',');
+                        var columns = Database.ImportExportService.SplitCsvLine(line);
 
                         // Expected CSV format: Name,PhoneNumber,Email,Address,City,LicenseNumber,CurrentCredit
                         if (columns.Length < 5)

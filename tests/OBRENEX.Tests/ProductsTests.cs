@@ -99,16 +99,19 @@ namespace OBRENEX.Tests
             var code = TestDatabase.Unique("PRD-");
             var path = TempFile(".csv");
             File.WriteAllText(path, "ProductName,ProductCode,Category,Brand,Barcode,Size,UnitSize,QuantityInStock,PurchasePrice,SalePrice,ProductImage,Status\n"
-                + $"Coffee Beans,{code},Beverages,Acme,{code}bc,PCS,1,50,200.00,250.00,\"C:\\Images\\coffee.png\",Active\n\nBBQ Sauce,PRD-1002\n");
+                + $"Coffee Beans,{code},Beverages,Acme,{code}bc,PCS,1,50,200.00,250.00,\"C:\\Images\\coffee.png\",Active\n\nBBQ Sauce,PRD-1002\n"
+                + $"\"Tea, Green\",{code}t,Beverages,Acme,{code}tbc,PCS,1,5,1.00,2.00,,\n");
             var service = new BatchImportExportService();
 
             var result = service.BulkImportProductsFromCSV(path);
 
-            Assert.Equal((1, 1), (result.SuccessCount, result.FailureCount));
+            Assert.Equal((2, 1), (result.SuccessCount, result.FailureCount));
             Assert.StartsWith("Row 4: Insufficient columns", result.Errors.Single());
             var p = new ProductService().GetProductByBarcode(code + "bc");
             Assert.Equal(("Coffee Beans", code, "Beverages", "Acme", "PCS", 1, 50), (p.ProductName, p.ProductCode, p.Category, p.Brand, p.Size, p.UnitSize, p.QuantityInStock));
             Assert.Equal((200m, 250m, 200m, "Active", @"C:\Images\coffee.png"), (p.PurchasePrice, p.SalePrice, p.CostPrice, p.Status, p.ProductImage));
+            var tea = new ProductService().GetProductByBarcode(code + "tbc");
+            Assert.Equal(("Tea, Green", 2m, true), (tea.ProductName, tea.SalePrice, tea.IsActive));
 
             File.WriteAllText(path, "ProductName\n");
             Assert.Equal("CSV file must have at least a header row and one data row", service.BulkImportProductsFromCSV(path).Message);
