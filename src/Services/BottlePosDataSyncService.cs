@@ -66,6 +66,7 @@ namespace OBRENEX.Services
             catch (Exception)
             {
                 ScheduleRetry();
+                return;
             }
 
             ResetRetryState();
