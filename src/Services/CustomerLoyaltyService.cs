@@ -161,9 +161,9 @@ namespace OBRENEX.Services
             try
             {
                 var member = GetMemberById(memberId);
-                // The balance check and the decrement are separate statements with no transaction,
-                // so concurrent redemptions can each pass the check and drive the balance below
-                // zero. A zero or negative points value passes this check.
+                // The decrement below only applies while the balance still covers the points, so
+                // concurrent redemptions cannot drive the balance below zero. A zero or negative
+                // points value passes this check.
                 if (member == null || member.LoyaltyPoints < points)
                     throw new Exception("Insufficient loyalty points");
 
@@ -177,13 +177,14 @@ namespace OBRENEX.Services
                     string query = @"
                         UPDATE LoyaltyMembers 
                         SET LoyaltyPoints = LoyaltyPoints - @points
-                        WHERE Id = @memberId;";
+                        WHERE Id = @memberId AND LoyaltyPoints >= @points;";
 
                     using (var cmd = new MySqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@points", points);
                         cmd.Parameters.AddWithValue("@memberId", memberId);
-                        cmd.ExecuteNonQuery();
+                        if (cmd.ExecuteNonQuery() == 0)
+                            throw new Exception("Insufficient loyalty points");
                     }
                     conn.Close();
                 }
@@ -269,10 +270,11 @@ namespace OBRENEX.Services
                                 reader.Close();
 
                                 // Mark as used
-                                using (var updateCmd = new MySqlCommand("UPDATE RewardCoupons SET IsUsed = 1 WHERE CouponCode = @code", conn))
+                                using (var updateCmd = new MySqlCommand("UPDATE RewardCoupons SET IsUsed = 1 WHERE CouponCode = @code AND IsUsed = 0", conn))
                                 {
                                     updateCmd.Parameters.AddWithValue("@code", couponCode);
-                                    updateCmd.ExecuteNonQuery();
+                                    if (updateCmd.ExecuteNonQuery() == 0)
+                                        throw new Exception("Coupon already used");
                                 }
                                 return true;
                             }
