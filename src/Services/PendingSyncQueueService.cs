@@ -79,6 +79,14 @@ public class PendingSyncQueueService
         }
         catch
         {
+            // Keep a copy of the unreadable file so the next save does not discard its items.
+            try
+            {
+                File.Copy(path, $"{path}.corrupt-{DateTime.UtcNow:yyyyMMddHHmmssfff}", false);
+            }
+            catch
+            {
+            }
             return new List<PendingSyncItem>();
         }
     }
