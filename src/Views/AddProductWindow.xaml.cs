@@ -131,7 +131,7 @@ public partial class AddProductWindow : Window
         {
             ProductName = ProductNameBox.Text.Trim(),
             Category = CategoryBox.Text.Trim(),
-            Brand = BrandBox.Text.Trim(),
+            Brand = BrandBox.SelectedIndex <= 0 ? string.Empty : BrandBox.Text.Trim(),
             Barcode = BarcodeBox.Text.Trim(),
             PurchasePrice = purchasePrice,
             SalePrice = salePrice,
