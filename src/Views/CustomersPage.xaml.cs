@@ -403,9 +403,16 @@ namespace OBRENEX.Views
                     {
                         // The customer is identified by Id, so the reload that follows reflects
                         // the service's current state.
-                        customerService.DeleteCustomer(c.Id);
-                        LoadCustomers(); // Refresh the list
-                        MessageBox.Show("Customer deleted successfully");
+                        try
+                        {
+                            customerService.DeleteCustomer(c.Id);
+                            LoadCustomers(); // Refresh the list
+                            MessageBox.Show("Customer deleted successfully");
+                        }
+                        catch (Exception ex)
+                        {
+                            MessageBox.Show("Error: " + ex.Message);
+                        }
                     }
                 }
             }
