@@ -16,15 +16,14 @@ namespace OBRENEX.Views
     public partial class DashboardPage : Page
     {
         /// <summary>
-        /// The lock and the in-progress flag are static, so they are shared by every DashboardPage
-        /// instance. A page built while another instance is still loading skips its own load and
-        /// keeps the XAML default values.
+        /// The lock and the in-progress flag belong to each DashboardPage instance, so a load on
+        /// one page does not stop another page from loading its own data.
         /// </summary>
-        private static readonly object DashboardLoadLock = new object();
+        private readonly object DashboardLoadLock = new object();
         private ProductService ProductService;
         private SupplierService SupplierService;
         private SalesService salesService;
-        private static bool dashboardLoadInProgress;
+        private bool dashboardLoadInProgress;
         private List<Sale> monthlySalesCache = new List<Sale>();
         private List<Product> productsCache = new List<Product>();
         private List<SaleItem> saleItemsCache = new List<SaleItem>();
@@ -113,7 +112,15 @@ namespace OBRENEX.Views
                 // Load charts in a separate task after main UI is responsive
                 Dispatcher.BeginInvoke(new Action(async () =>
                 {
-                    saleItemsCache = await Task.Run(() => salesService.GetSaleItemsForSales(monthlySalesCache.Select(s => s.Id)));
+                    try
+                    {
+                        saleItemsCache = await Task.Run(() => salesService.GetSaleItemsForSales(monthlySalesCache.Select(s => s.Id)));
+                    }
+                    catch (Exception chartEx)
+                    {
+                        AlertsList.Items.Add("Error: " + chartEx.Message);
+                        return;
+                    }
                     // Each chart method catches its own exceptions, so one failing chart does not
                     // stop the ones after it.
                     LoadSalesTrendChart(monthlySalesCache);
