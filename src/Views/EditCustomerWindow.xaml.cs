@@ -33,18 +33,21 @@ namespace OBRENEX.Views
                 return;
             }
 
+            if (!decimal.TryParse(CurrentCreditBox.Text, out var credit) || !decimal.TryParse(RemainingBalanceBox.Text, out var balance))
+            {
+                MessageBox.Show("Current Credit and Remaining Balance must be valid numbers.");
+                return;
+            }
+
             // Edits are written straight onto the passed-in Customer, so the caller's object
             // changes before UpdateCustomer runs.
             _customer.Name = NameBox.Text.Trim();
             _customer.PhoneNumber = PhoneBox.Text.Trim();
             _customer.City = CityBox.Text.Trim();
 
-            // Text that does not parse as a decimal is ignored and the old value is kept, with no
-            // message.
-            if (decimal.TryParse(CurrentCreditBox.Text, out var credit))
-                _customer.CurrentCredit = credit;
-            if (decimal.TryParse(RemainingBalanceBox.Text, out var balance))
-                _customer.RemainingBalance = balance;
+            // Both amounts were checked above before anything was written.
+            _customer.CurrentCredit = credit;
+            _customer.RemainingBalance = balance;
 
             // Nothing catches a failure here, so the success message, DialogResult and Close are
             // skipped when it throws.
