@@ -122,7 +122,7 @@ public partial class ExpiringProductsPage : Page
                                     var expiry = reader["ExpiryDate"] != DBNull.Value && DateTime.TryParse(reader["ExpiryDate"].ToString(), out var pdExpiry)
                                         ? pdExpiry : DateTime.MinValue;
 
-                                    var days = expiry != DateTime.MinValue ? (expiry - DateTime.Today).Days : 0;
+                                    var days = expiry != DateTime.MinValue ? (expiry.Date - DateTime.Today).Days : 0;
 
                                     // This check repeats the SQL window on the client. An
                                     // unparseable expiry, with days at 0, passes in expiring-soon
