@@ -77,15 +77,15 @@ namespace OBRENEX.Views
                     DateTime fromDate = FromDatePicker.SelectedDate ?? DateTime.Today.AddDays(-30);
                     // One day is added so returns timestamped during the selected end day still
                     // match. With a To date of the 10th, the bound becomes midnight of the 11th,
-                    // and because the comparison is inclusive a return stamped exactly at that
-                    // midnight is included as well.
+                    // and because the comparison is exclusive a return stamped exactly at that
+                    // midnight is left out.
                     DateTime toDate = (ToDatePicker.SelectedDate ?? DateTime.Today).AddDays(1);
 
                     // The service call runs on a worker thread so the page stays responsive, but
                     // the date filter and all collection changes run back on the UI thread after
                     // the await, because the ObservableCollection is bound to the grid.
                     var filteredReturns = (await Task.Run(() => returnService.GetAllReturns()))
-                        .Where(r => r.ReturnDate >= fromDate && r.ReturnDate <= toDate)
+                        .Where(r => r.ReturnDate >= fromDate && r.ReturnDate < toDate)
                         .ToList();
 
                     reportData.Clear();
