@@ -94,9 +94,9 @@ namespace OBRENEX.Views
 
         private void ApplyCurrentFilters()
         {
-            // When no sales were loaded this returns early, so the pager and count text are left
-            // as they were.
-            if (allReportData == null || allReportData.Count == 0) return;
+            // An empty load still runs through the pager, so the count text and page buttons are
+            // reset.
+            if (allReportData == null) return;
             
             var filteredData = SalesHistoryFilterHelper.Filter(
                 allReportData, 
