@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
+using System.Globalization;
 
 namespace OBRENEX;
 
@@ -26,7 +27,7 @@ public partial class CalculatorWindow : Window
     {
         get
         {
-            return double.TryParse(DisplayTextBox.Text, out double value) ? value : 0;
+            return double.TryParse(DisplayTextBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) ? value : 0;
         }
     }
 
@@ -37,7 +38,7 @@ public partial class CalculatorWindow : Window
     /// </summary>
     private void SetDisplay(double value)
     {
-        DisplayTextBox.Text = value.ToString("G15");
+        DisplayTextBox.Text = value.ToString("G15", CultureInfo.InvariantCulture);
         _isNewEntry = true;
         _justCalculated = true;
     }
@@ -160,7 +161,7 @@ public partial class CalculatorWindow : Window
         }
 
         ExpressionTextBlock.Text = $"{left} {_pendingOperator} {right}";
-        DisplayTextBox.Text = result.ToString("G15");
+        DisplayTextBox.Text = result.ToString("G15", CultureInfo.InvariantCulture);
         _pendingOperator = string.Empty;
         _pendingValue = result;
         _isNewEntry = true;
@@ -259,7 +260,7 @@ public partial class CalculatorWindow : Window
         // Zero is skipped so the display never shows "-0".
         if (DisplayValue != 0)
         {
-            DisplayTextBox.Text = (-DisplayValue).ToString("G15");
+            DisplayTextBox.Text = (-DisplayValue).ToString("G15", CultureInfo.InvariantCulture);
         }
     }
 
@@ -267,7 +268,7 @@ public partial class CalculatorWindow : Window
     {
         // Divides only the displayed value, for example 15 becomes 0.15. It does not use the
         // pending operator.
-        DisplayTextBox.Text = (DisplayValue / 100).ToString("G15");
+        DisplayTextBox.Text = (DisplayValue / 100).ToString("G15", CultureInfo.InvariantCulture);
         _isNewEntry = true;
     }
 
@@ -278,7 +279,7 @@ public partial class CalculatorWindow : Window
 
     private void MemoryRecall_Click(object sender, RoutedEventArgs e)
     {
-        DisplayTextBox.Text = _memoryValue.ToString("G15");
+        DisplayTextBox.Text = _memoryValue.ToString("G15", CultureInfo.InvariantCulture);
         _isNewEntry = true;
     }
 
