@@ -238,14 +238,14 @@ namespace OBRENEX.Services
         private async Task<int> SyncTableAsync(string tableName, MySqlConnection mysqlConnection, bool fullSync)
         {
             // Get data from the local database
-            using (var sqliteConnection = new MySqlConnection(Config.DatabaseConfig.ConnectionString))
+            using (var localConnection = new MySqlConnection(Config.DatabaseConfig.ConnectionString))
             {
-                sqliteConnection.Open();
+                localConnection.Open();
                 
                 int recordsSynced = 0;
 
                 // Get local data
-                var localData = GetTableDataFromSQLite(sqliteConnection, tableName, fullSync);
+                var localData = GetLocalTableData(localConnection, tableName, fullSync);
                 
                 if (localData.Rows.Count > 0)
                 {
@@ -268,7 +268,7 @@ namespace OBRENEX.Services
                     }
                 }
 
-                sqliteConnection.Close();
+                localConnection.Close();
                 return recordsSynced;
             }
         }
@@ -276,7 +276,7 @@ namespace OBRENEX.Services
         /// <summary>
         /// Get table data from the local database
         /// </summary>
-        private DataTable GetTableDataFromSQLite(MySqlConnection connection, string tableName, bool fullSync)
+        private DataTable GetLocalTableData(MySqlConnection connection, string tableName, bool fullSync)
         {
             var dataTable = new DataTable(tableName);
 
