@@ -281,7 +281,7 @@ namespace OBRENEX.Services
             Interlocked.Exchange(ref _retryScheduled, 0);
         }
 
-        private async Task<LarvelSyncResult> SyncToLaravelAsync(
+        private async Task<LaravelSyncResult> SyncToLaravelAsync(
             string businessName,
             string ownerName,
             string phone,
@@ -294,7 +294,7 @@ namespace OBRENEX.Services
             string licenseStatus = null,
             string userUuid = null)
         {
-            var result = new LarvelSyncResult { Success = false };
+            var result = new LaravelSyncResult { Success = false };
 
             try
             {
@@ -739,7 +739,7 @@ namespace OBRENEX.Services
         public bool IsOfflineSync { get; set; }
     }
 
-    internal class LarvelSyncResult
+    internal class LaravelSyncResult
     {
         public bool Success { get; set; }
         public string LicenseKey { get; set; }
