@@ -45,7 +45,7 @@ namespace OBRENEX.Services
 
             _retryTimer = new DispatcherTimer
             {
-                Interval = TimeSpan.FromSeconds(30)
+                Interval = TimeSpan.FromSeconds(InitialRetryDelaySeconds)
             };
             _retryTimer.Tick += (_, __) =>
             {

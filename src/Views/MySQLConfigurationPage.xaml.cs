@@ -35,7 +35,7 @@ namespace OBRENEX.Views
                 LanServerModeCheckBox.IsChecked = config.IsLanServerMode;
                 // A stored discovery port of 0 or less is shown as 40201, the same fallback Save
                 // uses for unparseable input.
-                DiscoveryPortTextBox.Text = config.LanDiscoveryPort > 0 ? config.LanDiscoveryPort.ToString() : "40201";
+                DiscoveryPortTextBox.Text = config.LanDiscoveryPort > 0 ? config.LanDiscoveryPort.ToString() : MySQLConfig.DefaultDiscoveryPort.ToString();
                 UsernameTextBox.Text = config.Username ?? "obrenex_user";
                 PasswordBox.Password = config.Password ?? "";
                 DatabaseTextBox.Text = config.Database ?? "obrenex";
@@ -148,7 +148,7 @@ namespace OBRENEX.Views
                     port: PortTextBox.Text,
                     useLanDiscovery: UseLanDiscoveryCheckBox.IsChecked ?? false,
                     isLanServerMode: LanServerModeCheckBox.IsChecked ?? false,
-                    lanDiscoveryPort: int.TryParse(DiscoveryPortTextBox.Text, out int discPort) ? discPort : 40201,
+                    lanDiscoveryPort: int.TryParse(DiscoveryPortTextBox.Text, out int discPort) ? discPort : MySQLConfig.DefaultDiscoveryPort,
                     username: UsernameTextBox.Text,
                     password: PasswordBox.Password,
                     database: DatabaseTextBox.Text,

@@ -27,7 +27,7 @@ namespace OBRENEX.Views
                 PortTextBox.Text = config.Port ?? "3306";
                 UseLanDiscoveryCheckBox.IsChecked = config.UseLanDiscovery;
                 LanServerModeCheckBox.IsChecked = config.IsLanServerMode;
-                DiscoveryPortTextBox.Text = config.LanDiscoveryPort > 0 ? config.LanDiscoveryPort.ToString() : "40201";
+                DiscoveryPortTextBox.Text = config.LanDiscoveryPort > 0 ? config.LanDiscoveryPort.ToString() : MySQLConfig.DefaultDiscoveryPort.ToString();
                 UsernameTextBox.Text = config.Username ?? "obrenex_user";
                 PasswordBox.Password = config.Password ?? "";
                 DatabaseTextBox.Text = config.Database ?? "obrenex";
@@ -135,7 +135,7 @@ namespace OBRENEX.Views
                     port: PortTextBox.Text,
                     useLanDiscovery: UseLanDiscoveryCheckBox.IsChecked ?? false,
                     isLanServerMode: LanServerModeCheckBox.IsChecked ?? false,
-                    lanDiscoveryPort: int.TryParse(DiscoveryPortTextBox.Text, out int discPortW) ? discPortW : 40201,
+                    lanDiscoveryPort: int.TryParse(DiscoveryPortTextBox.Text, out int discPortW) ? discPortW : MySQLConfig.DefaultDiscoveryPort,
                     username: UsernameTextBox.Text,
                     password: PasswordBox.Password,
                     database: DatabaseTextBox.Text,

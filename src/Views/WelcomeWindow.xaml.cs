@@ -26,7 +26,7 @@ namespace OBRENEX.Views
                 mysql.IsLanServerMode      = true;
                 // Port 40201 is also set by LanServerButton_Click; both must match for clients to
                 // find the server.
-                mysql.LanDiscoveryPort     = 40201;
+                mysql.LanDiscoveryPort     = Config.MySQLConfig.DefaultDiscoveryPort;
                 mysql.EnableSync           = true;
                 mysql.SyncIntervalMinutes  = 5;
                 mysql.Save();
@@ -55,7 +55,7 @@ namespace OBRENEX.Views
                 var mysql = Config.MySQLConfig.Instance;
                 mysql.UseLanDiscovery = true;
                 mysql.IsLanServerMode = false;
-                mysql.LanDiscoveryPort = 40201;
+                mysql.LanDiscoveryPort = Config.MySQLConfig.DefaultDiscoveryPort;
                 mysql.EnableSync = true;
                 mysql.SyncIntervalMinutes = 5;
                 mysql.Save();

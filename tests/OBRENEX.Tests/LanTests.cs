@@ -94,7 +94,7 @@ namespace OBRENEX.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
             try
             {
-                config.UpdateAndSave(saved.Host, saved.Port, false, false, 40201, saved.Username, saved.Password, master, true, 5);
+                config.UpdateAndSave(saved.Host, saved.Port, false, false, MySQLConfig.DefaultDiscoveryPort, saved.Username, saved.Password, master, true, 5);
                 Assert.Contains(master, File.ReadAllText(Path.Combine(folder, "OBRENEX", "mysql_config.json")));
 
                 var result = await MySQLSyncService.Instance.SyncDataAsync("pc-" + name, "Client PC");
