@@ -258,10 +258,8 @@ namespace OBRENEX.Services
                         var lastId = 0;
                         if (localData.Columns.Contains("Id"))
                         {
-                            lastId = Convert.ToInt32(
-                                localData.AsEnumerable()
-                                .Max(row => Convert.ToInt32(row["Id"]))
-                            );
+                            lastId = localData.AsEnumerable()
+                                .Max(row => Convert.ToInt32(row["Id"]));
 
                             SyncHistoryService.Instance.UpdateLastSyncData(tableName, lastId);
                         }

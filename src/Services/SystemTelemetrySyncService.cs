@@ -84,7 +84,7 @@ namespace OBRENEX.Services
 
                 if (!success)
                 {
-                    PendingSyncQueueService.Instance.Enqueue(QueueType, null!);
+                    PendingSyncQueueService.Instance.Enqueue(QueueType);
                     ScheduleRetry();
                 }
                 else
@@ -94,7 +94,7 @@ namespace OBRENEX.Services
             }
             catch (Exception)
             {
-                PendingSyncQueueService.Instance.Enqueue(QueueType, null!);
+                PendingSyncQueueService.Instance.Enqueue(QueueType);
                 ScheduleRetry();
             }
             finally
@@ -135,7 +135,7 @@ namespace OBRENEX.Services
                 }
                 catch
                 {
-                    PendingSyncQueueService.Instance.Enqueue(QueueType, null!);
+                    PendingSyncQueueService.Instance.Enqueue(QueueType);
                 }
             }
         }

@@ -201,7 +201,7 @@ namespace OBRENEX.Views
                 {
                     Title = "Save Customer CSV Template",
                     Filter = "CSV files (*.csv)|*.csv",
-                    FileName = $"Customers_Template.csv",
+                    FileName = "Customers_Template.csv",
                     InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop)
                 };
 

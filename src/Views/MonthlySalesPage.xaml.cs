@@ -262,11 +262,11 @@ namespace OBRENEX.Views
         {
             if (filteredSales == null)
             {
-                TotalSalesMonthlyText.Text = $"PKR 0.00";
+                TotalSalesMonthlyText.Text = "PKR 0.00";
                 ProductsSoldMonthlyText.Text = "0";
                 TotalTransactionsMonthlyText.Text = "0";
-                AverageMonthlyText.Text = $"PKR 0.00";
-                TotalDiscountMonthlyText.Text = $"PKR 0.00";
+                AverageMonthlyText.Text = "PKR 0.00";
+                TotalDiscountMonthlyText.Text = "PKR 0.00";
                 return;
             }
 

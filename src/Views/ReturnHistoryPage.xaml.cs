@@ -182,7 +182,7 @@ namespace OBRENEX.Views
             // The totals, pending count and refund sum cover the whole filtered set, not just the
             // visible page. TotalReturnsText and TotalRecordsText always show the same number.
             int totalCount = data.Count;
-            decimal totalRefund = data.Sum(r => (decimal)r.RefundAmount);
+            decimal totalRefund = data.Sum(r => r.RefundAmount);
             int pendingCount = data.Count(r => string.Equals(r.Status, "Pending", StringComparison.OrdinalIgnoreCase));
 
             TotalReturnsText.Text = totalCount.ToString();
