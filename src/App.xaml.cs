@@ -172,7 +172,7 @@ namespace OBRENEX
 					Dispatcher.Invoke(() => SystemTelemetrySyncService.Instance.Start());
 				Dispatcher.Invoke(() => DeviceCloudSyncService.Instance.Start());
 				// Touch the sync manager singleton so it starts on app launch
-				var _mapSyncInit = Dispatcher.Invoke(() => BottlePosLicenseSyncManager.Instance);
+				_ = Dispatcher.Invoke(() => BottlePosLicenseSyncManager.Instance);
 					
 					// trigger an initial user sync for any cached accounts
 					System.Threading.Tasks.Task.Run(async () =>

@@ -536,12 +536,11 @@ namespace OBRENEX.Services
                 }
 
                 combined.Dispose();
-                Bitmap returned = canvas;
 
                 // Try to hint a 203 DPI resolution for printer mapping
-                try { returned.SetResolution(203f, 203f); } catch { }
+                try { canvas.SetResolution(203f, 203f); } catch { }
 
-                return returned;
+                return canvas;
             }
             catch (Exception ex)
             {

@@ -272,17 +272,12 @@ namespace OBRENEX.Views
 
                 var categorySales = new Dictionary<string, double>();
 
-                // Get products cache
-                var products = productsCache;
                 // ToDictionary throws on a duplicate product Id. The exception is reported through
                 // the catch below and no chart is set.
-                var productCatMap = products.ToDictionary(p => p.Id, p => p.Category);
-
-                // Get all sale items for the cached sales
-                var saleItems = saleItemsCache;
+                var productCatMap = productsCache.ToDictionary(p => p.Id, p => p.Category);
 
                 // Group by category
-                foreach (var item in saleItems)
+                foreach (var item in saleItemsCache)
                 {
                     // Sale items whose product is not in productsCache are left out of every
                     // category total.
@@ -366,13 +361,11 @@ namespace OBRENEX.Views
                     TrackerFormatString = "{0}\nRevenue: PKR {1:0.00}"
                 };
 
-                int index = 0;
                 // Rows are read through dynamic, so TotalRevenue and ProductName are resolved by
                 // name at run time. A renamed property fails only when this chart loads.
                 foreach (dynamic product in topProducts.OrderByDescending(p => ((dynamic)p).TotalRevenue))
                 {
                     barSeries.Items.Add(new BarItem { Value = (double)product.TotalRevenue });
-                    index++;
                 }
 
                 if (barSeries.Items.Count == 0)
@@ -431,17 +424,12 @@ namespace OBRENEX.Views
 
                 var supplierSales = new Dictionary<string, double>();
 
-                // Get products cache
-                var products = productsCache;
                 // As in the category chart, a duplicate product Id throws here and the error is
                 // shown in a message box.
-                var productSupMap = products.ToDictionary(p => p.Id, p => p.Supplier);
-
-                // Get all sale items for the cached sales
-                var saleItems = saleItemsCache;
+                var productSupMap = productsCache.ToDictionary(p => p.Id, p => p.Supplier);
 
                 // Group by supplier
-                foreach (var item in saleItems)
+                foreach (var item in saleItemsCache)
                 {
                     // Sale items for products missing from the cache add nothing to any supplier
                     // total.
