@@ -565,10 +565,10 @@ namespace OBRENEX
                 // Settings are looked up by the user's uuid and numeric id. The id falls back from
                 // user_id to Id and then to 0 when there is no current user. Save uses the same
                 // keys, so both must stay identical.
-                var sett = DiscountTaxSettingsService.GetSettingsByPharmacy(CurrentUser.Instance?.user_uuid ?? "", CurrentUser.Instance?.user_id ?? CurrentUser.Instance?.Id ?? 0);
-                discType = sett.DiscountType;
-                discVal = sett.DiscountValue;
-                taxVal = sett.TaxPercent;
+                var settings = DiscountTaxSettingsService.GetSettingsByPharmacy(CurrentUser.Instance?.user_uuid ?? "", CurrentUser.Instance?.user_id ?? CurrentUser.Instance?.Id ?? 0);
+                discType = settings.DiscountType;
+                discVal = settings.DiscountValue;
+                taxVal = settings.TaxPercent;
             }
             catch {}
 
@@ -607,7 +607,7 @@ namespace OBRENEX
                     decimal.TryParse(discountBox.Text, out var disc);
                     decimal.TryParse(taxBox.Text, out var tax);
                     
-                    var sett = new OBRENEX.Models.DiscountTaxSetting {
+                    var settings = new OBRENEX.Models.DiscountTaxSetting {
                         UserId = CurrentUser.Instance?.user_id ?? CurrentUser.Instance?.Id ?? 0,
                         UserUuid = CurrentUser.Instance?.user_uuid ?? "",
                         DiscountType = type,
@@ -616,7 +616,7 @@ namespace OBRENEX
                     };
                     // The dialog closes only when the save reports success. On failure or an
                     // exception it stays open so the values can be corrected.
-                    if (DiscountTaxSettingsService.SaveSettings(sett))
+                    if (DiscountTaxSettingsService.SaveSettings(settings))
                     {
                         MessageBox.Show("Discount & Tax settings saved successfully!", "Success");
                         popup.Close();

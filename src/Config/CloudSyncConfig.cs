@@ -87,11 +87,11 @@ namespace OBRENEX.Config
             var baseUrl = "";
             try
             {
-                var u = AppUpdateConfig.Instance;
+                var updateConfig = AppUpdateConfig.Instance;
                 // The update server URL is reused as the cloud base when set. Trailing slashes are
                 // trimmed so paths join cleanly.
-                if (!string.IsNullOrWhiteSpace(u?.UpdateServerBaseUrl))
-                    baseUrl = u.UpdateServerBaseUrl.Trim().TrimEnd('/');
+                if (!string.IsNullOrWhiteSpace(updateConfig?.UpdateServerBaseUrl))
+                    baseUrl = updateConfig.UpdateServerBaseUrl.Trim().TrimEnd('/');
             }
             catch { }
             // Whatever ApiUrlResolver returns is stored; the literal here is passed as its
@@ -185,9 +185,9 @@ namespace OBRENEX.Config
             var baseUrl = "";
             try
             {
-                var u = AppUpdateConfig.Instance;
-                if (!string.IsNullOrWhiteSpace(u?.UpdateServerBaseUrl))
-                    baseUrl = u.UpdateServerBaseUrl.Trim().TrimEnd('/');
+                var updateConfig = AppUpdateConfig.Instance;
+                if (!string.IsNullOrWhiteSpace(updateConfig?.UpdateServerBaseUrl))
+                    baseUrl = updateConfig.UpdateServerBaseUrl.Trim().TrimEnd('/');
             }
             catch { }
             baseUrl = ApiUrlResolver.ResolveBaseUrl(baseUrl, "https://pos.example");

@@ -552,7 +552,7 @@ namespace OBRENEX.Database
                     {
                         // user_id is reassigned to the current user on every update, while the
                         // WHERE clause still requires user_uuid to match.
-                        command.Parameters.AddWithValue("@user_id", (CurrentUser.Instance?.user_id ?? CurrentUser.Instance?.Id) is int uid2 ? uid2 : (object)DBNull.Value);
+                        command.Parameters.AddWithValue("@user_id", (CurrentUser.Instance?.user_id ?? CurrentUser.Instance?.Id) is int userId ? userId : (object)DBNull.Value);
                         command.Parameters.AddWithValue("@user_uuid", CurrentUser.Instance?.user_uuid ?? "");
                         command.Parameters.AddWithValue("@productName", Product.ProductName ?? "");
                         command.Parameters.AddWithValue("@category", Product.Category ?? "");

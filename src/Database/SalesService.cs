@@ -626,10 +626,10 @@ namespace OBRENEX.Database
                                   LEFT JOIN UnitTypes ut ON ut.Id = p.UnitSize
                                   WHERE si.SaleId = @saleId";
 
-            using (var connection2 = new MySqlConnection(DatabaseConfig.ConnectionString))
+            using (var itemsConnection = new MySqlConnection(DatabaseConfig.ConnectionString))
             {
-                connection2.Open();
-                using (var itemsCommand = new MySqlCommand(itemsQuery, connection2))
+                itemsConnection.Open();
+                using (var itemsCommand = new MySqlCommand(itemsQuery, itemsConnection))
                 {
                     itemsCommand.Parameters.AddWithValue("@saleId", saleId);
                     using (var itemsReader = itemsCommand.ExecuteReader())

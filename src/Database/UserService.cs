@@ -366,7 +366,7 @@ namespace OBRENEX.Database
                 // The lookup key prefers the configured device id, then the user's uuid, then the
                 // username. For example, with no device id and no uuid, the username is placed in
                 // the URL path after escaping.
-                var businessName = !string.IsNullOrWhiteSpace(OBRENEX.Config.CloudSyncConfig.Instance.DeviceId)
+                var lookupKey = !string.IsNullOrWhiteSpace(OBRENEX.Config.CloudSyncConfig.Instance.DeviceId)
                     ? OBRENEX.Config.CloudSyncConfig.Instance.DeviceId
                     : !string.IsNullOrWhiteSpace(user.user_uuid)
                         ? user.user_uuid
@@ -375,7 +375,7 @@ namespace OBRENEX.Database
                 var baseUrl = Helpers.ApiUrlResolver.ResolveBaseUrl(OBRENEX.Config.CloudSyncConfig.Instance.ApiBaseUrl, "https://pos.quavefen.example");
                 // Because of the client's six-second timeout, a slow server throws here and goes
                 // to the catch, which gives the offline result.
-                using var response = await _httpClient.GetAsync($"{baseUrl}/api/obrenex/business/{Uri.EscapeDataString(businessName)}").ConfigureAwait(false);
+                using var response = await _httpClient.GetAsync($"{baseUrl}/api/obrenex/business/{Uri.EscapeDataString(lookupKey)}").ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
                 {
                     return (false, null, null, true);

@@ -54,14 +54,14 @@ namespace OBRENEX.Views
                     categories.Clear();
                     var list = categoryService.GetAllCategories();
                     int counter = 1;
-                    foreach (var b in list)
+                    foreach (var category in list)
                     {
                         categories.Add(new CategoryListItem
                         {
                             SerialNumber = counter++,
-                            Id = b.Id,
-                            Name = b.Name,
-                            Status = b.Status
+                            Id = category.Id,
+                            Name = category.Name,
+                            Status = category.Status
                         });
                     }
                     TotalCategoriesText.Text = list.Count.ToString();

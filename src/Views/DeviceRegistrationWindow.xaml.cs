@@ -24,9 +24,9 @@ namespace OBRENEX.Views
                 // the next fallback runs.
                 try
                 {
-                    var u = AppUpdateConfig.Instance;
-                    if (!string.IsNullOrWhiteSpace(u?.UpdateServerBaseUrl))
-                        ApiUrlBox.Text = u.UpdateServerBaseUrl.Trim().TrimEnd('/');
+                    var updateConfig = AppUpdateConfig.Instance;
+                    if (!string.IsNullOrWhiteSpace(updateConfig?.UpdateServerBaseUrl))
+                        ApiUrlBox.Text = updateConfig.UpdateServerBaseUrl.Trim().TrimEnd('/');
                 }
                 catch { }
             }

@@ -122,42 +122,42 @@ namespace OBRENEX.Views
             var mainStack = new StackPanel { Margin = new Thickness(0) };
 
             // Header
-            var headerBorder = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 15) };
-            headerBorder.Children.Add(new TextBlock
+            var headerStack = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 15) };
+            headerStack.Children.Add(new TextBlock
             {
                 Text = "═══════════════════════════════════════════════════════════════",
                 FontFamily = new System.Windows.Media.FontFamily("Consolas"),
                 FontSize = 11,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center
             });
-            headerBorder.Children.Add(new TextBlock
+            headerStack.Children.Add(new TextBlock
             {
                 Text = "Quavefen POS",
                 FontSize = 18,
                 FontWeight = FontWeights.Bold,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center
             });
-            headerBorder.Children.Add(new TextBlock
+            headerStack.Children.Add(new TextBlock
             {
                 Text = "PROFESSIONAL TAX INVOICE",
                 FontSize = 14,
                 FontWeight = FontWeights.Bold,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center
             });
-            headerBorder.Children.Add(new TextBlock
+            headerStack.Children.Add(new TextBlock
             {
                 Text = "Quavefen POS - INVOICE",
                 FontSize = 12,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center
             });
-            headerBorder.Children.Add(new TextBlock
+            headerStack.Children.Add(new TextBlock
             {
                 Text = "═══════════════════════════════════════════════════════════════",
                 FontFamily = new System.Windows.Media.FontFamily("Consolas"),
                 FontSize = 11,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center
             });
-            mainStack.Children.Add(headerBorder);
+            mainStack.Children.Add(headerStack);
 
             // Invoice Info Row
             var infoRow = new Grid { Margin = new Thickness(0, 10, 0, 10) };
@@ -198,12 +198,12 @@ namespace OBRENEX.Views
             {
                 // The string returned here is both the barcode content and the caption printed
                 // underneath. Image generation is skipped when that string is blank.
-                string barcodeImagePath = BarcodeService.GenerateInvoiceBarcode(selectedInvoice.InvoiceNumber ?? string.Empty);
-                if (!string.IsNullOrWhiteSpace(barcodeImagePath))
+                string barcodeData = BarcodeService.GenerateInvoiceBarcode(selectedInvoice.InvoiceNumber ?? string.Empty);
+                if (!string.IsNullOrWhiteSpace(barcodeData))
                 {
                     // The bitmap returned here is disposed once it has been copied into the WPF
                     // image. Only the frozen copy outlives this block.
-                    using (var barcodeImg = BarcodeService.GenerateBarcode(barcodeImagePath, 800, 120))
+                    using (var barcodeImg = BarcodeService.GenerateBarcode(barcodeData, 800, 120))
                     {
                         if (barcodeImg != null)
                         {

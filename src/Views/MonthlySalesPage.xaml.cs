@@ -302,11 +302,11 @@ namespace OBRENEX.Views
                 // The timestamp goes down to the second, so separate exports get distinct file
                 // names unless they happen within the same second.
                 string fileName = $"MonthlySales_{DateTime.Now:yyyyMMdd_HHmmss}.csv";
-                string desktopPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), fileName);
+                string filePath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), fileName);
 
                 // Only the filtered rows are written, across all pages and not just the visible
                 // page.
-                ExportMonthlySalesToCsv(filteredSales, desktopPath);
+                ExportMonthlySalesToCsv(filteredSales, filePath);
                 System.Windows.MessageBox.Show("Data exported successfully to Desktop/" + fileName, "Success");
                 // This message replaces the "Showing" text until the next page display rewrites
                 // it.

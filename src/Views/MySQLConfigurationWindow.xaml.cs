@@ -135,7 +135,7 @@ namespace OBRENEX.Views
                     port: PortTextBox.Text,
                     useLanDiscovery: UseLanDiscoveryCheckBox.IsChecked ?? false,
                     isLanServerMode: LanServerModeCheckBox.IsChecked ?? false,
-                    lanDiscoveryPort: int.TryParse(DiscoveryPortTextBox.Text, out int discPortW) ? discPortW : MySQLConfig.DefaultDiscoveryPort,
+                    lanDiscoveryPort: int.TryParse(DiscoveryPortTextBox.Text, out int discPort) ? discPort : MySQLConfig.DefaultDiscoveryPort,
                     username: UsernameTextBox.Text,
                     password: PasswordBox.Password,
                     database: DatabaseTextBox.Text,

@@ -141,17 +141,17 @@ namespace OBRENEX.Views
             AddProductExpander.ToolTip = null;
         }
 
-        private void UpdateInventorySummary(List<Product> meds)
+        private void UpdateInventorySummary(List<Product> products)
         {
             try
             {
-                int totalProducts = meds.Count;
+                int totalProducts = products.Count;
                 // Totals cover the whole filtered list, not just the visible page, and use
                 // CostPrice and SellingPrice. Example: 10 in stock at cost 20 and sale 25 gives
                 // purchase value 200, selling value 250 and profit 50. A product with negative
                 // stock lowers every total.
-                decimal totalPurchaseValue = meds.Sum(m => m.CostPrice * m.QuantityInStock);
-                decimal totalSellingValue = meds.Sum(m => m.SellingPrice * m.QuantityInStock);
+                decimal totalPurchaseValue = products.Sum(m => m.CostPrice * m.QuantityInStock);
+                decimal totalSellingValue = products.Sum(m => m.SellingPrice * m.QuantityInStock);
                 decimal estimatedProfit = totalSellingValue - totalPurchaseValue;
 
                 TotalProductsText.Text = totalProducts.ToString();
@@ -471,28 +471,28 @@ namespace OBRENEX.Views
                 // Serial numbers continue across pages instead of restarting at 1. Example: page 2
                 // with 15 per page starts at 16.
                 int serialNo = skip + 1;
-                foreach (var med in pageData)
+                foreach (var product in pageData)
                 {
                     var dto = new ProductListItem
                     {
                         SerialNumber = serialNo++,
-                        Id = med.Id,
-                        ProductName = med.ProductName,
-                        ProductCode = med.ProductCode,
-                        Category = med.Category,
-                        Brand = med.Brand,
-                        Barcode = med.Barcode,
-                        Size = med.Size,
-                        Unit = med.Size,
-                        UnitSize = med.UnitSize,
-                        PiecesPerPack = med.PiecesPerPack,
-                        QuantityInStock = med.QuantityInStock,
-                        CostPrice = med.CostPrice != 0 ? med.CostPrice : med.PurchasePrice,
-                        PurchasePrice = med.PurchasePrice != 0 ? med.PurchasePrice : med.CostPrice,
-                        SalePrice = med.SalePrice,
-                        PackageType = med.PackageType,
-                        Status = med.Status,
-                        ProductImage = med.ProductImage
+                        Id = product.Id,
+                        ProductName = product.ProductName,
+                        ProductCode = product.ProductCode,
+                        Category = product.Category,
+                        Brand = product.Brand,
+                        Barcode = product.Barcode,
+                        Size = product.Size,
+                        Unit = product.Size,
+                        UnitSize = product.UnitSize,
+                        PiecesPerPack = product.PiecesPerPack,
+                        QuantityInStock = product.QuantityInStock,
+                        CostPrice = product.CostPrice != 0 ? product.CostPrice : product.PurchasePrice,
+                        PurchasePrice = product.PurchasePrice != 0 ? product.PurchasePrice : product.CostPrice,
+                        SalePrice = product.SalePrice,
+                        PackageType = product.PackageType,
+                        Status = product.Status,
+                        ProductImage = product.ProductImage
                     };
                     Products.Add(dto);
                 }

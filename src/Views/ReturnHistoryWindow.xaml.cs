@@ -160,10 +160,10 @@ namespace OBRENEX.Views
                 // Unit price is derived by dividing the refund by quantity, with a floor of 1 to
                 // avoid dividing by zero: 3 units refunded at Rs 450.00 show Rs 150.00 each; a
                 // quantity of 0 shows the whole refund as the unit price.
-                var sb = string.Join(Environment.NewLine, details.Select(r => $"{r.ProductName}: {r.QuantityReturned} × Rs {r.RefundAmount / Math.Max(1, r.QuantityReturned):F2} = Rs {r.RefundAmount:F2}"));
+                var itemLines = string.Join(Environment.NewLine, details.Select(r => $"{r.ProductName}: {r.QuantityReturned} × Rs {r.RefundAmount / Math.Max(1, r.QuantityReturned):F2} = Rs {r.RefundAmount:F2}"));
                 // Header fields come from the first row, assuming every row in a group shares
                 // invoice, customer and status.
-                MessageBox.Show($"Return Group: {returnGroupId}\n\nInvoice: {details.First().InvoiceNumber}\nCustomer: {details.First().CustomerName}\nStatus: {details.First().Status}\n\nItems:\n{sb}", "Return Details", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show($"Return Group: {returnGroupId}\n\nInvoice: {details.First().InvoiceNumber}\nCustomer: {details.First().CustomerName}\nStatus: {details.First().Status}\n\nItems:\n{itemLines}", "Return Details", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {

@@ -54,14 +54,14 @@ namespace OBRENEX.Views
                     unitTypes.Clear();
                     var list = unitTypeService.GetAllUnitTypes();
                     int counter = 1;
-                    foreach (var b in list)
+                    foreach (var unitType in list)
                     {
                         unitTypes.Add(new UnitTypeListItem
                         {
                             SerialNumber = counter++,
-                            Id = b.Id,
-                            Name = b.Name,
-                            Status = b.Status
+                            Id = unitType.Id,
+                            Name = unitType.Name,
+                            Status = unitType.Status
                         });
                     }
                     TotalUnitTypesText.Text = list.Count.ToString();
