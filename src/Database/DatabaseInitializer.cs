@@ -26,12 +26,12 @@ namespace OBRENEX.Database
                 if (string.IsNullOrEmpty(OBRENEX.Config.DatabaseConfig.ConnectionString))
                     throw new System.InvalidOperationException("DatabaseConfig.ConnectionString is null or empty");
 
-                // The tables must exist before CreateDefaultAdmin, which deletes from Users and
-                // alters Sales.
+                // The tables must exist before RemoveDefaultAdminAndMigrateSales, which deletes from
+                // Users and alters Sales.
                 using var connection = OpenConnectionWithRetry();
 
                 CreateTables(connection);
-                CreateDefaultAdmin(connection);
+                RemoveDefaultAdminAndMigrateSales(connection);
 
                 connection.Close();
             }
@@ -975,7 +975,7 @@ namespace OBRENEX.Database
         /// Nothing is seeded here. Only the old admin row is removed, and its errors are ignored.
         /// Then the Sales discount and tax columns are checked.
         /// </summary>
-        private static void CreateDefaultAdmin(MySqlConnection connection)
+        private static void RemoveDefaultAdminAndMigrateSales(MySqlConnection connection)
         {
             // No default admin should be created automatically.
             // Remove any default admin users that were previously seeded.
