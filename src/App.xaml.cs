@@ -202,9 +202,9 @@ namespace OBRENEX
 								{
 									// A user is identified by user_uuid when present, otherwise by
 									// Username; blank accounts are skipped.
-									var init = !string.IsNullOrWhiteSpace(u.user_uuid) ? u.user_uuid : u.Username;
-									if (!string.IsNullOrWhiteSpace(init))
-										await UserSyncService.Instance.SyncUsersFromServerAsync(init).ConfigureAwait(false);
+									var identifier = !string.IsNullOrWhiteSpace(u.user_uuid) ? u.user_uuid : u.Username;
+									if (!string.IsNullOrWhiteSpace(identifier))
+										await UserSyncService.Instance.SyncUsersFromServerAsync(identifier).ConfigureAwait(false);
 								}
 								var first = users[0];
 								// Only the first user's identifier is passed for the
@@ -249,9 +249,9 @@ namespace OBRENEX
 							{
 								foreach (var u in users)
 								{
-									var init = !string.IsNullOrWhiteSpace(u.user_uuid) ? u.user_uuid : u.Username;
-									if (!string.IsNullOrWhiteSpace(init))
-										await UserSyncService.Instance.SyncUsersFromServerAsync(init).ConfigureAwait(false);
+									var identifier = !string.IsNullOrWhiteSpace(u.user_uuid) ? u.user_uuid : u.Username;
+									if (!string.IsNullOrWhiteSpace(identifier))
+										await UserSyncService.Instance.SyncUsersFromServerAsync(identifier).ConfigureAwait(false);
 								}
 							}
 						}

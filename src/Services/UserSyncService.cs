@@ -36,15 +36,15 @@ namespace OBRENEX.Services
         /// status, a missing "success", "data" or "users" field, or an empty list leaves the local
         /// table untouched.
         /// </summary>
-        public async Task SyncUsersFromServerAsync(string deviceUuid)
+        public async Task SyncUsersFromServerAsync(string identifier)
         {
-            if (string.IsNullOrWhiteSpace(deviceUuid)) return;
+            if (string.IsNullOrWhiteSpace(identifier)) return;
 
             try
             {
                 // The caller may pass a device id, a user uuid or a username; all of them are
                 // mapped to the business device uuid before the URL is built.
-                var resolvedDeviceUuid = ResolveDeviceUuid(deviceUuid);
+                var resolvedDeviceUuid = ResolveDeviceUuid(identifier);
                 if (string.IsNullOrWhiteSpace(resolvedDeviceUuid)) return;
 
                 var baseUrl = ApiUrlResolver.ResolveBaseUrl(CloudSyncConfig.Instance.ApiBaseUrl, "https://pos.example");
@@ -185,13 +185,13 @@ namespace OBRENEX.Services
         /// Pushes every local user, password hash included, in a single request. Nothing is queued
         /// when that request fails.
         /// </summary>
-        public async Task SyncLocalUsersToServerAsync(string deviceUuid)
+        public async Task SyncLocalUsersToServerAsync(string identifier)
         {
-            if (string.IsNullOrWhiteSpace(deviceUuid)) return;
+            if (string.IsNullOrWhiteSpace(identifier)) return;
 
             try
             {
-                var resolvedDeviceUuid = ResolveDeviceUuid(deviceUuid);
+                var resolvedDeviceUuid = ResolveDeviceUuid(identifier);
                 if (string.IsNullOrWhiteSpace(resolvedDeviceUuid)) return;
 
                 var users = new List<object>();
