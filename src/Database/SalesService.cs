@@ -321,7 +321,7 @@ namespace OBRENEX.Database
                         FROM Sales s
                         LEFT JOIN Invoices i ON i.SaleId = s.Id
                         WHERE (s.user_uuid = @user_uuid OR s.user_id = @user_id)
-                        AND s.SaleDate >= @startDate AND s.SaleDate <= @endDate
+                        AND s.SaleDate >= @startDate AND s.SaleDate < @endDate
                         ORDER BY s.SaleDate DESC";
 
                     using (var command = new MySqlCommand(query, connection))
@@ -329,8 +329,8 @@ namespace OBRENEX.Database
                         command.Parameters.AddWithValue("@user_uuid", CurrentUser.Instance?.user_uuid ?? "");
                         command.Parameters.AddWithValue("@user_id", (object?)CurrentUser.Instance?.user_id ?? (object?)CurrentUser.Instance?.Id ?? 0);
                         // Both bounds are sent without a time and compared to the full SaleDate,
-                        // so they act as midnight. For example, endDate 10 March matches sales up
-                        // to 10 March 00:00:00 and no later.
+                        // so they act as midnight. For example, endDate 10 March matches sales
+                        // before 10 March 00:00:00.
                         command.Parameters.AddWithValue("@startDate", startDate.ToString("yyyy-MM-dd"));
                         command.Parameters.AddWithValue("@endDate", endDate.ToString("yyyy-MM-dd"));
 

@@ -94,9 +94,9 @@ namespace OBRENEX.Views
                     int sn = 1;
                     foreach (var purchase in purchases)
                     {
-                        // Comparison is by calendar date on both sides; because toDate already has
-                        // a day added, the day after the picked end date also passes.
-                        if (purchase.PurchaseDate.Date >= fromDate.Date && purchase.PurchaseDate.Date <= toDate.Date)
+                        // Comparison is by calendar date on both sides; toDate already has a day
+                        // added, so it is excluded.
+                        if (purchase.PurchaseDate.Date >= fromDate.Date && purchase.PurchaseDate.Date < toDate.Date)
                         {
                             var item = new PurchaseReportItem
                             {
