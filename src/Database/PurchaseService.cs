@@ -450,8 +450,7 @@ namespace OBRENEX.Database
         }
 
         /// <summary>
-        /// Maps one Purchases row. Notes is not read here, so purchases from the list and supplier
-        /// queries have their default Notes. GetPurchaseById fills it in.
+        /// Maps one Purchases row, for the list and supplier queries.
         /// </summary>
         private Purchase ReadPurchaseFromReader(MySqlDataReader reader, MySqlConnection connection)
         {
@@ -464,7 +463,8 @@ namespace OBRENEX.Database
                 SupplierPhone = reader["SupplierPhone"]?.ToString() ?? "",
                 TotalAmount = Convert.ToDecimal(reader["TotalAmount"]),
                 PaymentStatus = reader["PaymentStatus"]?.ToString() ?? "Pending",
-                DueDate = DateTime.Parse(reader["DueDate"].ToString())
+                DueDate = DateTime.Parse(reader["DueDate"].ToString()),
+                Notes = reader["Notes"]?.ToString() ?? string.Empty
             };
         }
 

@@ -648,7 +648,8 @@ namespace OBRENEX.Database
                                 Role = reader["Role"] != DBNull.Value && !string.IsNullOrWhiteSpace(reader["Role"].ToString()) ? reader["Role"].ToString() : "صارف",
                                 is_owner = reader["is_owner"] != DBNull.Value && Convert.ToBoolean(reader["is_owner"]),
                                 IsActive = Convert.ToBoolean(reader["IsActive"]),
-                                CreatedDate = DateTime.Parse(reader["CreatedDate"].ToString())
+                                CreatedDate = DateTime.Parse(reader["CreatedDate"].ToString()),
+                                LastLoginDate = DateTime.TryParse(reader["LastLoginDate"]?.ToString(), out var lastLoginDate) ? lastLoginDate : null
                             });
                         }
                     }

@@ -200,9 +200,7 @@ namespace OBRENEX.Services
 
             summaryTable.AddCell(CreateSummaryCell("Subtotal:", invoice.TotalAmount.ToString("F2"), false));
             summaryTable.AddCell(CreateSummaryCell("Discount:", invoice.DiscountAmount.ToString("F2"), false));
-            // The label says percent, but the value printed is the invoice's TaxAmount formatted
-            // to two decimals.
-            summaryTable.AddCell(CreateSummaryCell("Tax (%):", invoice.TaxAmount.ToString("F2"), false));
+            summaryTable.AddCell(CreateSummaryCell("Tax:", invoice.TaxAmount.ToString("F2"), false));
             summaryTable.AddCell(CreateSummaryCell("Net Amount:", invoice.NetAmount.ToString("F2"), true));
 
             doc.Add(summaryTable);

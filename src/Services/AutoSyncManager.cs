@@ -154,10 +154,10 @@ namespace OBRENEX.Services
 
         private void SubscribeToNetworkChanges()
         {
-            // Reconnecting triggers a full sync immediately, independent of the timer interval.
+            // With sync enabled, reconnecting triggers a full sync immediately, independent of the timer interval.
             NetworkConnectivityService.Instance.NetworkStatusChanged += (sender, e) =>
             {
-                if (e.IsOnline && !_isSyncing)
+                if (e.IsOnline && !_isSyncing && MySQLConfig.Instance.EnableSync)
                 {
                     System.Diagnostics.Debug.WriteLine("[AutoSyncManager] Network came online, resuming sync");
                     FireAndForget(PerformSyncAsync(forceFullSync: true), "AutoSyncManager.NetworkStatusChanged");

@@ -198,10 +198,10 @@ namespace OBRENEX.Services
                                 string credit = reader["CurrentCredit"]?.ToString() ?? "0";
                                 string createdDate = reader["CreatedDate"]?.ToString() ?? "";
 
-                                // Fields are written unquoted and unescaped, so a comma inside a
-                                // stored address or name adds extra columns to that line of the
-                                // export.
-                                csv.AppendLine($"{name},{phone},{email},{address},{city},{license},{credit},{createdDate}");
+                                // Text fields are quoted with inner quotes doubled, so a comma in
+                                // an address or name stays inside its column.
+                                var textFields = new[] { name, phone, email, address, city, license }.Select(f => $"\"{f.Replace("\"", "\"\"")}\"");
+                                csv.AppendLine($"{string.Join(",", textFields)},{credit},{createdDate}");
                             }
 
                             File.WriteAllText(filePath, csv.ToString());

@@ -260,9 +260,8 @@ namespace OBRENEX.Services
                                 DateTime expiryDate = DateTime.Parse(reader["ExpiryDate"].ToString());
                                 if (Convert.ToBoolean(reader["IsUsed"]))
                                     throw new Exception("Coupon already used");
-                                // Compared against the current local time, so the expiry date's
-                                // midnight is the cutoff.
-                                if (expiryDate < DateTime.Now)
+                                // Compared by date, so a coupon is good through its expiry day.
+                                if (expiryDate.Date < DateTime.Today)
                                     throw new Exception("Coupon expired");
 
                                 // The reader must be closed before another command can run on the
@@ -299,8 +298,7 @@ namespace OBRENEX.Services
                 {
                     conn.Open();
                     // The Gold condition is covered by the Silver one, so the filter is in effect
-                    // TotalSpent >= 5000. Only Id, Name, Phone, TotalSpent and MembershipTier are
-                    // filled in; the other fields keep their defaults.
+                    // TotalSpent >= 5000.
                     string query = @"
                         SELECT * FROM LoyaltyMembers 
                         WHERE (TotalSpent >= @goldThreshold OR TotalSpent >= @silverThreshold) 
@@ -321,6 +319,8 @@ namespace OBRENEX.Services
                                     Name = reader["Name"].ToString(),
                                     Phone = reader["Phone"].ToString(),
                                     TotalSpent = Convert.ToDecimal(reader["TotalSpent"]),
+                                    LoyaltyPoints = Convert.ToInt32(reader["LoyaltyPoints"]),
+                                    TotalPurchases = Convert.ToInt32(reader["TotalPurchases"]),
                                     MembershipTier = reader["MembershipTier"].ToString()
                                 });
                             }
@@ -395,8 +395,7 @@ namespace OBRENEX.Services
         }
 
         /// <summary>
-        /// Builds the report from whatever list is passed in. Members from GetMembersOnThreshold
-        /// carry zero points and purchases here.
+        /// Builds the report from whatever list is passed in.
         /// </summary>
         public string GetLoyaltyReport(List<LoyaltyMember> members)
         {

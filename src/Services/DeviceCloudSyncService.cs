@@ -139,7 +139,7 @@ namespace OBRENEX.Services
         private static async Task ProcessQueueAsync()
         {
             // Items that fail are re-enqueued after this drain, so they wait for a later cycle
-            // instead of looping within this one; unknown types are dropped.
+            // instead of looping within this one; other services' items go back as they were.
             var items = PendingSyncQueueService.Instance.DequeueAll();
             foreach (var item in items)
             {
@@ -152,6 +152,9 @@ namespace OBRENEX.Services
                             break;
                         case "sync":
                             await LaravelDeviceApiService.Instance.SyncDeviceAsync().ConfigureAwait(false);
+                            break;
+                        default:
+                            PendingSyncQueueService.Instance.EnqueueRaw(item.Type, item.PayloadJson);
                             break;
                     }
                 }

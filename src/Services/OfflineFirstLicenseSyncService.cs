@@ -247,7 +247,7 @@ namespace OBRENEX.Services
                 var businesses = new List<JsonElement>();
                 foreach (var element in dataArray.EnumerateArray())
                 {
-                    businesses.Add(element);
+                    businesses.Add(element.Clone());
                 }
 
                 return businesses;
@@ -282,7 +282,7 @@ namespace OBRENEX.Services
                         {
                             if (root.TryGetProperty("data", out var data))
                             {
-                                return data;
+                                return data.Clone();
                             }
                         }
                     }

@@ -502,7 +502,7 @@ namespace OBRENEX.Services
                         using var checkByUuid = new MySqlCommand("SELECT COUNT(1) FROM Users WHERE user_uuid = @user_uuid", connection);
                         checkByUuid.Parameters.AddWithValue("@user_uuid", userUuid);
                         existsCount = Convert.ToInt32(checkByUuid.ExecuteScalar());
-                        localUserUuid = userUuid;
+                        if (existsCount > 0) localUserUuid = userUuid;
                     }
 
                     // The username fallback lets a server user attach to a local row created

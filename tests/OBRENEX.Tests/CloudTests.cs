@@ -150,6 +150,12 @@ namespace OBRENEX.Tests
             TestDatabase.Scalar("UPDATE Users SET PasswordHash = 'lost' WHERE Id = @id", ("@id", id));
             await UserSyncService.Instance.SyncPasswordRecoveryHashesFromServerAsync(new List<User> { user });
             Assert.Equal(hash, TestDatabase.Scalar("SELECT PasswordHash FROM Users WHERE Id = @id", ("@id", id)));
+
+            // A server user attaches to a local row without a uuid through its username.
+            TestDatabase.Scalar("UPDATE Users SET user_uuid = '' WHERE Id = @id", ("@id", id));
+            var serverUuid = Guid.NewGuid().ToString();
+            UserSyncService.Instance.ApplyUsersToLocalDatabase(new List<object> { new { user_uuid = serverUuid, username = user.Username, is_active = false, password_hash = "server-hash" } });
+            Assert.Equal(serverUuid + " server-hash 0", TestDatabase.Scalar("SELECT CONCAT_WS(' ', user_uuid, PasswordHash, IsActive) FROM Users WHERE Id = @id", ("@id", id)));
         }
 
         [Fact]

@@ -200,10 +200,14 @@ namespace OBRENEX.Tests
                 var imported = service.GetAllCustomers().Single();
                 Assert.Equal(("03000000001", "Lahore", "", 5000m), (imported.PhoneNumber, imported.City, imported.LicenseNumber, imported.CurrentCredit));
 
+                TestDatabase.Scalar("UPDATE Customers SET Address = 'House 10, Gulshan' WHERE Id = @id", ("@id", imported.Id));
                 Assert.Equal(1, io.BulkExportCustomersToCSV(path).SuccessCount);
                 var lines = File.ReadAllLines(path);
                 Assert.Equal(2, lines.Length);
-                Assert.StartsWith("Sample Customer One,03000000001,customer1@mail.example,House 10 Gulshan,Lahore,,5000,", lines[1]);
+                Assert.StartsWith("\"Sample Customer One\",\"03000000001\",\"customer1@mail.example\",\"House 10, Gulshan\",\"Lahore\",\"\",5000,", lines[1]);
+                Assert.Equal(1, io.BulkImportCustomersFromCSV(path).SuccessCount);
+                var reimported = service.GetAllCustomers().Single(c => c.Id != imported.Id);
+                Assert.Equal(("House 10, Gulshan", "Lahore", 5000m), (reimported.Address, reimported.City, reimported.CurrentCredit));
             }
             finally
             {

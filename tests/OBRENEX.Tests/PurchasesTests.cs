@@ -11,7 +11,7 @@ namespace OBRENEX.Tests
     {
         private static Purchase NewPurchase(string supplier, Product product, int quantity, DateTime? expiry)
         {
-            var purchase = new Purchase { PurchaseDate = DateTime.Now, Supplier = supplier, SupplierPhone = "0322", TotalAmount = quantity * 5m, DueDate = DateTime.Today.AddDays(30) };
+            var purchase = new Purchase { PurchaseDate = DateTime.Now, Supplier = supplier, SupplierPhone = "0322", TotalAmount = quantity * 5m, DueDate = DateTime.Today.AddDays(30), Notes = "Invoice #778, 2 cartons damaged" };
             purchase.PurchaseItems.Add(new PurchaseItem { ProductId = product.Id, ProductName = "as typed", Quantity = quantity, UnitPrice = 5m, TotalPrice = quantity * 5m, BatchNumber = "B1", ExpiryDate = expiry });
             purchase.Id = new PurchaseService().AddPurchase(purchase);
             return purchase;
@@ -34,6 +34,7 @@ namespace OBRENEX.Tests
 
             Assert.Equal(new[] { second.Id, first.Id }, service.GetPurchasesBySupplier(supplier).Select(p => p.Id).OrderByDescending(id => id));
             Assert.Equal(product.ProductName, service.GetPurchasesBySupplier(supplier).First().PurchaseItems.Single().ProductName);
+            Assert.Equal("Invoice #778, 2 cartons damaged", service.GetPurchasesBySupplier(supplier).First().Notes);
             var pageOne = service.GetAllPurchases(1, 1);
             Assert.Single(pageOne);
             Assert.DoesNotContain(service.GetAllPurchases(2, 1), p => p.Id == pageOne[0].Id);
