@@ -65,10 +65,10 @@ namespace OBRENEX.Services
                         command.Parameters.AddWithValue("@status", salesReturn.Status ?? "Pending");
                         command.Parameters.AddWithValue("@notes", salesReturn.Notes ?? "");
                         command.Parameters.AddWithValue("@returnGroupId", salesReturn.ReturnGroupId ?? string.Empty);
-                        // CreatedDate comes from the local clock at seconds precision.
+                        // CreatedDate is the return's own date, which every row of one save shares.
                         // GetLatestReturnGroupForSale treats rows with an equal CreatedDate as one
                         // batch.
-                        command.Parameters.AddWithValue("@createdDate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                        command.Parameters.AddWithValue("@createdDate", salesReturn.ReturnDate.ToString("yyyy-MM-dd HH:mm:ss"));
 
                         // Returns the new row's Id.
                         return Convert.ToInt32(command.ExecuteScalar());
@@ -305,9 +305,8 @@ namespace OBRENEX.Services
 
         /// <summary>
         /// Returns the rows of the most recent return batch for a sale. A batch is every row of
-        /// this user and sale whose CreatedDate equals the latest one. Because CreatedDate has
-        /// one-second resolution, rows created in a later second form a new batch. Example: rows at
-        /// 10:00:05, 10:00:05 and 10:02:00 yield only the 10:02:00 row.
+        /// this user and sale whose CreatedDate equals the latest one. The rows of one save share
+        /// their date. Example: rows at 10:00:05, 10:00:05 and 10:02:00 yield only the 10:02:00 row.
         /// </summary>
         public List<SalesReturn> GetLatestReturnGroupForSale(int saleId)
         {

@@ -90,6 +90,7 @@ namespace OBRENEX.Views
                     {
                         customers.Add(c);
                     }
+                    SearchBox_TextChanged(SearchBox, null);
                 }
                 catch (Exception ex)
                 {
@@ -118,8 +119,8 @@ namespace OBRENEX.Views
                 (c.City != null && c.City.ToLower().Contains(searchText))
             ).ToList();
 
-            // While search text is present the grid is bound to a filtered copy, so reloads of
-            // customers show up in the grid only when the search text changes or is cleared.
+            // While search text is present the grid is bound to a filtered copy, which each
+            // reload builds again.
             CustomersGrid.ItemsSource = filtered;
         }
 

@@ -84,7 +84,8 @@ public partial class ExpiringProductsPage : Page
                                        pi.TotalPrice,
                                        pi.ExpiryDate
                                 FROM PurchaseItems pi
-                                WHERE pi.ExpiryDate IS NOT NULL
+                                WHERE pi.user_uuid = @user_uuid
+                                  AND pi.ExpiryDate IS NOT NULL
                                   AND date(pi.ExpiryDate) < date(@today)";
                         }
                         else
@@ -99,7 +100,8 @@ public partial class ExpiringProductsPage : Page
                                        pi.TotalPrice,
                                        pi.ExpiryDate
                                 FROM PurchaseItems pi
-                                WHERE pi.ExpiryDate IS NOT NULL
+                                WHERE pi.user_uuid = @user_uuid
+                                  AND pi.ExpiryDate IS NOT NULL
                                   AND date(pi.ExpiryDate) >= date(@today)
                                   AND date(pi.ExpiryDate) <= date(@expiryLimit)";
                         }
@@ -110,6 +112,7 @@ public partial class ExpiringProductsPage : Page
                             // date(), so the time of day on either side never affects which rows
                             // match.
                             cmd.Parameters.AddWithValue("@today", DateTime.Today.ToString("yyyy-MM-dd"));
+                            cmd.Parameters.AddWithValue("@user_uuid", CurrentUser.Instance?.user_uuid ?? "");
                             if (!showExpiredMode)
                                 cmd.Parameters.AddWithValue("@expiryLimit", DateTime.Today.AddDays(5).ToString("yyyy-MM-dd"));
 
@@ -147,10 +150,8 @@ public partial class ExpiringProductsPage : Page
                                         // A catalogue cost price of 0 is treated as unset and
                                         // falls back to the purchase price.
                                         var cp = (product != null && product.CostPrice != 0) ? product?.CostPrice ?? pp : pp;
-                                        // Quantity is the product's whole stock when the product
-                                        // is known, not the batch quantity. Two batches of one
-                                        // product therefore both add the full stock to the totals.
-                                        var qty = product?.QuantityInStock ?? (reader["Quantity"] != DBNull.Value ? Convert.ToInt32(reader["Quantity"]) : 0);
+                                        // Quantity is the batch's own quantity.
+                                        var qty = reader["Quantity"] != DBNull.Value ? Convert.ToInt32(reader["Quantity"]) : 0;
 
                                         items.Add(new ExpiringProductItem
                                         {

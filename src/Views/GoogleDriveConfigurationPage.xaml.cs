@@ -345,7 +345,8 @@ namespace OBRENEX.Views
                     enableBackup: EnableBackupCheckBox.IsChecked == true,
                     backupIntervalMinutes: interval,
                     driveFolderName: DriveFolderTextBox.Text,
-                    maxBackupsToKeep: maxBackups
+                    maxBackupsToKeep: maxBackups,
+                    localBackupFolderPath: GoogleDriveBackupConfig.Instance.LocalBackupFolderPath
                 );
 
                 // The auto backup is restarted after saving so the new interval and enable flag
@@ -674,15 +675,14 @@ namespace OBRENEX.Views
                     return;
                 }
 
-                // Shows the five newest .db and .sql files. Times are shown in UTC, not local
-                // time.
+                // Shows the five newest .db and .sql files in local time.
                 var recentFiles = Directory.GetFiles(folder)
                     .Where(file => file.EndsWith(".db", StringComparison.OrdinalIgnoreCase)
                         || file.EndsWith(".sql", StringComparison.OrdinalIgnoreCase))
                     .Select(file => new FileInfo(file))
                     .OrderByDescending(file => file.CreationTimeUtc)
                     .Take(5)
-                    .Select(file => $"{file.CreationTimeUtc:yyyy-MM-dd HH:mm:ss}  {Path.GetFileName(file.FullName)}")
+                    .Select(file => $"{file.CreationTime:yyyy-MM-dd HH:mm:ss}  {Path.GetFileName(file.FullName)}")
                     .ToList();
 
                 RecentLocalBackupsListBox.ItemsSource = recentFiles.Count > 0 ? recentFiles : new[] { "No backups found." };

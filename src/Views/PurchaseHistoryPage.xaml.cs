@@ -151,11 +151,11 @@ namespace OBRENEX.Views
                     return false;
                 }
 
-                // Matching is by substring, so "Paid" also matches "PartiallyPaid" and "Partial"
-                // matches "PartiallyPaid".
+                // "Paid" matches exactly; the others by substring, so "Partial" matches
+                // "PartiallyPaid".
                 if (currentPaymentStatus != "All")
                 {
-                    if (currentPaymentStatus == "Paid" && item.PaymentStatus?.Contains("Paid", StringComparison.OrdinalIgnoreCase) == true)
+                    if (currentPaymentStatus == "Paid" && string.Equals(item.PaymentStatus, "Paid", StringComparison.OrdinalIgnoreCase))
                         return true;
                     if (currentPaymentStatus == "Pending" && item.PaymentStatus?.Contains("Pending", StringComparison.OrdinalIgnoreCase) == true)
                         return true;
@@ -202,9 +202,8 @@ namespace OBRENEX.Views
         {
             int totalCount = allReportData.Count;
             decimal totalAmount = allReportData.Sum(x => x.TotalAmount);
-            // Substring matching counts "PartiallyPaid" in both paid and pending totals, so paid
-            // plus pending can exceed the total.
-            decimal paidAmount = allReportData.Where(x => !string.IsNullOrWhiteSpace(x.PaymentStatus) && x.PaymentStatus.IndexOf("Paid", StringComparison.OrdinalIgnoreCase) >= 0).Sum(x => x.TotalAmount);
+            // Only "Paid" counts as paid; "PartiallyPaid" counts as pending.
+            decimal paidAmount = allReportData.Where(x => string.Equals(x.PaymentStatus, "Paid", StringComparison.OrdinalIgnoreCase)).Sum(x => x.TotalAmount);
             decimal pendingAmount = allReportData.Where(x => !string.IsNullOrWhiteSpace(x.PaymentStatus) && (x.PaymentStatus.IndexOf("Pending", StringComparison.OrdinalIgnoreCase) >= 0 || 
                 x.PaymentStatus.IndexOf("Partial", StringComparison.OrdinalIgnoreCase) >= 0)).Sum(x => x.TotalAmount);
 
@@ -392,10 +391,8 @@ namespace OBRENEX.Views
         {
             try
             {
-                // The grid's source holds only the current page, so exporting writes at most 15
-                // rows.
-                var items = PurchaseHistoryGrid.ItemsSource as IEnumerable<PurchaseReportItem>;
-                var exportList = items?.ToList();
+                // Every row that matches the filters is exported, not just the current page.
+                var exportList = filteredReportData;
                 if (exportList == null || !exportList.Any())
                 {
                     MessageBox.Show("No records available to export.", "Export", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -727,6 +727,9 @@ namespace OBRENEX.Views
                 _suppressInvoiceTextChange = false;
                 _suppressInvoiceSelectionChange = false;
 
+                // A held group loaded for another invoice is let go, as ClearForm does, so Save
+                // cannot delete or reuse it.
+                if (selectedSale?.Id != saleId) currentLoadedReturnGroupId = string.Empty;
                 LoadSaleById(saleId);
             }
             catch { }
@@ -1127,8 +1130,10 @@ namespace OBRENEX.Views
                         : string.Empty;
                 }
 
-                // The loop works on a snapshot of the items, not the live bound collection.
+                // The loop works on a snapshot of the items, not the live bound collection. Every
+                // row of one save carries the same date, so the return stays one batch.
                 var items = currentReturnItems.ToList();
+                var returnDate = DateTime.Now;
                 foreach (var item in items)
                 {
                     var returnRecord = new OBRENEX.Models.SalesReturn
@@ -1139,7 +1144,7 @@ namespace OBRENEX.Views
                         QuantityReturned = item.Quantity,
                         RefundAmount = item.LineTotal,
                         Reason = "",
-                        ReturnDate = DateTime.Now,
+                        ReturnDate = returnDate,
                         Status = status,
                         Notes = notes,
                         ReturnGroupId = returnGroupIdToUse

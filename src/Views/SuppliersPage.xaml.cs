@@ -44,6 +44,7 @@ namespace OBRENEX.Views
                     {
                         suppliers.Add(supplier);
                     }
+                    SearchBox_TextChanged(SearchBox, null);
                 }
                 catch (Exception ex)
                 {
@@ -62,6 +63,7 @@ namespace OBRENEX.Views
                 {
                     suppliers.Add(supplier);
                 }
+                SearchBox_TextChanged(SearchBox, null);
             }
         }
         
@@ -85,7 +87,7 @@ namespace OBRENEX.Views
                 (s.City != null && s.City.ToLower().Contains(searchText))
             ).ToList();
             
-            // A filtered list is a separate snapshot and does not track changes to suppliers.
+            // A filtered list is a separate snapshot; each reload builds it again.
             SuppliersGrid.ItemsSource = filtered;
         }
         

@@ -76,14 +76,8 @@ namespace OBRENEX.Views
                             usersEnumerable = currentUser != null ? new[] { currentUser } : Array.Empty<User>();
                         }
 
-                        var list = usersEnumerable.ToList();
-                        foreach (var user in list)
-                        {
-                            // The flag is only ever turned on here, never cleared, by an extra
-                            // lookup for each user.
-                            user.IsEmployee = user.IsEmployee || userService.IsEmployeeUser(user.Id);
-                        }
-                        return list;
+                        // Employee rows carry IsEmployee from their own mapping.
+                        return usersEnumerable.ToList();
                     });
 
                     users.Clear();
@@ -137,7 +131,6 @@ namespace OBRENEX.Views
 
                 foreach (var user in usersEnumerable)
                 {
-                    user.IsEmployee = user.IsEmployee || userService.IsEmployeeUser(user.Id);
                     users.Add(user);
                 }
             }

@@ -34,13 +34,16 @@ namespace OBRENEX.Tests
             TestDatabase.Scalar("UPDATE SalesReturns SET CreatedDate = '2000-01-01 00:00:00' WHERE Id = @id", ("@id", approvedId));
 
             var group = Guid.NewGuid().ToString("N");
-            returns.CreateReturn(Return(sale, product, 1, "Pending", group));
+            // A return's rows are one batch through their shared ReturnDate, whatever the clock says when each is written.
+            var heldReturn = Return(sale, product, 1, "Pending", group);
+            heldReturn.ReturnDate = DateTime.Today.AddHours(10);
+            returns.CreateReturn(heldReturn);
             Assert.Equal(new Dictionary<int, int> { { product.Id, 3 } }, returns.GetReturnedQuantitiesForSale(sale.Id));
             var held = returns.GetHeldReturnGroups().Single(g => g.ReturnGroupId == group);
             Assert.Equal((sale.Id, sale.InvoiceNumber, customer, 10m, 1), (held.SaleId, held.InvoiceNumber, held.CustomerName, held.RefundAmount, held.QuantityReturned));
             Assert.Equal((1, "Pending"), (returns.GetReturnsByGroupId(group).Single().QuantityReturned, returns.GetReturnsByGroupId(group).Single().Status));
             var latest = returns.GetLatestReturnGroupForSale(sale.Id).Single();
-            Assert.Equal(("Pending", 1), (latest.Status, latest.QuantityReturned));
+            Assert.Equal(("Pending", 1, heldReturn.ReturnDate), (latest.Status, latest.QuantityReturned, latest.CreatedDate));
 
             returns.DeleteReturnsByGroupId(group);
             Assert.DoesNotContain(returns.GetHeldReturnGroups(), g => g.ReturnGroupId == group);
