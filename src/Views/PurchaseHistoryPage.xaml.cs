@@ -392,8 +392,7 @@ namespace OBRENEX.Views
             try
             {
                 // Every row that matches the filters is exported, not just the current page.
-                var exportList = filteredReportData;
-                if (exportList == null || !exportList.Any())
+                if (filteredReportData.Count == 0)
                 {
                     MessageBox.Show("No records available to export.", "Export", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
@@ -411,7 +410,7 @@ namespace OBRENEX.Views
                 using (var writer = new StreamWriter(dialog.FileName))
                 {
                     writer.WriteLine("Id,PurchaseDate,Supplier,SupplierPhone,TotalAmount,PaymentStatus,DueDate,Notes");
-                    foreach (var item in exportList)
+                    foreach (var item in filteredReportData)
                     {
                         // Text fields are quoted and inner quotes doubled so commas and quotes in
                         // notes keep the columns intact; the amount is written unquoted with two
