@@ -379,10 +379,10 @@ public partial class CalculatorWindow : Window
                 AppendText(".");
                 e.Handled = true;
                 break;
-            // Enter always evaluates the text as an expression, even when a button operator is
-            // pending.
+            // Enter evaluates as the = button does: a pending button operator first, else the typed
+            // expression.
             case Key.Enter:
-                CalculateExpression();
+                Equals_Click(null!, null!);
                 e.Handled = true;
                 break;
             case Key.Back:

@@ -375,6 +375,7 @@ namespace OBRENEX.Database
                 CREATE TABLE IF NOT EXISTS UserPermissions (
                     Id INTEGER PRIMARY KEY AUTO_INCREMENT,
                     UserId INTEGER NOT NULL,
+                    IsEmployee INTEGER NOT NULL DEFAULT 0,
                     PermissionName TEXT NOT NULL,
                     IsActive INTEGER DEFAULT 1,
                     CreatedDate TEXT NOT NULL
@@ -384,6 +385,9 @@ namespace OBRENEX.Database
             try { ExecuteCommand(connection, "ALTER TABLE UserPermissions ADD COLUMN PermissionName TEXT"); } catch { }
             try { ExecuteCommand(connection, "ALTER TABLE UserPermissions ADD COLUMN IsActive INTEGER DEFAULT 1"); } catch { }
             try { ExecuteCommand(connection, "ALTER TABLE UserPermissions ADD COLUMN CreatedDate TEXT"); } catch { }
+            // Rows from before this column are taken as employees': CreateUserWindow gives those
+            // their permissions, while the owner admin needs none.
+            try { ExecuteCommand(connection, "ALTER TABLE UserPermissions ADD COLUMN IsEmployee INTEGER NOT NULL DEFAULT 1"); } catch { }
 
             // businesses table (local rename of Pharmacies)
             try { ExecuteCommand(connection, "ALTER TABLE Pharmacies RENAME TO businesses"); } catch { }

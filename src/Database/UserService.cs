@@ -29,7 +29,7 @@ namespace OBRENEX.Database
         /// Any database error is swallowed, so the caller cannot tell a failed read from an account
         /// with no permissions. The list is normalized either way.
         /// </summary>
-        public List<string> GetUserPermissions(int userId)
+        public List<string> GetUserPermissions(int userId, bool isEmployee = false)
         {
             var permissions = new List<string>();
 
@@ -38,8 +38,9 @@ namespace OBRENEX.Database
                 using (MySqlConnection connection = new MySqlConnection(OBRENEX.Config.DatabaseConfig.ConnectionString))
                 {
                     connection.Open();
-                    var cmd = new MySqlCommand("SELECT PermissionName FROM UserPermissions WHERE UserId = @userId AND IsActive = 1", connection);
+                    var cmd = new MySqlCommand("SELECT PermissionName FROM UserPermissions WHERE UserId = @userId AND IsEmployee = @isEmployee AND IsActive = 1", connection);
                     cmd.Parameters.AddWithValue("@userId", userId);
+                    cmd.Parameters.AddWithValue("@isEmployee", isEmployee ? 1 : 0);
                     using (var reader = cmd.ExecuteReader())
                     {
                         while (reader.Read())
@@ -58,11 +59,11 @@ namespace OBRENEX.Database
         }
 
         /// <summary>
-        /// Replaces the whole set: all rows for the user are deleted, then one row is inserted per
-        /// normalized name. There is no transaction, so an exception partway through leaves only
+        /// Replaces the whole set: all rows for the user of that table (Users or EmployeeUsers) are
+        /// deleted, then one row is inserted per normalized name. There is no transaction, so an exception partway through leaves only
         /// the rows inserted so far. Ids of zero or below are ignored without a write.
         /// </summary>
-        public void SaveUserPermissions(int userId, IEnumerable<string> permissions)
+        public void SaveUserPermissions(int userId, IEnumerable<string> permissions, bool isEmployee = false)
         {
             if (userId <= 0)
             {
@@ -77,15 +78,17 @@ namespace OBRENEX.Database
                 {
                     connection.Open();
 
-                    var deleteCmd = new MySqlCommand("DELETE FROM UserPermissions WHERE UserId = @userId", connection);
+                    var deleteCmd = new MySqlCommand("DELETE FROM UserPermissions WHERE UserId = @userId AND IsEmployee = @isEmployee", connection);
                     deleteCmd.Parameters.AddWithValue("@userId", userId);
+                    deleteCmd.Parameters.AddWithValue("@isEmployee", isEmployee ? 1 : 0);
                     deleteCmd.ExecuteNonQuery();
 
-                    const string query = "INSERT INTO UserPermissions (UserId, PermissionName, IsActive, CreatedDate) VALUES (@userId, @permissionName, 1, @createdDate)";
+                    const string query = "INSERT INTO UserPermissions (UserId, IsEmployee, PermissionName, IsActive, CreatedDate) VALUES (@userId, @isEmployee, @permissionName, 1, @createdDate)";
                     foreach (var permission in normalizedPermissions)
                     {
                         var cmd = new MySqlCommand(query, connection);
                         cmd.Parameters.AddWithValue("@userId", userId);
+                        cmd.Parameters.AddWithValue("@isEmployee", isEmployee ? 1 : 0);
                         cmd.Parameters.AddWithValue("@permissionName", permission);
                         cmd.Parameters.AddWithValue("@createdDate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                         cmd.ExecuteNonQuery();
@@ -142,7 +145,7 @@ namespace OBRENEX.Database
                     // on their own connection after the insert. If that fails, the employee row
                     // stays, and the message carries both error prefixes.
                     long newUserId = cmd.LastInsertedId;
-                    SaveUserPermissions((int)newUserId, permissions ?? Array.Empty<string>());
+                    SaveUserPermissions((int)newUserId, permissions ?? Array.Empty<string>(), true);
                 }
             }
             catch (Exception ex)
@@ -823,11 +826,11 @@ namespace OBRENEX.Database
         }
 
         /// <summary>
-        /// A blank username counts as taken, so it is always rejected. The same exclude Id is
-        /// applied in both tables. A failed query also reports "taken", which blocks the save
+        /// A blank username counts as taken, so it is always rejected. The exclude Id applies in
+        /// the table of the account being edited (isEmployee). A failed query also reports "taken", which blocks the save
         /// rather than allowing a duplicate.
         /// </summary>
-        public bool IsUsernameTaken(string username, int excludeUserId)
+        public bool IsUsernameTaken(string username, int excludeUserId, bool isEmployee = false)
         {
             if (string.IsNullOrWhiteSpace(username)) return true;
             try
@@ -837,13 +840,14 @@ namespace OBRENEX.Database
                     connection.Open();
                     using (MySqlCommand cmd = new MySqlCommand(@"
                         SELECT COUNT(*) FROM (
-                            SELECT Username FROM Users WHERE Username = @username AND Id != @excludeId
+                            SELECT Username FROM Users WHERE Username = @username AND (Id != @excludeId OR @isEmployee = 1)
                             UNION ALL
-                            SELECT Username FROM EmployeeUsers WHERE Username = @username AND Id != @excludeId
+                            SELECT Username FROM EmployeeUsers WHERE Username = @username AND (Id != @excludeId OR @isEmployee = 0)
                         ) AS combined", connection))
                     {
                         cmd.Parameters.AddWithValue("@username", username);
                         cmd.Parameters.AddWithValue("@excludeId", excludeUserId);
+                        cmd.Parameters.AddWithValue("@isEmployee", isEmployee ? 1 : 0);
                         long count = (long)cmd.ExecuteScalar();
                         return count > 0;
                     }
@@ -859,7 +863,7 @@ namespace OBRENEX.Database
         /// Unlike usernames, a blank phone number is never a conflict, so many accounts can leave
         /// it empty. A failed query still reports "taken".
         /// </summary>
-        public bool IsPhoneTaken(string phoneNumber, int excludeUserId)
+        public bool IsPhoneTaken(string phoneNumber, int excludeUserId, bool isEmployee = false)
         {
             if (string.IsNullOrWhiteSpace(phoneNumber)) return false;
             try
@@ -869,13 +873,14 @@ namespace OBRENEX.Database
                     connection.Open();
                     using (MySqlCommand cmd = new MySqlCommand(@"
                         SELECT COUNT(*) FROM (
-                            SELECT PhoneNumber FROM Users WHERE PhoneNumber = @phoneNumber AND Id != @excludeId
+                            SELECT PhoneNumber FROM Users WHERE PhoneNumber = @phoneNumber AND (Id != @excludeId OR @isEmployee = 1)
                             UNION ALL
-                            SELECT PhoneNumber FROM EmployeeUsers WHERE PhoneNumber = @phoneNumber AND Id != @excludeId
+                            SELECT PhoneNumber FROM EmployeeUsers WHERE PhoneNumber = @phoneNumber AND (Id != @excludeId OR @isEmployee = 0)
                         ) AS combined", connection))
                     {
                         cmd.Parameters.AddWithValue("@phoneNumber", phoneNumber);
                         cmd.Parameters.AddWithValue("@excludeId", excludeUserId);
+                        cmd.Parameters.AddWithValue("@isEmployee", isEmployee ? 1 : 0);
                         long count = (long)cmd.ExecuteScalar();
                         return count > 0;
                     }
@@ -1017,7 +1022,7 @@ namespace OBRENEX.Database
         /// <summary>
         /// Missing text columns become empty strings, and a NULL IsActive reads as inactive. A date
         /// that cannot be parsed becomes MinValue for CreatedDate and null for LastLoginDate.
-        /// Permissions are looked up by Id alone, whichever table the row came from.
+        /// Permissions are looked up by Id in the table the row came from.
         /// </summary>
         private User MapUserFromReader(MySqlDataReader reader, bool isEmployee = false)
         {
@@ -1041,7 +1046,7 @@ namespace OBRENEX.Database
 
             // This opens a second connection while the caller's reader is still open, one per
             // mapped row.
-            user.Permissions = GetUserPermissions(user.Id);
+            user.Permissions = GetUserPermissions(user.Id, isEmployee);
             return user;
         }
 

@@ -332,10 +332,9 @@ namespace OBRENEX.Services
                 using (var workbook = new XLWorkbook(filePath))
                 {
                     var worksheet = workbook.Worksheet("Sales");
-                    // The first three used rows are treated as a title and headers, so data must
-                    // start on the fourth used row of the "Sales" sheet, which is the layout this
-                    // import expects.
-                    var rows = worksheet.RangeUsed().RowsUsed().Skip(3); // Skip title and headers
+                    // Data starts under the "Sale Date" header row, which is the first row of
+                    // BulkExportSales' sheet and the third of the sales report's.
+                    var rows = worksheet.RangeUsed().RowsUsed().SkipWhile(r => r.Cell("A").GetString() != "Sale Date").Skip(1); // Skip title and headers
 
                     foreach (var row in rows)
                     {
@@ -458,9 +457,8 @@ namespace OBRENEX.Services
                     int rowNum = 2;
                     foreach (var sale in sales)
                     {
-                        // The sale date is written as text to the minute, and its column order
-                        // differs from the import layout: this sheet has no title row and has the
-                        // ID in column B.
+                        // The sale date is written as text to the minute. BulkImportSales reads
+                        // this sheet back and skips the ID in column B.
                         worksheet.Cell(rowNum, 1).Value = sale.SaleDate.ToString("yyyy-MM-dd HH:mm");
                         worksheet.Cell(rowNum, 2).Value = sale.Id;
                         worksheet.Cell(rowNum, 3).Value = sale.CustomerName;
@@ -528,13 +526,15 @@ namespace OBRENEX.Services
                 conn.Open();
 
                 const string query = @"
-                    INSERT INTO Sales (SaleDate, CashierId, CustomerName, CustomerPhone, TotalAmount, 
+                    INSERT INTO Sales (user_id, user_uuid, SaleDate, CashierId, CustomerName, CustomerPhone, TotalAmount, 
                     DiscountAmount, NetAmount, PaymentMethod)
-                    VALUES (@saleDate, @cashierId, @customerName, @customerPhone, @totalAmount, 
+                    VALUES (@user_id, @user_uuid, @saleDate, @cashierId, @customerName, @customerPhone, @totalAmount, 
                     @discountAmount, @netAmount, @paymentMethod);";
 
                 using (var cmd = new MySqlCommand(query, conn))
                 {
+                    cmd.Parameters.AddWithValue("@user_id", CurrentUser.Instance?.user_id ?? (object)DBNull.Value);
+                    cmd.Parameters.AddWithValue("@user_uuid", CurrentUser.Instance?.user_uuid ?? "");
                     // Unlike the product dates, the sale time is kept down to the second.
                     cmd.Parameters.AddWithValue("@saleDate", sale.SaleDate.ToString("yyyy-MM-dd HH:mm:ss"));
                     cmd.Parameters.AddWithValue("@cashierId", sale.CashierId);

@@ -252,13 +252,13 @@ namespace OBRENEX.Services
                     // Sync to MySQL
                     recordsSynced = await SyncDataToMySQL(tableName, localData, mysqlConnection);
 
-                    // Update last synced data
-                    if (localData.Rows.Count > 0)
+                    // Update last synced data, up to the last row before the first that failed
+                    if (recordsSynced > 0)
                     {
                         var lastId = 0;
                         if (localData.Columns.Contains("Id"))
                         {
-                            lastId = localData.AsEnumerable()
+                            lastId = localData.AsEnumerable().Take(recordsSynced)
                                 .Max(row => Convert.ToInt32(row["Id"]));
 
                             SyncHistoryService.Instance.UpdateLastSyncData(tableName, lastId);
@@ -351,7 +351,9 @@ namespace OBRENEX.Services
                 }
                 catch (Exception)
                 {
-                    // Skip the failed record and continue
+                    // Stop at the failed record: it and the records after it are sent again on
+                    // the next sync.
+                    break;
                 }
             }
 

@@ -264,14 +264,9 @@ namespace OBRENEX.Services
             Task.Run(async () =>
             {
                 await Task.Delay(TimeSpan.FromSeconds(delaySeconds)).ConfigureAwait(false);
-                try
-                {
-                    await SyncPendingRegistrationsAsync().ConfigureAwait(false);
-                }
-                finally
-                {
-                    Interlocked.Exchange(ref _retryScheduled, 0);
-                }
+                // Cleared before the run, so a run that fails again schedules the next retry.
+                Interlocked.Exchange(ref _retryScheduled, 0);
+                await SyncPendingRegistrationsAsync().ConfigureAwait(false);
             });
         }
 

@@ -351,20 +351,24 @@ namespace OBRENEX.Services
         }
 
         /// <summary>
-        /// Drains the whole queue but only handles "user_sync" items. Items of other types are
-        /// removed by DequeueAll and not put back here.
+        /// Drains the whole queue but only handles "user_sync" items. Items of other types are put
+        /// back as they were.
         /// </summary>
         public async Task SyncPendingQueuedUsersAsync()
         {
             if (!NetworkConnectivityService.Instance.IsOnline) return;
 
             var queued = PendingSyncQueueService.Instance
-                .DequeueAll()
-                .Where(item => string.Equals(item.Type, "user_sync", StringComparison.OrdinalIgnoreCase))
-                .ToList();
+                .DequeueAll();
 
             foreach (var item in queued)
             {
+                if (!string.Equals(item.Type, "user_sync", StringComparison.OrdinalIgnoreCase))
+                {
+                    PendingSyncQueueService.Instance.EnqueueRaw(item.Type, item.PayloadJson);
+                    continue;
+                }
+
                 var shouldRequeue = false;
 
                 try

@@ -34,7 +34,7 @@ namespace OBRENEX.Views
             RoleBox.Text = user.Role ?? "";
             IsActiveCheckBox.IsChecked = user.IsActive;
 
-            _heldPermissions = _userService.GetUserPermissions(user.Id);
+            _heldPermissions = _userService.GetUserPermissions(user.Id, user.IsEmployee);
             // The owner admin passes every check without a list, so there is nothing to edit.
             _canEditPermissions = PermissionHelper.CanManageUserPermissions(CurrentUser.Instance) && !PermissionHelper.IsOwnerAdmin(user);
             PermissionsSection.Visibility = _canEditPermissions ? Visibility.Visible : Visibility.Collapsed;
@@ -87,13 +87,13 @@ namespace OBRENEX.Views
 
             try
             {
-                if (_userService.IsUsernameTaken(username, _user.Id))
+                if (_userService.IsUsernameTaken(username, _user.Id, _user.IsEmployee))
                 {
                     MessageBox.Show("This username is already taken.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
 
-                if (_userService.IsPhoneTaken(phone, _user.Id))
+                if (_userService.IsPhoneTaken(phone, _user.Id, _user.IsEmployee))
                 {
                     MessageBox.Show("This phone number is already in use.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
@@ -111,7 +111,7 @@ namespace OBRENEX.Views
                     var permissions = PermissionHelper.GetEffectivePermissions(role, _user.is_owner, ticked.Concat(kept))
                         .Where(p => PermissionHelper.HasPermission(editor, p) || _heldPermissions.Contains(p))
                         .ToList();
-                    _userService.SaveUserPermissions(_user.Id, permissions);
+                    _userService.SaveUserPermissions(_user.Id, permissions, _user.IsEmployee);
                 }
 
                 MessageBox.Show("User updated successfully!", "Success", MessageBoxButton.OK, MessageBoxImage.Information);

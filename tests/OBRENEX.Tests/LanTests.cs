@@ -87,7 +87,8 @@ namespace OBRENEX.Tests
             var name = TestDatabase.Unique("LanSupplier");
             var localId = Convert.ToInt32(TestDatabase.Scalar(
                 "INSERT INTO Suppliers (Name, CreatedDate) VALUES (@n, NOW()); SELECT LAST_INSERT_ID();", ("@n", name)));
-            TestDatabase.Scalar($"CREATE DATABASE `{master}`; CREATE TABLE `{master}`.Suppliers LIKE Suppliers;");
+            // The master's table lacks a column at first, so the row fails there.
+            TestDatabase.Scalar($"CREATE DATABASE `{master}`; CREATE TABLE `{master}`.Suppliers LIKE Suppliers; ALTER TABLE `{master}`.Suppliers DROP COLUMN TaxNumber;");
             // UpdateAndSave writes to a temporary folder, never to the real mysql_config.json.
             var xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             var folder = Directory.CreateTempSubdirectory().FullName;
@@ -98,6 +99,11 @@ namespace OBRENEX.Tests
                 Assert.Contains(master, File.ReadAllText(Path.Combine(folder, "OBRENEX", "mysql_config.json")));
 
                 var result = await MySQLSyncService.Instance.SyncDataAsync("pc-" + name, "Client PC");
+                Assert.True(result.IsSuccess, result.ErrorMessage);
+
+                // The failed row is sent again by the next sync, once the master has the column.
+                TestDatabase.Scalar($"ALTER TABLE `{master}`.Suppliers ADD COLUMN TaxNumber TEXT");
+                result = await MySQLSyncService.Instance.SyncDataAsync("pc-" + name, "Client PC");
 
                 Assert.True(result.IsSuccess, result.ErrorMessage);
                 Assert.Equal(localId, Convert.ToInt32(TestDatabase.Scalar($"SELECT LocalId FROM `{master}`.Suppliers WHERE Name = @n", ("@n", name))));

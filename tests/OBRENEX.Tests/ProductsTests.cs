@@ -117,9 +117,9 @@ namespace OBRENEX.Tests
             Assert.Equal("CSV file must have at least a header row and one data row", service.BulkImportProductsFromCSV(path).Message);
         }
 
-        /// <summary>The Excel import reads the layout BulkExportProducts writes.</summary>
+        /// <summary>The Excel imports read the layouts BulkExportProducts and BulkExportSales write.</summary>
         [Fact]
-        public void ExcelSheetImportsIntoProducts()
+        public void ExcelSheetsImportIntoProductsAndSales()
         {
             var name = TestDatabase.Unique("Tea ");
             var path = TempFile(".xlsx");
@@ -135,6 +135,12 @@ namespace OBRENEX.Tests
             var failed = service.BulkImportProducts(path);
             Assert.Equal(0, failed.SuccessCount);
             Assert.StartsWith("Error during bulk import", failed.Message);
+
+            // The sales sheet imports back every row, as sales of the signed-in user.
+            service.BulkExportSales(new List<Sale> { new Sale { SaleDate = DateTime.Today, CustomerName = name, TotalAmount = 10m, NetAmount = 10m, PaymentMethod = "Cash" },
+                new Sale { SaleDate = DateTime.Today, CustomerName = name, TotalAmount = 4m, NetAmount = 4m, PaymentMethod = "Card" } }, path);
+            Assert.Equal(2, service.BulkImportSales(path).SuccessCount);
+            Assert.Equal(14m, Convert.ToDecimal(TestDatabase.Scalar("SELECT SUM(NetAmount) FROM Sales WHERE CustomerName = @n AND user_uuid = @u", ("@n", name), ("@u", CurrentUser.Instance!.user_uuid))));
         }
 
         [Fact]

@@ -46,6 +46,24 @@ namespace OBRENEX.Tests
             Assert.True(_service.IsUsernameTaken(name, 0));
             Assert.True(_service.IsPhoneTaken(phone, 0));
             Assert.True(_service.IsEmailTaken(name + "@shop.test", 0));
+
+            // Passwords are salted: the same password stores another hash. One stored unsalted still signs in.
+            var other = NewEmployee(owner, PermissionConstants.ProcessSales);
+            Assert.NotEqual(user.PasswordHash, other.PasswordHash);
+            TestDatabase.Scalar("UPDATE EmployeeUsers SET PasswordHash = '/PcwttlSNuzTyfwtkte2srsGFRSWGuwEHWx6cZL1kuQ=' WHERE Id = @id", ("@id", other.Id));
+            Assert.NotNull(await _service.AuthenticateUserAsync(other.Username, "secret123"));
+
+            // A Users account and an employee with the same Id, as on a new install, keep their own permissions.
+            var next = TestDatabase.Scalar("SELECT GREATEST((SELECT MAX(Id) FROM Users), (SELECT MAX(Id) FROM EmployeeUsers)) + 1");
+            TestDatabase.Scalar($"ALTER TABLE Users AUTO_INCREMENT = {next}; ALTER TABLE EmployeeUsers AUTO_INCREMENT = {next}");
+            var manager = new User { user_uuid = owner.user_uuid, Username = TestDatabase.Unique("mgr"), Role = "manager", IsActive = true };
+            var managerId = _service.CreateUser(manager, "secret123");
+            var employee = NewEmployee(owner, PermissionConstants.ProcessSales);
+            Assert.Equal(managerId, employee.Id);
+            _service.SaveUserPermissions(managerId, new[] { PermissionConstants.ViewReports });
+            Assert.Equal(new[] { "sale.process" }, _service.GetUserByUsername(employee.Username)!.Permissions);
+            Assert.Equal(new[] { "report.view" }, _service.GetUserByUsername(manager.Username)!.Permissions);
+            Assert.True(_service.IsUsernameTaken(employee.Username, managerId)); // the manager renamed to the employee's name
         }
 
         [Fact]
@@ -55,7 +73,7 @@ namespace OBRENEX.Tests
             var newName = TestDatabase.Unique("renamed");
 
             _service.UpdateUserProfile(user.Id, newName, "New Name", "0311", "manager", "newpass1", true, true);
-            _service.SaveUserPermissions(user.Id, new[] { PermissionConstants.ViewReports });
+            _service.SaveUserPermissions(user.Id, new[] { PermissionConstants.ViewReports }, user.IsEmployee);
             Assert.Null(await _service.AuthenticateUserAsync(newName, "secret123"));
             var edited = await _service.AuthenticateUserAsync(newName, "newpass1");
             Assert.Equal(("New Name", "0311", "manager"), (edited!.FullName, edited.PhoneNumber, edited.Role));
