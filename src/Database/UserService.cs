@@ -60,8 +60,9 @@ namespace OBRENEX.Database
 
         /// <summary>
         /// Replaces the whole set: all rows for the user of that table (Users or EmployeeUsers) are
-        /// deleted, then one row is inserted per normalized name. There is no transaction, so an exception partway through leaves only
-        /// the rows inserted so far. Ids of zero or below are ignored without a write.
+        /// deleted, then one row is inserted per normalized name. There is no transaction, so an
+        /// exception partway through leaves only the rows inserted so far. Ids of zero or below are
+        /// ignored without a write.
         /// </summary>
         public void SaveUserPermissions(int userId, IEnumerable<string> permissions, bool isEmployee = false)
         {
@@ -827,8 +828,8 @@ namespace OBRENEX.Database
 
         /// <summary>
         /// A blank username counts as taken, so it is always rejected. The exclude Id applies in
-        /// the table of the account being edited (isEmployee). A failed query also reports "taken", which blocks the save
-        /// rather than allowing a duplicate.
+        /// the table of the account being edited (isEmployee). A failed query also reports
+        /// "taken", which blocks the save rather than allowing a duplicate.
         /// </summary>
         public bool IsUsernameTaken(string username, int excludeUserId, bool isEmployee = false)
         {

@@ -358,8 +358,7 @@ namespace OBRENEX.Services
         {
             if (!NetworkConnectivityService.Instance.IsOnline) return;
 
-            var queued = PendingSyncQueueService.Instance
-                .DequeueAll();
+            var queued = PendingSyncQueueService.Instance.DequeueAll();
 
             foreach (var item in queued)
             {
